@@ -1,0 +1,8 @@
+namespace LeastCount.View
+{
+    public enum Side { Above, Below, Left, Right, Center }
+
+    public enum SpawnPile { None, Draw, Jokers }
+
+    public enum TutorialAct { Discard, Joker, Exchange, Show, Pass }
+}
