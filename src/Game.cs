@@ -84,7 +84,7 @@ namespace LeastCount.Core
             Shop = null;
             S.ToppledLastRound.Clear();
             S.PiggyFresh = false;
-            if (roundDrink != null && (roundDrink.Moment != DrinkMoment.YouMoment || !S.Drinks.Remove(roundDrink)))
+            if (roundDrink != null && (roundDrink.Moment != DrinkMoment.Round || !S.Drinks.Remove(roundDrink)))
                 roundDrink = null;
             StartRound(roundDrink);
         }

@@ -61,16 +61,17 @@ namespace LeastCount.Core
         private int wellspringThisRound;
         private bool lampLit;
         public const int BaseRelicSlots = 5;
-        private static readonly int[] UsualOdds;
-        private static readonly int[] RarerOdds;
+        // Rarity odds in percent, [Common, Uncommon], the rest Rare: plain values, the first commit holds none.
+        private static readonly int[] UsualOdds = { 60, 30 };
+        private static readonly int[] RarerOdds = { 30, 45 };
         private const double CainHealChance = 0.5;
         public const int JokerReplaceFee = 2;
         public const int MinDeckRanks = 10;
         public const int MinDeckCards = 80;
         public const int MaxNaturalJokers = 16;
         public const int HouseOfferCount = 3;
-        private static readonly Rank[] AllRanks;
-        private static readonly Suit[] AllSuits;
+        private static readonly Rank[] AllRanks = { Rank.A, Rank.Two, Rank.Three, Rank.Four, Rank.Five, Rank.Six, Rank.Seven, Rank.Eight, Rank.Nine, Rank.Ten, Rank.J, Rank.Q, Rank.K };
+        private static readonly Suit[] AllSuits = { Suit.Hearts, Suit.Diamonds, Suit.Clubs, Suit.Spades };
         private int quietHour;
         private JokerDef? lastJokerDef;
         private Action? deferredPick;
@@ -104,7 +105,8 @@ namespace LeastCount.Core
         private int currentRaise;
         private static readonly int[] NoRanks;
         public const int LeechedShift = 5;
-        private static readonly Suit[] EndSuitOrder;
+        // Suit tie-break order: the Suit enum's own, as the first commit names none.
+        private static readonly Suit[] EndSuitOrder = AllSuits;
         public bool AutoCling;
 
         /// <summary>Records one player action, with where in the run it happened and the state it left behind.</summary>
@@ -164,7 +166,8 @@ namespace LeastCount.Core
         private bool silverPay;
         private int marbleUses;
         private int kingsAtShow;
-        private static readonly HashSet<string> Copyable;
+        // What Copycat may copy: every shop relic but another Copycat, as the first commit lists none.
+        private static readonly HashSet<string> Copyable = new HashSet<string>(Content.ShopRelics.Select(r => r.Id).Where(id => id != "relic_copycat"));
         public Func<Game, bool>? AutoSilverTongue;
         private int telIndex;
         private bool ticking;

@@ -29,12 +29,12 @@ namespace LeastCount.Core
 
         private void FinishTurn()
         {
-            if (S.Phase != Phase.Playing || R == null || R.RoundOver) return;
+            if (S.Phase != Phase.Round || R == null || R.RoundOver) return;
             if (Hand.RemoveAll(c => c.IsSpecial && c.Special.Temporary) > 0)
                 AddLog("The temporary Joker fades away");
             pipeline.ResetTurnFlags();
             if (HasRelic("relic_pendulum") && playerTurnsThisRound % 4 == 0
-                && S.Phase == Phase.Playing && !R.RoundOver)
+                && S.Phase == Phase.Round && !R.RoundOver)
             {
                 JokerArrivedThisTurn = false; playerTurnBegun = false;
                 AddLog("Grandfather Clock: you take an extra Turn", true);
@@ -46,7 +46,7 @@ namespace LeastCount.Core
         }
         private void CheckDeath()
         {
-            if (S.PlayerHp > 0 || S.Phase != Phase.Playing) return;
+            if (S.PlayerHp > 0 || S.Phase != Phase.Round) return;
             R.RoundOver = true;
             AddLog("You ran out of HP.", true);
             Summary = new RoundSummary { RoundNumber = S.Round, EndReason = "You ran out of HP" };
@@ -94,7 +94,7 @@ namespace LeastCount.Core
                         Emit(new GameEvent { Type = EventType.DuplicateDiscard, Cards = cards, Player = You, Count = cards.Count, Source = "player_action" });
                     }
                 if (fixedRanks.Distinct().Count() == 2)        // the four-for-four: two identical twins
-                    foreach (var g in cards.Where(c => !c.IsNaturalJoker).GroupBy(RankFor).Where(g => g.Count() >= 2))
+                    foreach (var g in cards.Where(c => !c.IsNaturalJoker).GroupBy(c => EffectiveRank(c.Rank)).Where(g => g.Count() >= 2))
                     {
                         var half = g.ToList();
                         Emit(new GameEvent { Type = EventType.DuplicateDiscard, Cards = half, Player = You, Count = half.Count, Source = "player_action" });
@@ -109,11 +109,30 @@ namespace LeastCount.Core
                               && !noDraw && choice == DrawChoice.DiscardPile
                               && R.DiscardPile.Count > cards.Count;  // there had to be one to take
             bool go = (!o.Tempo || o.Match) && (!quickHands || noDraw) && !noDraw && !tookDiscard;
+            var d = new DiscardResolution { game = this, o = o, shown = shown, quickHands = quickHands, noDraw = noDraw, cards = cards, tookDiscard = tookDiscard,
+                lessThanPrinted = lessThanPrinted, choice = choice, patient = patient, tallyMatch = tallyMatch, topBefore = topBefore, glutBefore = glutBefore, group = group };
             if (go && HasRelic("relic_saints_finger") && cards.Any(c => c.Clinging && c.Clung >= 2))
-                Later(() => SaintsChoice());
-            if (go && deusManifests > 0) Later(DeusManifest);
-            Later(() => NibPalimpsest(lessThanPrinted));
-            Later(() => NibRubbing(shown, topBefore));
+                Later(d.SaintsFingerManifest);
+            if (go && deusManifests > 0) Later(d.JukeboxManifest);
+            Later(d.DrawAfterDiscard);
+            Later(d.AfterDiscard);
+        }
+
+        /// <summary>Buffet's choice: the kept Card is Drawn, the other goes to the bottom of the Draw pile.</summary>
+        private sealed partial class ex
+        {
+            internal void bia(Card keep)
+            {
+                var game = resolution.game;
+                game.R.DrawPile.InsertRange(0, top.Where(c => c != keep));
+                game.R.DrawPile.Add(keep);
+                var drawn = game.DrawFor(game.You, "player_action");
+                game.AddLog("You Discarded " + resolution.shown + " → Drew " + Show(drawn) + " (Buffet)", false);
+                game.Pulse("relic_buffet");
+                if (resolution.lessThanPrinted > 0) game.Palimpsest(drawn, resolution.lessThanPrinted);
+            }
+
+            internal void bib(List<Card> picked) => bia(picked != null && picked.Count > 0 ? picked[0] : top.OrderBy(x => x.Value).First());
         }
         // Torn Receipt: the drawn Card is worth that much less.
         private void Palimpsest(Card drawn, int less)
@@ -225,7 +244,7 @@ namespace LeastCount.Core
         }
         void FinishJoker(DrawChoice after)
         {
-            if (S.Phase != Phase.Playing) return;
+            if (S.Phase != Phase.Round) return;
             if (grimoireQueued != null)            // the Recipe Book: a second effect, through the same hold
             {
                 var j2 = grimoireQueued; grimoireQueued = null;
@@ -234,7 +253,7 @@ namespace LeastCount.Core
                 Later(() => FireJoker(null, j2, after, raise));
                 return;
             }
-            if (after == DrawChoice.None) { CheckDeath(); if (S.Phase == Phase.Playing && IsPlayerTurn && HasCurse(CurseKind.BorrowedTime))
+            if (after == DrawChoice.None) { CheckDeath(); if (S.Phase == Phase.Round && IsPlayerTurn && HasCurse(CurseKind.BorrowedTime))
                 { AddLog("Borrowed Time: your Turn Ends", true); PulseCurse(CurseKind.BorrowedTime); EndPlayerTurn(); } return; }
             Card c;
             if (after == DrawChoice.DiscardPile && R.DiscardPile.Count > 0)
@@ -410,7 +429,7 @@ namespace LeastCount.Core
                     }
                 case JokerEffect.Gift:
                     {
-                        var card = Movable(Hand).OrderByDescending(PickContribution).ThenByDescending(TieRank).ThenBy(TieSuit).FirstOrDefault();
+                        var card = HighestMovable;
                         var lowest = S.Players.Where(p => p.IsBot).OrderBy(TotalFor).FirstOrDefault();
                         if (card == null || lowest == null) { AddLog("  Party Favour: nothing to give"); break; }
                         GiveCard(card, Hand, lowest);

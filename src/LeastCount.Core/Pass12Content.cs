@@ -428,7 +428,7 @@ namespace LeastCount.Core
                 Phase = TriggerPhase.React,
                 Event = EventType.Discard,
                 Condition = (e, g) => e.Player != null && !e.Player.IsBot && e.Card != null
-                                      && e.Card.IsPlain && e.Card.Rank >= Rank.Jack,
+                                      && e.Card.IsPlain && e.Card.Rank >= Rank.J,
                 Execute = (e, g) => new TriggerEffect { Heal = 2, Log = "House Doctor: Heal 2" }
             });
             c.Add(physician);

@@ -7,7 +7,7 @@ namespace LeastCount.Core
         Zero, A, Two, Three, Four, Five, Six, Seven, Eight, Nine, Ten, J, Q, K,
     }
 
-    public enum Phase { Round, Results, Shop, GameOver, Victory }
+    public enum Phase { Round, Results, Shop, GameOver, Victory, MainMenu }
 
     public enum DrawSource { DrawPile, DiscardPile }
 
@@ -44,8 +44,6 @@ namespace LeastCount.Core
     {
         BotDamage, DebuffCleared, Discard, Draw, Peek, DuplicateDiscard, RoundStart, RoundEnd, ShowCalled, DamageTaken, Exchange, Match,
     }
-
-    public enum ItemRole { None, Engine, Payoff }
 
     public enum JokerEffect
     {

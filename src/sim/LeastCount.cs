@@ -24,5 +24,6 @@ namespace LeastCount.Core
         ClungShift,
         MustCling,
         ClungHealStack,
+        ForceNoCling,
     }
 }

@@ -77,7 +77,7 @@ namespace LeastCount.Core
         // Exiles the 2 highest when the Glut count first reaches 8. ================================
         private void CheckHandSize()
         {
-            if (glutSeen < 0 || R == null || S.Phase != TurnPhase.Playing) return;
+            if (glutSeen < 0 || R == null || S.Phase != Phase.Round) return;
             int n = HandForGlut;
             if ((plainSeen == 6 && n == 7) || (plainSeen == 7 && n == 6))
                 for (int i = 0; i < RelicCount("relic_notch"); i++)
@@ -246,7 +246,7 @@ namespace LeastCount.Core
         {
             count = Math.Min(count, pool.Count);
             if (count <= 0) { if (emptyOk) then(new List<Card>()); else AddLog($"  {title}: nothing to choose", false); return; }
-            if ((pool.Count == count && min < 0 && skip == null) || !IsPlayerTurn || S.Phase != TurnPhase.Playing)
+            if ((pool.Count == count && min < 0 && skip == null) || !IsPlayerTurn || S.Phase != Phase.Round)
             {
                 var take = (high ? pool.OrderByDescending(EffectiveValue).ThenByDescending(TieRank).ThenBy(TieSuit)
                                  : pool.OrderBy(EffectiveValue).ThenBy(TieRank).ThenBy(TieSuit)).Take(count).ToList();
@@ -306,7 +306,7 @@ namespace LeastCount.Core
         // A preview of the ranks a Card's Avalanche would Drag; none for a Wild or outside play.
         public List<(string rank, Suit suit)> DragPreview(Card c)
         {
-            if (c == null || !Hand.Contains(c) || !HasAvalanche(c) || c.Wild || S.Phase != TurnPhase.Playing) return null;
+            if (c == null || !Hand.Contains(c) || !HasAvalanche(c) || c.Wild || S.Phase != Phase.Round) return null;
             DragPlan(c, true, out var sure, out var tied, out var pick, out var wanted);
             var r = sure.OrderBy(x => (int)EffectiveRank(x.Rank))
                 .Select(x => (rank: Card.RankLabel(EffectiveRank(x.Rank)), suit: x.Suit)).ToList();
@@ -329,20 +329,12 @@ namespace LeastCount.Core
                         tied, pick, true, ok =>
                     {
                         if (ok == null) return;
-                        foreach (var c in ok) EffectDiscard(c);
-                        AddDiscard(sure.Concat(ok).ToList(), true);
-                        AddLog("Avalanche: " + src + " Dragged " + string.Join(", ", sure.Concat(ok)), true);
-                        if (jacob > 0)
-                            Later(() => { HandBuff.InsertRange(0, src.Choices.OrderBy(_ => Rng.Next()).Take(Math.Min(jacob, src.Choices.Count))); AfterYourGain(true, () => DrawNow(1, "effect")); });
+                        foreach (var c in sure.Concat(ok).ToList()) Drag(c, src, jacob);
                         EffectDiscard(src);
                     }, "Drag", PickZoneKind.Discard);
                 else
                 {
-                    foreach (var c in sure) EffectDiscard(c);
-                    AddDiscard(sure, true);
-                    AddLog("Avalanche: " + src + " Dragged " + string.Join(", ", sure), true);
-                    if (jacob > 0)
-                        Later(() => { HandBuff.InsertRange(0, src.Choices.OrderBy(_ => Rng.Next()).Take(Math.Min(jacob, src.Choices.Count))); AfterYourGain(true, () => DrawNow(1, "effect")); });
+                    foreach (var c in sure) Drag(c, src, jacob);
                     EffectDiscard(src);
                 }
             }

@@ -102,6 +102,13 @@ namespace LeastCount.Core
         /// <summary>Space-separated cards of the current hand, as <see cref="InHand(Game, string)"/> spells them.</summary>
         public static List<Card> Cards(Game g, string cards) => cards.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Select(c => InHand(g, c)).ToList();
 
+        /// <summary>True when the selection is exactly the taught cards: the same ones, no more, no fewer (a taught card no longer in hand never matches).</summary>
+        public static bool Exactly(IReadOnlyList<Card> selected, IEnumerable<Card> wanted)
+        {
+            var w = wanted.ToList();
+            return !w.Contains(null) && selected.Count == w.Count && w.All(selected.Contains);
+        }
+
         /// <summary>Every plain card of the current hand of a rank, any suit.</summary>
         public static List<Card> RankInHand(Game g, Rank r) => g.Hand.Where(c => c.IsPlain && c.Rank == r).ToList();
 

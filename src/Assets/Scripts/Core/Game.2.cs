@@ -1,4 +1,3 @@
-using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -219,6 +218,14 @@ namespace LeastCount.Core
             {
                 // Shift Change: three dealt, one kept
                 var top = PopDraw(Math.Min(3, R.DrawPile.Count));
+                void KeepStandIn(Card kept)   // the kept one is Drawn as the Stand-in, the others go to the bottom
+                {
+                    R.DrawPile.InsertRange(0, top.Where(o => o != kept && !R.DrawPile.Contains(o)));
+                    R.DrawPile.Add(kept);
+                    Card k = DrawFor(You, "standin");
+                    AddLog($"  Stand-in: {k}", false);
+                    OnStandIn(k, keywords, lessThanPrinted);
+                }
                 if (!IsPlayerTurn) { KeepStandIn(top.OrderBy(x => x.Value).First()); return; }
                 var pick = RulePick("Shift Change", "Choose the Stand-in; the others go to the bottom", top, "Stand-in", 1, PickZoneKind.Plain, keep =>
                 {
@@ -542,6 +549,19 @@ namespace LeastCount.Core
             {
                 foreach (Card c in optional) clinging.Add(c);
                 FinishCardsEnd(replacing, clinging);
+            }
+        }
+
+        // The Cards that Cling do so in Rank and Suit order (Love Knot: the first ones without a Draw), each followed by its End riders; a Devourer then eats
+        void FinishCardsEnd(HashSet<Card> replacing, HashSet<Card> clinging)
+        {
+            int quiet = loveKnots;
+            foreach (Card c in Hand.Where(c => c.IsPlain).OrderBy(c => (int)c.Rank).ThenBy(TieSuit).ToList())
+            {
+                bool noDraw = clinging.Contains(c) && quiet-- > 0;
+                if (clinging.Contains(c)) Later(() => Cling(c, noDraw));
+                Later(() => CardEnd(c, replacing));
+                Later(() => TapewormEat(c));
             }
         }
 

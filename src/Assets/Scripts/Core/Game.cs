@@ -262,7 +262,7 @@ namespace LeastCount.Core
             AwaitingShowDrink = false;
             SetAside.Clear();
             setAsideBy.Clear();
-            int extraDealt = roundDrink != null && roundDrink.Kind == DrinkKind.DoubleShot ? 2 : 0;
+            int extraDealt = roundDrink != null && roundDrink.Kind == DrinkKind.Gin ? 2 : 0;
             int dealShift = extraDealt;
             if (roundDrink != null && roundDrink.Kind == DrinkKind.Grog) dealShift = PlayerHandSize - 7;
             var deck = BuildDeck();

@@ -277,6 +277,9 @@ namespace LeastCount.Core
             return (int)rank < 11 ? (int)rank : 10;
         }
 
+        /// <summary>A value as shown on a Card: never below 0.</summary>
+        public static int DisplayValue(int value) => Math.Max(0, value);
+
         public static string RankLabel(Rank rank)
         {
             switch (rank)
@@ -361,6 +364,8 @@ namespace LeastCount.Core
         public int? Limit;
         public bool Consume;
         public int PriceStep;
+        /// <summary>The label of the button that confirms this Joker's Card choice; none set means Confirm.</summary>
+        public string ActionVerb;
     }
 
     public sealed class Joker

@@ -22,7 +22,7 @@ namespace LeastCount.Core
                 }
                 case "sj_pare":
                 {
-                    var picks = PlainCards.Where(c => Value(c) > 0).ToList();
+                    var picks = PlainCards.Where(c => EffectiveValue(c) > 0).ToList();
                     ChooseCards("Lemon Twist", Raised
                             ? "Drag a Card in: it's worth 0 this Round"
                             : "Drag a Card in: it's worth 2 less this Round",
@@ -105,7 +105,7 @@ namespace LeastCount.Core
                 {
                     var pick = Hand.Where(c => !c.Anchored).ToList();
                     ChooseCards("Loan Shark", "Discard 4 Cards", pick, Math.Min(4, pick.Count), true,
-                        chosen => { foreach (var c in chosen) { c.Dislocated = false; R.Discard.Add(c); } }, "Discard", PickZoneKind.Discard, -1, null, true);
+                        chosen => { foreach (var c in chosen) EffectDiscard(c); }, "Discard", PickZoneKind.Discard, -1, null, true);
                     break;
                 }
                 case "sj_bone_picker":
@@ -133,20 +133,19 @@ namespace LeastCount.Core
                 case "sj_leech_frenzy":
                 {
                     foreach (var c in Hand.Where(c => c.Clinging && c.IsPlain).ToList())
-                        Later(() =>
-                        {
-                            EarnMoney(1);
-                            SuppressCling = true;
-                            try { Heal(1, "Leech Frenzy"); }
-                            finally { SuppressCling = false; }
-                        });
-                    Later(() => Log("  Dragon's Grub: on the Clung Cards, each Cling earns $1 and Heals 1"));
+                        Later(() => Cling(c, false));
+                    Later(() =>
+                    {
+                        if (!Hand.Any(c => c.Clinging) || !Glut(8)) return;
+                        ChooseCards("Happy Hour", "Discard 2 Cards", Hand.Where(IsDiscardable).ToList(), 2, true,
+                            chosen => { foreach (var c in chosen) EffectDiscard(c); }, "Discard", PickZoneKind.Discard);
+                    });
                     break;
                 }
                 case "sj_dragons_bargain":
                 {
                     DealDamageToBots(4, false);
-                    var pick = risen.FirstOrDefault(c => c.IsPlain && c.Rank != Rank.Ten && c.Rank != Rank.Jack && c.Rank != Rank.Queen && c.Rank != Rank.King && c.Rank != Rank.Ace);
+                    var pick = risen.FirstOrDefault(c => c.IsPlain && c.Rank != Rank.Ten && c.Rank != Rank.J && c.Rank != Rank.Q && c.Rank != Rank.K && c.Rank != Rank.A);
                     if (Raised && pick != null)
                     {
                         pick.Clinging = true;
@@ -173,8 +172,9 @@ namespace LeastCount.Core
                         {
                             foreach (var c in chosen)
                             {
-                                AddRider(c, RiderKind.Shift, -6 * c.RiderTotal(RiderKind.ClungLive));
-                                AddLog($"  Tap: your {c} is now worth {Value(c)}", true);
+                                Shift(c, -6 * c.Clung);
+                                tapped.Add(c);
+                                AddLog($"  Tap: your {c} is now worth {EffectiveValue(c)}", true);
                             }
                         }, "Tap");
                     break;
@@ -204,7 +204,7 @@ namespace LeastCount.Core
                 {
                     bool okSling = Glut(7);
                     Scry(3, "Tasting Spoon");
-                    if (okSling) Later(() => SlingScriedManaFromDeck());
+                    if (okSling) Later(() => Manifest(1, "Tasting Spoon"));
                     break;
                 }
                 case "sj_suet_ball":
@@ -285,7 +285,7 @@ namespace LeastCount.Core
                 case "sj_open_tab":
                 {
                     EarnMoney(2);
-                    var top = risen.FirstOrDefault(c => c.IsPlain && c.Rank != Rank.Ten && c.Rank != Rank.Jack && c.Rank != Rank.Queen && c.Rank != Rank.King && c.Rank != Rank.Ace);
+                    var top = risen.FirstOrDefault(c => c.IsPlain && c.Rank != Rank.Ten && c.Rank != Rank.J && c.Rank != Rank.Q && c.Rank != Rank.K && c.Rank != Rank.A);
                     if (Raised && top != null)
                     {
                         top.Clinging = true;
@@ -351,7 +351,7 @@ namespace LeastCount.Core
                     int r = (int)top.Rank;
                     var pool = PlainCards.Where(c => !IsGateRank(c.Rank) && (int)c.Rank != r).ToList();
                     ChooseCards("Ringer", $"Drag a Card in: it becomes a {Card.RankLabel(top.Rank)} this Round", pool, 1, true,
-                        chosen => { foreach (var c in chosen) c.Disguise(top.Rank); }, "Disguise");
+                        chosen => { foreach (var c in chosen) Disguise(c, r); }, "Disguise");
                     break;
                 }
                 case "sj_chip_leader":
@@ -379,12 +379,12 @@ namespace LeastCount.Core
                     int n = Raised ? lv + 1 : 1;
                     var pool = Hand.Where(IsDiscardable).ToList();
                     ChooseCards("High Roller", $"Discard {Math.Min(n, pool.Count)}", pool, Math.Min(n, pool.Count), true,
-                        chosen => { foreach (var c in chosen) R.Discard.Add(c); }, "Discard", PickZoneKind.Discard);
+                        chosen => { foreach (var c in chosen) EffectDiscard(c); }, "Discard", PickZoneKind.Discard);
                     break;
                 }
                 case "sj_sandbag":
                 {
-                    var pool = PlainCards.Where(c => Value(c) <= 5).ToList();
+                    var pool = PlainCards.Where(c => EffectiveValue(c) <= 5).ToList();
                     ChooseCards("Sandbag", "Drag a Card worth 5 or less in: it gains Replace and Avalanche", pool, 1, false,
                         chosen => { foreach (var c in chosen) { c.Replace = true; c.Avalanche = true; } }, "Sandbag");
                     break;
@@ -446,7 +446,7 @@ namespace LeastCount.Core
                     int take = Glut(MinDeckRanks) ? 2 : 1;
                     var ranks = PlainCards.Where(IsDiscardable)
                         .GroupBy(c => c.Rank).Select(g => g.First()).ToList()
-                        .OrderByDescending(Value).ToList();
+                        .OrderByDescending(EffectiveValue).ToList();
                     ChooseCards("Shaken Not Stirred", take == 1
                             ? "Choose a Rank: every Card of it is Discarded"
                             : "Choose 2 Ranks: every Card of them is Discarded",
@@ -533,7 +533,7 @@ namespace LeastCount.Core
                 case "sj_interdict":
                 {
                     var bots = Bots.ToList();
-                    void Bar(int i) { S.Barred = bots[i]; AddLog($"  Barred: {bots[i].Name} takes 2 each time it Draws this Round", true); }
+                    void Bar(int i) { interdicted[bots[i].Id] = 2; AddLog($"  Barred: {bots[i].Name} takes 2 each time it Draws this Round", true); }
                     if (!IsPlayerTurn) { Bar(bots.IndexOf(MostHpBot)); break; }
                     AskOptions("Barred", "Choose an Enemy: it takes 2 each time it Draws this Round",
                         bots.Select(b => b.Name).ToList(), Bar, joker);
@@ -541,7 +541,7 @@ namespace LeastCount.Core
                 }
                 case "sj_cantor":
                 {
-                    var pick = PlainCards.Where(c => Value(c) <= 8).ToList();
+                    var pick = PlainCards.Where(c => EffectiveValue(c) <= 8).ToList();
                     ChooseCards("Lounge Singer", "Drag a Card worth 8 or less in: it gains Avalanche", pick, 1, false,
                         chosen => { foreach (var c in chosen) c.Avalanche = true; }, "Sing");
                     break;
@@ -562,14 +562,7 @@ namespace LeastCount.Core
                     DamagePlayer(cost);
                     AddLog($"  Indulgence: −{cost} HP; your Clinging Cards Cling without Drawing", true);
                     foreach (var x in clung.ToList())
-                        Later(() =>
-                        {
-                            AddLog($"  {x} Clings");
-                            x.Clinging = true;
-                            if (!S.Recursion) FirePlot(x, PlotEvent.Clung);
-                            Dislocate(x);
-                            OnCling(x);
-                        });
+                        Later(() => Cling(x, true));
                     break;
                 }
                 case "sj_gargoyle":
@@ -587,11 +580,11 @@ namespace LeastCount.Core
                     var nj = MiddleLacking(c => c.Avalanche);
                     if (nj == null) break;
                     GainAvalanche(nj, "Dinner Jacket");
-                    var ranks = Enumerable.Range(1, 13).Where(r => (Rank)r != Rank.Ten && (Rank)r != Rank.Jack && (Rank)r != Rank.Queen && (Rank)r != Rank.King).ToList();
+                    var ranks = Enumerable.Range(1, 13).Where(r => (Rank)r != Rank.Ten && (Rank)r != Rank.J && (Rank)r != Rank.Q && (Rank)r != Rank.K).ToList();
                     int start = Math.Max(0, ranks.IndexOf(Math.Min(13, (int)nj.Rank + 1)));
-                    if (!IsPlayerTurn) { PromoteNatural(nj, ranks[start]); break; }
+                    if (!IsPlayerTurn) { Disguise(nj, ranks[start]); break; }
                     AskOptions("Dinner Jacket", "Choose a Rank to Disguise a Card as", ranks.Select(r => Card.RankLabel((Rank)r)).ToList(),
-                        c => PromoteNatural(nj, ranks[c]), joker, start);
+                        c => Disguise(nj, ranks[c]), joker, start);
                     break;
                 }
                 case "sj_chrism":
@@ -599,13 +592,14 @@ namespace LeastCount.Core
                     break;
                 case "sj_confirmation":
                 {
-                    var pool = S.Relics.Where(r => r != Relic.Confirmation && r.Rarity == Rarity.Common).Distinct().ToList();
+                    var pool = S.Relics.Where(r => r.Rarity == Rarity.Common).Distinct().ToList();
                     if (pool.Count == 0) { AddLog("  Reservation: no Common relic it can copy", false); break; }
                     bool forever = Raised;
                     void Take(int c)
                     {
-                        if (forever) S.ConfirmationCopies[pool[c]] = S.ConfirmationCopies.GetValueOrDefault(pool[c]) + 1;
-                        else N.Relics.Add(pool[c]);
+                        if (forever) S.Confirmed.Add(pool[c].Id);
+                        else confirmedThisRound.Add(pool[c]);
+                        RebuildPipeline();
                         AddLog($"  Reservation: your {pool[c].Name}{(forever ? "s" : "")} count twice" + (forever ? "" : " this Round"), true);
                     }
                     if (!IsPlayerTurn || pool.Count == 1) { Take(0); break; }
@@ -655,10 +649,7 @@ namespace LeastCount.Core
                         {
                             AddLog($"  Track: your {chosen[0]} is Clinging — each Manifest flips the top card and puts it in your order", true);
                             chosen[0].Clinging = true;
-                            chosen[0].AddRider(RiderKind.ClungBlessing, 1);
-                            FirePlot(chosen[0], PlotEvent.Clung);
-                            Dislocate(chosen[0]);
-                            OnCling(chosen[0]);
+                            chosen[0].AddRider(RiderKind.ClungManifest, 1);
                         }, "Track");
                     break;
                 }
@@ -666,8 +657,16 @@ namespace LeastCount.Core
                 {
                     var mid = MiddlePlain;
                     int floor = mid != null ? (int)EffectiveRank(mid.Rank) : 0;
-                    Later(() => AdjustBlessings(floor));
-                    Later(() => ScryBlessings(4));
+                    Later(() => Manifest(1, "Coat Tails", c => (int)EffectiveRank(c.Rank) >= floor));
+                    Later(() => DrawFor(You, "effect"));
+                    Later(() =>
+                    {
+                        var hi = HighestPlain;
+                        if (hi == null) return;
+                        hi.Clinging = true;
+                        hi.AddRider(RiderKind.ClungZero, 1);
+                        AddLog($"  Coat Tails: your {hi} is Clinging", true);
+                    });
                     break;
                 }
                 case "sj_nibble":
@@ -685,5 +684,28 @@ namespace LeastCount.Core
                     break;
             }
         }
+    
+
+        /// <summary>All In: Draw one Card at a time for as long as you say so; each Enemy takes 8 for each Card Drawn.</summary>
+        private void AllInDraw(int drawnSoFar)
+        {
+            void Answer(int i)
+            {
+                if (i != 0 || DrawFor(You, "effect") == null) return;
+                DealDamageToBots(8);
+                AddLog($"  All In: Card {drawnSoFar + 1} Drawn, every Enemy takes 8", true);
+                Later(() => AllInDraw(drawnSoFar + 1));
+            }
+            int ai = drawnSoFar == 0 ? 0 : 1;   // the AI Draws once
+            if (!IsPlayerTurn) { Answer(ai); return; }
+            AskOptions("All In", drawnSoFar == 0 ? "Draw a Card? Each Enemy takes 8" : $"{drawnSoFar} Drawn: Draw another? Each Enemy takes 8",
+                new[] { "Draw", "Stop" }, Answer, null, ai);
+        }
+
+        // Trade-Up: a Card worth 10
+        private bool VaultParScore(Card c) => EffectiveValue(c) == 10;
+
+        // Tiered Cake: a 10, or at Glut 7 a 9 or a 10
+        private bool VaultTenScore(Card c) => EffectiveRank(c.Rank) == Rank.Ten || (Glut(7) && EffectiveRank(c.Rank) == Rank.Nine);
     }
 }

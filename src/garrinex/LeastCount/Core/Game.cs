@@ -356,6 +356,27 @@ namespace LeastCount.Core
             return true;
         }
 
+        /// <summary>The player's Exchange: each chosen exchangeable Card goes for the next Joker of the pile, as far as Exchanges last. Returns how many went.</summary>
+        public int Exchange(List<Card> cards)
+        {
+            Act("Exchange " + CardList(cards));
+            if (!CanExchange || cards == null) return 0;
+            var ok = ExchangeableCards().Where(cards.Contains).Take(ExchangesLeft).ToList();
+            if (ok.Count > 0) Entry(() => ExchangeCards(ok));
+            return ok.Count;
+        }
+
+        private void ExchangeCards(List<Card> cards)
+        {
+            foreach (var c in cards)
+            {
+                bool gate = IsGateRank(c.Rank);
+                if (!ExchangeNow(c, false, "Exchange")) continue;
+                if (gate) ExchangedGateThisRound = true;
+                UseSacred(c);
+            }
+        }
+
         internal void DevourCard(Card eater, Card eaten, string why)
         {
             if (eater == null || eaten == null || ReferenceEquals(eater, eaten) || !Hand.Contains(eater) || !Hand.Contains(eaten) || !eaten.IsPlain)
@@ -469,14 +490,42 @@ namespace LeastCount.Core
             int count = Math.Min(n, byValue.Count);
             if (!IsPlayerTurn)
             {
-                ManifestFor(S.CurrentPlayer, byValue.OrderBy(c => c.Value).ThenBy(TieRank).ThenBy(TieSuit).Take(count).Reverse().ToList());
+                ManifestFor(R.Current, byValue.OrderBy(c => c.Value).ThenBy(TieRank).ThenBy(TieSuit).Take(count).Reverse().ToList());
                 return;
             }
             var ma = RulePick("Manifest", $"{SourceLabel(title)}: {(count == 1 ? "choose a Card to put on top of the Draw pile" : $"choose {count} Cards; the last one goes on top")}", byValue, "Top Of The Draw Pile",
-                count, PickZoneKind.DrawTop, v => ManifestFor(S.LocalPlayer, v), "Manifest");
+                count, PickZoneKind.DrawTop, v => ManifestFor(You, v), "Manifest");
             ma.InPile = true;
             ma.SourceText = "Your Draw Pile";
             ma.AiPrefersHigh = false;
+        }
+
+        /// <summary>The chosen Cards of the Draw pile go onto its top, in order: the last one ends on top.</summary>
+        private void ManifestFor(Player who, List<Card> cards)
+        {
+            if (cards == null || cards.Count == 0) return;
+            foreach (var c in cards) { R.DrawPile.Remove(c); R.DrawPile.Add(c); }
+            AddLog($"Manifest: {string.Join(", ", cards)} {(cards.Count == 1 ? "goes" : "go")} on top of the Draw pile", who == You);
+        }
+
+        /// <summary>A Scry's answer: the bottom Cards go under the pile, the top ones back on top in order (the last one on top). Joker cards stand for the Jokers of your pile.</summary>
+        private void ScryFor(Player who, List<Card> bottom, List<Card> top)
+        {
+            bottom ??= new List<Card>(); top ??= new List<Card>();
+            if (bottom.Concat(top).Any(c => c.IsSpecial))
+            {
+                var keep = top.AsEnumerable().Reverse().Select(c => c.Special).ToList();
+                var under = bottom.Select(c => c.Special).ToList();
+                var rest = roundPile.Skip(pileIndex).Where(j => !keep.Contains(j) && !under.Contains(j)).ToList();
+                roundPile.RemoveRange(pileIndex, roundPile.Count - pileIndex);
+                roundPile.AddRange(keep.Concat(rest).Concat(under));
+            }
+            else
+            {
+                R.DrawPile.InsertRange(0, bottom);
+                R.DrawPile.AddRange(top);
+            }
+            AddLog($"Scry: {top.Count} back on top, {bottom.Count} to the bottom", who == You);
         }
 
         /// <summary>Scry n: look at the top n Cards of the Draw pile, put any on the bottom, and the rest go back on top in the order you choose.</summary>
@@ -488,7 +537,7 @@ namespace LeastCount.Core
             if (!IsPlayerTurn)
             {
                 var keepTop = top.Where(c => c.Value >= 7).ToList();
-                ScryFor(S.CurrentPlayer, keepTop, top.Except(keepTop).OrderByDescending(c => c.Value)
+                ScryFor(R.Current, keepTop, top.Except(keepTop).OrderByDescending(c => c.Value)
                     .ThenByDescending(TieRank).ThenBy(TieSuit).ToList());
                 return;
             }
@@ -504,7 +553,7 @@ namespace LeastCount.Core
                 NotJoker = true,
                 DrawFrom = DrawChoice.None,
                 ConfirmText = "Scry",
-                Resolve = (bottomOrder, topOrder) => ScryFor(S.LocalPlayer, bottomOrder, topOrder),
+                Resolve = (bottomOrder, topOrder) => ScryFor(You, bottomOrder, topOrder),
             };
         }
 
@@ -533,7 +582,7 @@ namespace LeastCount.Core
             var cards = byCard.Keys.ToList();
             if (!IsPlayerTurn)
             {
-                ScryFor(S.CurrentPlayer, new(), cards.AsEnumerable().Reverse().ToList());
+                ScryFor(R.Current, new(), cards.AsEnumerable().Reverse().ToList());
                 return;
             }
             Pending = new PickChoice
@@ -549,7 +598,7 @@ namespace LeastCount.Core
                 DrawFrom = DrawChoice.None,
                 ConfirmText = "Scry",
                 InPile = true,
-                Resolve = (bottomOrder, topOrder) => ScryFor(S.LocalPlayer, bottomOrder, topOrder),
+                Resolve = (bottomOrder, topOrder) => ScryFor(You, bottomOrder, topOrder),
             };
         }
 

@@ -195,7 +195,7 @@ namespace LeastCount.Core {
                     var cards = Movable(Hand);
                     if (cards.Count == 0) { AddLog("  Powder Room: nothing to send away", important: false); break; }
                     Pick(joker, after, "Powder Room", cards, "Ghost", 1, PickZoneKind.Plain,
-                        (a, _) => { Hand.Remove(a[0]); a[0].Ghost(); AddLog($"  Powder Room: {a[0]} fades away for the rest of the round"); },
+                        (a, _) => { Hand.Remove(a[0]); phased.Add(a[0]); AddLog($"  Powder Room: {a[0]} fades away for the rest of the round"); },
                         "Powder Room");
                     break;
                 }
@@ -240,7 +240,10 @@ namespace LeastCount.Core {
                     var cands = Hand.Where(c => IsDiscardable(c)).ToList();
                     if (cands.Count == 0) { AddLog("  Eighty-Six: nothing to swallow", important: false); break; }
                     Pick(joker, after, "Eighty-Six", cands, "Swallow", 1, PickZoneKind.Discard,
-                        (a, _) => { var c = a[0]; Hand.Remove(c); c.Haunted = false; CreditLedgerDiscard(c); R.DrawPile.Insert((int)Math.Floor(Rng.Next() * (R.DrawPile.Count + 1)), c); AddLog($"  Eighty-Six: {c} back to the Draw pile"); },
+                        (a, _) => { var r = EffectiveRank(a[0].Rank);
+                            foreach (var p in S.Players) foreach (var c in p.Hand.Where(c => c.IsPlain && EffectiveRank(c.Rank) == r).ToList()) {
+                                if (p.IsBot) { p.Hand.Remove(c); R.DiscardPile.Add(c); } else EffectDiscard(c); }
+                            AddLog($"  Eighty-Six: every {Card.RankLabel(r)} in each Hand is Discarded"); },
                         "Swallow");
                     break;
                 }
@@ -249,7 +252,7 @@ namespace LeastCount.Core {
                     int n = Math.Min(amt, cands.Count);
                     if (n == 0) { AddLog("  Mix and Mingle: nothing to Discard", important: false); break; }
                     Pick(joker, after, "Mix and Mingle", cands, "Discard Pile", n, PickZoneKind.Discard,
-                        (a, _) => { foreach (var c in a) Sweep(c); EarnMoney(a.Count * amt); AddLog($"  Mix and Mingle: {a.Count * amt} Coin"); },
+                        (a, _) => { foreach (var c in a) EffectDiscard(c); EarnMoney(a.Count * amt); AddLog($"  Mix and Mingle: {a.Count * amt} Coin"); },
                         "Discard");
                     break;
                 }
@@ -265,7 +268,10 @@ namespace LeastCount.Core {
                     var cands = Hand.Where(c => IsDiscardable(c)).ToList();
                     if (cands.Count == 0) { AddLog("  Bus the Table: nothing to sweep", important: false); break; }
                     Pick(joker, after, "Bus the Table", cands, "Sweep", 1, PickZoneKind.Discard,
-                        (a, _) => { Sweep(a[0]); var sub = InterjectDiscardSub("Bus the Table"); Later(() => { var d = sub(); if (d != null) BotDiscard(d); }); },
+                        (a, _) => { var gone = Hand.Where(c => c.IsPlain && c.Suit == a[0].Suit && IsDiscardable(c)).ToList();
+                            foreach (var c in gone) EffectDiscard(c);
+                            for (int i = 1; i < gone.Count; i++) DrawFor(You, "effect");
+                            AddLog($"  Bus the Table: {gone.Count} Discarded, Drew {Math.Max(0, gone.Count - 1)}"); },
                         "Sweep");
                     return;
                 }
@@ -291,6 +297,47 @@ namespace LeastCount.Core {
             }
         }
 
+        /// <summary>A random Card the hand can pass on, or null.</summary>
+        private Card PickCard(List<Card> hand) {
+            var m = Movable(hand);
+            return m.Count == 0 ? null : Rng.Pick(m);
+        }
+
+        /// <summary>The keyword Jokers: a Card you choose (or your Middle Card, or your low Cards, or your highest pair) gains a keyword.</summary>
+        private void ApplyKeywordJoker(Joker joker, DrawChoice after) {
+            int amt = joker.Def.Amount;
+            var plain = Hand.Where(c => c.IsPlain).ToList();
+            void One(string verb, Action<Card> apply) {
+                if (plain.Count == 0) { AddLog($"  {joker.Name}: no playing Cards", important: false); return; }
+                Pick(joker, after, joker.Name, plain, verb, 1, PickZoneKind.Plain, (a, _) => { apply(a[0]); AddLog($"  {joker.Name}: your {a[0]}"); }, verb);
+            }
+            switch (joker.Def.Effect) {
+                case JokerEffect.Devour:   // Second Helping: the left one Devours the right one
+                    if (plain.Count < 2) { AddLog("  Second Helping: not enough Cards", important: false); return; }
+                    Pick(joker, after, joker.Name, plain, "Devour", 2, PickZoneKind.Plain, (a, _) => Devour(a[0], a[1]), "Devour");
+                    return;
+                case JokerEffect.Feral: One("Wild", c => { c.Wild = true; c.Exchangeable = false; MarkExchangeable(c); }); return;
+                case JokerEffect.Midas: One("Gilded", c => c.Gilded = true); return;
+                case JokerEffect.Hedge: One("Split", c => c.Split += amt); return;
+                case JokerEffect.Inkblot:
+                    WithMiddleCard(joker.Name, joker, after, false, c => { c.Negative = true; Shift(c, -amt); AddLog($"  {joker.Name}: your {c} is Negative"); });
+                    return;
+                case JokerEffect.GoldLeaf: {
+                    var low = plain.Where(c => EffectiveValue(c) <= amt).ToList();
+                    foreach (var c in low) c.Gilded = true;
+                    AddLog(low.Count > 0 ? $"  Gold Leaf: {string.Join(", ", low)} become Gilded" : "  Gold Leaf: nothing worth so little");
+                    return;
+                }
+                case JokerEffect.ChainGang: {
+                    var pair = plain.GroupBy(c => EffectiveRank(c.Rank)).Where(g => g.Count() >= 2).OrderByDescending(g => g.Key).FirstOrDefault()?.Take(2).ToList();
+                    if (pair == null) { AddLog("  Dance Partners: no pair", important: false); return; }
+                    foreach (var c in pair) { Shift(c, amt - EffectiveValue(c)); c.Anchored = true; }
+                    AddLog($"  Dance Partners: {string.Join(", ", pair)} are worth {amt} and Anchored");
+                    return;
+                }
+            }
+        }
+
         /// <summary>Fleeting Cards made this round.</summary>
         public int FleetingMadeThisRound { get; private set; }
 
@@ -301,8 +348,8 @@ namespace LeastCount.Core {
             int middle = EffectiveValue(plain[(plain.Count - 1) / 2]);
             var tied = plain.Where(c => EffectiveValue(c) == middle).ToList();
             if (tied.Count == 1) { apply(tied[0]); return; }
-            if (Pending != null) deferredPick = () => Pick(joker, after, title, tied, "Keyword", 1, PickZoneKind.Plain, (a, _) => apply(a[0]), joker.Def.ActionVerb).NotJoker = notJoker;
-            else Pick(joker, after, title, tied, "Keyword", 1, PickZoneKind.Plain, (a, _) => apply(a[0]), joker.Def.ActionVerb).NotJoker = notJoker;
+            if (Pending != null) deferredPick = () => Pick(joker, after, title, tied, "Keyword", 1, PickZoneKind.Plain, (a, _) => apply(a[0]), joker?.Def.ActionVerb ?? "Confirm").NotJoker = notJoker;
+            else Pick(joker, after, title, tied, "Keyword", 1, PickZoneKind.Plain, (a, _) => apply(a[0]), joker?.Def.ActionVerb ?? "Confirm").NotJoker = notJoker;
         }
 
         internal void OpenDeferredPick() {

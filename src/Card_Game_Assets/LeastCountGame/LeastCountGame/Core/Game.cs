@@ -55,7 +55,7 @@ namespace LeastCount.Core
                 {
                     int hit = Fibonacci(discardedThisTurn - 1);
                     DamagePlayer(hit);
-                    AddLog($"Corkage: −{hit} HP", log: true);
+                    AddLog($"Corkage: −{hit} HP", important: true);
                 }
             }
         }
@@ -95,7 +95,7 @@ namespace LeastCount.Core
             TrumpSuit = HasRelic("relic_trumps")
                 ? AllSuits[(int)Math.Floor(Rng.Next() * AllSuits.Length)]
                 : (Suit?)null;
-            if (TrumpSuit != null) AddLog($"Trumps: {TrumpSuit.Value} this Round", log: true);
+            if (TrumpSuit != null) AddLog($"Trumps: {TrumpSuit.Value} this Round", important: true);
         }
 
         // ------------------------------------------------------------------
@@ -179,11 +179,11 @@ namespace LeastCount.Core
             if (amount <= 0) return;
             S.Money += amount;
             int n = RelicCount("relic_blood_money");
-            if (n > 0 && S.Phase == Phase.PlayerTurn && R != null)
+            if (n > 0 && S.Phase == Phase.Round && R != null)
             {
                 int burn = n * (int)Math.Ceiling(amount / 2.0);
                 DealDamageToBots(burn, false);
-                AddLog($"Blood Money: {burn} damage to every Enemy", log: true);
+                AddLog($"Blood Money: {burn} damage to every Enemy", important: true);
                 Pulse("relic_blood_money");
             }
         }
@@ -199,7 +199,7 @@ namespace LeastCount.Core
                 S.Relics.Remove(piggy);
                 OnRelicLost(piggy);
                 RebuildPipeline();
-                AddLog("Piggy Bank: you spent money, and it breaks", log: true);
+                AddLog("Piggy Bank: you spent money, and it breaks", important: true);
             }
         }
 
@@ -256,7 +256,7 @@ namespace LeastCount.Core
         {
             if (j.Temporary || alarmsUsed >= RelicCount("relic_alarm_clock")) return false;
             alarmsUsed++;
-            AddLog($"Wake-Up Call: {j.Name} arrives awake", log: true);
+            AddLog($"Wake-Up Call: {j.Name} arrives awake", important: true);
             Pulse("relic_alarm_clock");
             return true;
         }
@@ -286,7 +286,7 @@ namespace LeastCount.Core
                     Joker j = byCard[a[0]];
                     roundPile.Remove(j);
                     roundPile.Insert(pileIndex, j);
-                    AddLog($"First Pick: {j.Name} is on top of your pile", log: true);
+                    AddLog($"First Pick: {j.Name} is on top of your pile", important: true);
                     Pulse("relic_pick_of_the_pile");
                 }
             };
@@ -308,10 +308,10 @@ namespace LeastCount.Core
         /// <summary>Recipe Book</summary>
         private bool GrimoireFire(DrawChoice after)
         {
-            if (grimoireQueued == null || S.Phase != Phase.PlayerTurn) return true;
+            if (grimoireQueued == null || S.Phase != Phase.Round) return true;
             Joker j = grimoireQueued;
             grimoireQueued = null;
-            AddLog($"Recipe Book: {j.Name} fires again", log: true);
+            AddLog($"Recipe Book: {j.Name} fires again", important: true);
             Pulse("relic_grimoire");
             ApplyJokerEffect(j, after);
             return Pending == null;
@@ -344,7 +344,7 @@ namespace LeastCount.Core
                     lockpicksUsed++;
                     R.GateRank = EffectiveRank(a[0].Rank);
                     foreach (Card c in Hand) MarkExchangeable(c);
-                    AddLog("Lockpick: the Gate Rank is now " + Card.RankLabel(R.GateRank), log: true);
+                    AddLog("Lockpick: the Gate Rank is now " + Card.RankLabel(R.GateRank), important: true);
                     Pulse("relic_lockpick");
                 }
             };
@@ -365,7 +365,7 @@ namespace LeastCount.Core
                 Player target = Bots.OrderBy(b => b.Hp).FirstOrDefault();
                 if (target == null) return;
                 DrawFor(target, "effect");
-                AddLog($"Hustler: {target.Name} is dealt an extra Card", log: true);
+                AddLog($"Hustler: {target.Name} is dealt an extra Card", important: true);
                 Pulse("relic_vulture");
             }
         }
@@ -380,7 +380,7 @@ namespace LeastCount.Core
             AwaitingRoundDrink = false;
             if (d == null || d.Moment != DrinkMoment.Round || !S.Drinks.Remove(d)) return true; // Nothing was poured.
             RoundDrink = d;
-            AddLog($"You pour {d.Name}: {d.Description}", log: true);
+            AddLog($"You pour {d.Name}: {d.Description}", important: true);
             Pulse("relic_barfly");
             Poured();
             switch (d.Kind)
@@ -448,6 +448,13 @@ namespace LeastCount.Core
             ResolveRound();
         }
 
+        /// <summary>Adds to one player's count at the Show.</summary>
+        private void ShowDelta(int playerId, int delta)
+        {
+            int n = R.Result.Scores.FindIndex(x => x.Item1 == playerId);
+            if (n >= 0) R.Result.Scores[n] = (R.Result.Scores[n].Item1, R.Result.Scores[n].Item2 + delta);
+        }
+
         /// <summary>
         /// Applies the Drinks, Relics and Curses that change the counts at the Show, clamps them at 0 and scores it.
         /// Runs once per Round.
@@ -475,7 +482,7 @@ namespace LeastCount.Core
                 if (kings.Count > 0)
                 {
                     ShowDelta(0, -kings.Sum(EffectiveValue));
-                    AddLog($"King's Favour: your {kings.Count} King{(kings.Count == 1 ? "" : "s")} count 0", log: true);
+                    AddLog($"King's Favour: your {kings.Count} King{(kings.Count == 1 ? "" : "s")} count 0", important: true);
                     Pulse("relic_kings_favour");
                 }
             }
@@ -490,7 +497,7 @@ namespace LeastCount.Core
                     if (hit > 0)
                     {
                         ShowDelta(0, -hit);
-                        AddLog($"Not So Fast: your {Card.RankLabel(top)}s count 0 (−{hit})", log: true);
+                        AddLog($"Not So Fast: your {Card.RankLabel(top)}s count 0 (−{hit})", important: true);
                         Pulse("relic_not_so_fast");
                     }
                 }
@@ -563,13 +570,13 @@ namespace LeastCount.Core
             if (n < 0) return;
             S.NestEggWins++;
             Pulse("relic_nest_egg");
-            if (S.NestEggWins < 3) { AddLog($"Nest Egg: {S.NestEggWins} Show{(S.NestEggWins == 1 ? "" : "s")} won, {3 - S.NestEggWins} to go", log: true); return; }
+            if (S.NestEggWins < 3) { AddLog($"Nest Egg: {S.NestEggWins} Show{(S.NestEggWins == 1 ? "" : "s")} won, {3 - S.NestEggWins} to go", important: true); return; }
             List<RelicDef> pool = Content.ShopRelics.Where(r => r.Rarity == Rarity.Rare && !S.Relics.Contains(r)).ToList();
             if (pool.Count == 0) return;
             RelicDef old = S.Relics[n], fresh = Rng.Pick(pool);
             S.Relics[n] = fresh; S.NestEggWins = 0;
             OnRelicLost(old); OnRelicGained(fresh); RebuildPipeline();
-            AddLog($"Nest Egg hatches: {fresh.Name}!", log: true);
+            AddLog($"Nest Egg hatches: {fresh.Name}!", important: true);
         }
 
         // ------------------------------------------------------------------
@@ -585,7 +592,7 @@ namespace LeastCount.Core
             if (!HasRelic("relic_favourite")) return false;
             S.FavouriteRank = r;
             FavouriteChoicePending = false;
-            AddLog("The Usual: " + Card.RankLabel(r) + "s", log: true);
+            AddLog("The Usual: " + Card.RankLabel(r) + "s", important: true);
             return true;
         }
         #endregion

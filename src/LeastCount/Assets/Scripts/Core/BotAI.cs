@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using LeastCount.Data;
 
 namespace LeastCount.Core
 {

@@ -1,4 +1,3 @@
-using LeastCount.Data;
 
 namespace LeastCount.Core
 {

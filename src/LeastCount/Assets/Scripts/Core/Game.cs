@@ -24,7 +24,7 @@ namespace LeastCount.Core
                 Emit(new GameEvent { Type = EventType.Discard, Card = card, Player = You,
                     Source = "player_action" });
                 if (card.Contagious) SpreadContagion(card, You);
-                AddLog($"Settle Up: Discarded {card} — lost ${cost}", pulse: true);
+                AddLog($"Settle Up: Discarded {card} — lost ${cost}", important: true);
                 NoteDiscards(1, glut);
                 AfterYourDiscard(card, false);
                 FinishJoker(tc.DrawFrom);
@@ -47,7 +47,7 @@ namespace LeastCount.Core
             // A bot stunned by Shots simply skips its Turn.
             if (stunned.Remove(p.Id))
             {
-                AddLog($"{p.Name} is stunned and skips their Turn", pulse: true);
+                AddLog($"{p.Name} is stunned and skips their Turn", important: true);
                 Advance();
                 return new BotStepResult { Bot = p, Cards = new List<Card>() };
             }
@@ -56,14 +56,14 @@ namespace LeastCount.Core
 
             if (action.IsPass)
             {
-                AddLog($"{p.Name} has no Cards and waits", pulse: true);
+                AddLog($"{p.Name} has no Cards and waits", important: true);
                 Advance();
                 return new BotStepResult { Bot = p, Cards = new List<Card>() };
             }
 
             if (action.IsShow)
             {
-                AddLog($"{p.Name} called Show!", pulse: true);
+                AddLog($"{p.Name} called Show!", important: true);
                 CallShow(p.Id);
                 return new BotStepResult { Bot = p, Show = true };
             }
@@ -129,7 +129,7 @@ namespace LeastCount.Core
             BotReplaces(p);
             CleanDiscards();
             if (Traps.Count > 0) CheckTraps(p, handBefore, step);
-            if (S.Phase != Phase.Playing) return;
+            if (S.Phase != Phase.Round) return;
             Advance();
             CheckDeath();
         }
@@ -166,7 +166,7 @@ namespace LeastCount.Core
                 showHits.Add((f.AtShow, f.DamageBots, f.ShowDamage, f.Log));
                 f = new TriggerEffect();
             }
-            if (f.Log != null) AddLog(f.Log, pulse: true);
+            if (f.Log != null) AddLog(f.Log, important: true);
             if (f.Heal > 0) { HealPlayer(f.Heal); if (f.Log == null) AddLog($"  Healed {f.Heal} HP"); }
             if (f.DamageSelf > 0) { DamagePlayer(f.DamageSelf); if (f.Log == null) AddLog($"  Took {f.DamageSelf} damage"); }
             if (f.GainMoney > 0) { EarnMoney(f.GainMoney); if (f.Log == null) AddLog($"  Gained ${f.GainMoney}"); }
@@ -202,7 +202,7 @@ namespace LeastCount.Core
                 var ranks = counts.Where(kv => kv.Value > 0).Select(kv => kv.Key).ToList();
                 if (ranks.Count == 0) ranks = counts.Keys.ToList();
                 FeaturedRank = ranks[(int)Math.Floor(Rng.Next() * ranks.Count)];
-                AddLog($"Dedication: featured Rank this Round is {Card.RankLabel(FeaturedRank.Value)} — $5 per Discard!", pulse: true);
+                AddLog($"Dedication: featured Rank this Round is {Card.RankLabel(FeaturedRank.Value)} — $5 per Discard!", important: true);
             }
         }
 
@@ -228,7 +228,7 @@ namespace LeastCount.Core
             }
             S.PlayerHp += direct + grow;
             int healed = direct + grow;
-            bool atTable = S.Phase == Phase.Playing && R != null;
+            bool atTable = S.Phase == Phase.Round && R != null;
 
             int alms = RelicCount("relic_alms_bowl");
             if (alms > 0 && healed > 0 && atTable)
@@ -280,7 +280,7 @@ namespace LeastCount.Core
             int h = RelicCount("relic_hair_of_the_dog");
             if (h <= 0) return;
             HealPlayer(6 * h);
-            AddLog($"Hair of the Dog: Heal {6 * h}", pulse: true);
+            AddLog($"Hair of the Dog: Heal {6 * h}", important: true);
             Pulse("relic_hair_of_the_dog");
         }
 
@@ -300,7 +300,7 @@ namespace LeastCount.Core
         // ---- Damage to bots & the knockout estate -------------------------
 
         /// <summary>Deal damage to one bot. Returns the damage dealt.</summary>
-        int DealDamageToBot(Player bot, int amount, bool isShow,
+        int DealDamageToBot(Player bot, int amount, bool isShow = false,
                             bool isPropagation = false)
         {
             var ev = new GameEvent
@@ -316,7 +316,7 @@ namespace LeastCount.Core
             return ev.Amount;
         }
 
-        void DealDamageToBots(int amount, bool isShow)
+        void DealDamageToBots(int amount, bool isShow = false)
         {
             foreach (var p in S.Players.Where(p => p.IsBot).ToList())
                 DealDamageToBot(p, amount, isShow, false);
@@ -398,7 +398,7 @@ namespace LeastCount.Core
                         // of the Round, so only show the pulse on an actual hit.
                         if (HasRelic("relic_close_call"))
                         {
-                            int best = r.Scores.Min(x => x.Sum);
+                            int best = r.Scores.Min(x => x.sum);
                             if (sum - best <= 7) Pulse("relic_close_call");
                         }
                         DamagePlayer(critical + noncritical);
@@ -439,7 +439,7 @@ namespace LeastCount.Core
             // Damage banked for the Show hits every bot.
             foreach (var (who, amt, isShow, log) in showHits)
             {
-                if (log != null) AddLog(log, pulse: true);
+                if (log != null) AddLog(log, important: true);
                 foreach (var line in summary.Lines.Where(l => l.Player.IsBot))
                 {
                     int before = S.BotKills;
@@ -555,7 +555,7 @@ namespace LeastCount.Core
 
             // --- Income ---
             void Line(string reason, int amount) => summary.IncomeLines.Add(
-                new RoundSummary.IncomeLine { Reason = reason, Amount = amount });
+                new RoundSummary.IncomeLine { Label = reason, Amount = amount });
             Line("Round End", 7);
             int place = playerWon ? 1 : PlaceAtShow(r);
             int bonus = Math.Max(0, S.Players.Count - place);

@@ -302,7 +302,7 @@ namespace LeastCount.Core
                 .Num("t", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())
                 .Str("type", type)
                 .Num("r", S.Round).Str("ph", S.Phase.ToString());
-            if (S.Phase == Phase.PlayerTurn && R != null)
+            if (S.Phase == Phase.Round && R != null)
                 j.Num("turn", R.TurnNumber).Num("cur", R.CurrentPlayerIndex);
             body?.Invoke(j);
             Tel.Add(j.Close());
@@ -392,7 +392,7 @@ namespace LeastCount.Core
             telRound = S.Round;
             Rec("phase", j => j.Str("from", was.ToString()));
             if ((S.Phase == Phase.Results || S.Phase == Phase.GameOver || S.Phase == Phase.Victory)
-                && Summary != null && was == Phase.PlayerTurn)
+                && Summary != null && was == Phase.Round)
                 RecRoundEnd(Summary);
             if (S.Phase == Phase.GameOver || S.Phase == Phase.Victory)
                 Rec("run_end", j => j
