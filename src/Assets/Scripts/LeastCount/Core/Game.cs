@@ -111,7 +111,7 @@ namespace LeastCount.Core {
                     var top = PopDraw(Math.Min(amt, S.Players.Count));
                     if (top.Count == 0) { AddLog("  Scry: Draw pile is empty", important: false); break; }
                     Pick(joker, after, "Scry", top, "Draw Pile", top.Count, PickZoneKind.DrawTop,
-                        (_, __) => { }, "Put Back").SourceText = "Top Of The Draw Pile";
+                        (a, _) => ScryFor(You, null, top.Except(a).Concat(a).ToList()), "Put Back").SourceText = "Top Of The Draw Pile";
                     break;
                 }
                 case JokerEffect.Surveil: { // Eavesdrop: look at the top Cards of the Discard pile.
@@ -120,7 +120,10 @@ namespace LeastCount.Core {
                     for (int i = R.DiscardPile.Count - 1; i >= 0 && top.Count < amt; i--)
                         if (!R.DiscardPile[i].IsCurse) { top.Add(R.DiscardPile[i]); R.DiscardPile.RemoveAt(i); }
                     if (top.Count == 0) { AddLog("  Eavesdrop: nothing in the Discard pile", important: false); break; }
-                    Pick(joker, after, "Eavesdrop", top, "Discard Pile", 1, PickZoneKind.Discard, (_, __) => { }, "Confirm")
+                    Pick(joker, after, "Eavesdrop", top, "Discard Pile", 1, PickZoneKind.Discard, (a, _) => {
+                            R.DiscardPile.AddRange(a);
+                            R.DrawPile.AddRange(top.Except(a).OrderBy(_ => Rng.Next()));
+                            AddLog($"  Eavesdrop: {string.Join(", ", a)} back, {top.Count - a.Count} on top of the Draw pile"); }, "Confirm")
                         .SourceText = "Top Of The Discard Pile";
                     break;
                 }
@@ -129,7 +132,9 @@ namespace LeastCount.Core {
                     var drawable = Movable(Hand);
                     int keep = Math.Min(amt, drawable.Count);
                     AddLog($"  Napkin Notes: Drew {amt}", important: false);
-                    if (keep > 0) Pick(joker, after, "Napkin Notes", drawable, "Draw Pile", keep, PickZoneKind.DrawTop, (_, __) => { }, "Put Back");
+                    if (keep > 0) Pick(joker, after, "Napkin Notes", drawable, "Draw Pile", keep, PickZoneKind.DrawTop, (a, _) => {
+                            foreach (var c in a) { Hand.Remove(c); R.DrawPile.Add(c); }
+                            AddLog($"  Napkin Notes: {a.Count} put back on the Draw pile"); }, "Put Back");
                     break;
                 }
                 case JokerEffect.Dredge: { // Lost and Found: Discard your highest Card, take the lowest of the most recent Discards
@@ -149,8 +154,10 @@ namespace LeastCount.Core {
                     Emit(new GameEvent { Type = EventType.Peek, Card = card, Player = You, Source = "explore" });
                     var mine = HighestMovable;
                     bool swappable = card.Value <= amt && mine != null && EffectiveValue(mine) > card.Value;
-                    var pick = Pick(joker, after, "Keyhole", new List<Card>(), null, 0, PickZoneKind.Plain,
-                        (_, __) => { }, swappable ? "Swap" : "Bottom");
+                    var pick = Pick(joker, after, "Keyhole", new List<Card>(), null, 0, PickZoneKind.Plain, (a, _) => {
+                            R.DrawPile.Remove(card);
+                            if (swappable && a != null) { Hand.Remove(mine); R.DrawPile.Add(mine); PutInHand(card, You); AddLog($"  Keyhole: {card} swapped for your {mine}"); }
+                            else { R.DrawPile.Insert(0, card); AddLog($"  Keyhole: {card} goes to the bottom"); } }, swappable ? "Swap" : "Bottom");
                     pick.Reveal = new List<Card> { card };
                     pick.SourceText = "";     // the peeked card already shows; no "From..." line needed
                     if (swappable) { pick.SkipText = "Bottom"; pick.Note = $"{amt} or less: swap it for your {mine}?"; }
