@@ -54,12 +54,12 @@ public static class BugReport
             var s = g.S;
             b.AppendLine("== Run ==");
             b.AppendLine($"Seed {g.Rng.Seed}{(g.IsTutorial ? " (tutorial)" : "")} · Round {s.Round} · {s.Phase}" +
-                         (s.Phase == Phase.Play && g.R != null ? $" · Turn {g.R.TurnNumber} · Gate Rank {Card.RankLabel(g.R.GateRank)} · top Discard {g.R.TopDiscard}" : ""));
+                         (s.Phase == Phase.Round && g.R != null ? $" · Turn {g.R.TurnNumber} · Gate Rank {Card.RankLabel(g.R.GateRank)} · top Discard {g.R.TopDiscard}" : ""));
             b.AppendLine($"You: HP {s.PlayerHp}/{s.PlayerMaxHp} · ${s.Money} · Hand size {g.PlayerHandSize} · Show Limit {g.ShowThreshold} · Ante {g.Ante}");
-            if (s.Phase == Phase.Play)
+            if (s.Phase == Phase.Round)
                 b.AppendLine($"Hand: {string.Join(" ", g.Hand)} = {g.PlayerHandSum()}");
             b.AppendLine("Bots: " + string.Join(", ", s.Players.Where(p => p.IsBot)
-                .Select(p => $"{p.Name} {p.Hp}/{p.MaxHp}" + (s.Phase == Phase.Play ? $" ({p.Hand.Count} Cards)" : ""))));
+                .Select(p => $"{p.Name} {p.Hp}/{p.MaxHp}" + (s.Phase == Phase.Round ? $" ({p.Hand.Count} Cards)" : ""))));
             b.AppendLine("Relics: " + List(s.Relics.Select(r => r.Name)));
             b.AppendLine("Joker pile: " + List(s.JokerPile.Select(j => j.Name)));
             b.AppendLine("Drinks: " + List(s.Drinks.Select(d => d.Name)));
@@ -137,7 +137,7 @@ public static class BugReport
     {
         if (g == null) return "Title";
         var s = g.S;
-        return s.Phase == Phase.Play && g.R != null
+        return s.Phase == Phase.Round && g.R != null
             ? $"Round {s.Round}, Turn {g.R.TurnNumber}"
             : $"Round {s.Round} ({s.Phase})";
     }

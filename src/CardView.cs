@@ -73,7 +73,7 @@ namespace LeastCount.View
         int shownHigh, shownLow;
         Rank? shownRank;
 
-        public static CardView Create(Card card, TableView table, Transform parent, Vector2 pos, bool faceUp)
+        public static CardView Create(Card card, TableView table, Transform parent, Vector2 pos = default, bool faceUp = true)
         {
             var size = new Vector2(Width, Height);
             var root = UI.MakeRect("Card " + card, parent, size, pos);
@@ -105,7 +105,7 @@ namespace LeastCount.View
 
             v.sleepGo = UI.MakeImage("Sleep", v.punch, size, Vector2.zero, new Color(0.05f, 0.05f, 0.12f, 0.45f), 12).gameObject;
             var z = UI.MakeText("Zzz", v.sleepGo.transform, "z<size=22>z</size><size=28>Z</size>", 17, new Color(0.8f, 0.87f, 1f), new Vector2(70, 40), new Vector2(-38, 88), TextAnchor.LowerCenter);
-            Fonts.ApplyFace(z);
+            Fonts.ApplyFace(z, true, false, 17);
             z.transform.localEulerAngles = new Vector3(0, 0, -12);
             UI.AddOutline(z, new Color(0.05f, 0.05f, 0.15f, 0.9f), 2f);
             v.sleepTurns = MixedText.Make("Turns", v.sleepGo.transform, 14, new Color(0.8f, 0.87f, 1f, 0.8f), 104f,
@@ -409,7 +409,7 @@ namespace LeastCount.View
             var f = UI.MakeImage("Flare", root, new Vector2(Width + 40, Height + 40), Vector2.zero, new Color(1, 0.85f, 0.4f, 0.9f), 0);
             f.sprite = UI.Radial();
             f.raycastTarget = false;
-            f.gameObject.AddComponent<FxAnim>().Init(f, FxAnim.Mode.Fade, 0f, 0.9f, 0.7f);
+            f.gameObject.AddComponent<FxAnim>().Init(f, FxAnim.Mode.Fade, 0f, 0.9f, 0.7f, 0f, default);
         }
 
         public void Nudge(int dir) => wobble.Velocity += 180 * dir; // a quick sideways tremor
@@ -498,7 +498,7 @@ namespace LeastCount.View
                 var joker = JokerTip();
                 var tip = joker ?? CardTip();
                 // A Joker's tooltip carries its rarity's tint.
-                if (tip != null) { Tooltip.Show(tip, root, compact: joker == null, tint: joker == null ? null : RarityTint(Card.Special.Def.Rarity)); tipShown = true; }
+                if (tip != null) { Tooltip.Show(tip, root, small: joker == null, border: joker == null ? null : RarityTint(Card.Special.Def.Rarity)); tipShown = true; }
             }
             if (!Interactive) return;
             Hovering = true;

@@ -19,7 +19,7 @@ public static class DrinkPrompt
     public static bool IsOpen => open != null;
 
     /// <summary>A drink's accent colour by the moment it applies at - the prompt's accents and the pours take it.</summary>
-    public static Color ColorFor(DrinkDef d) => d.Moment == DrinkMoment.Discard
+    public static Color ColorFor(DrinkDef d) => d.Moment == DrinkMoment.Round
         ? new Color(0.96f, 0.68f, 0.32f)
         : new Color(0.42f, 0.86f, 0.84f);
 

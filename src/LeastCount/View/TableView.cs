@@ -196,7 +196,7 @@ namespace LeastCount.View
             Sync(g, revealAll: false, deal: true);
         }
 
-        public void Sync(Game g, bool revealAll, bool deal = false)
+        public void Sync(Game g, bool revealAll = false, bool deal = false)
         {
             game = g;
             reveal = revealAll;

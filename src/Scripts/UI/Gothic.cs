@@ -51,15 +51,15 @@ namespace LeastCount.View
                                        Circle(x, y, s * 0.5f, -s * 0.3f, s * 0.42f));
         }
 
-        static byte A(float d) { return (byte)(Mathf.Clamp01(0.5f - d) * 255f); }
+        internal static byte A(float d) { return (byte)(Mathf.Clamp01(0.5f - d) * 255f); }
 
-        static byte Band(float d, float t)
+        internal static byte Band(float d, float t)
         { return A(Mathf.Abs(d + t / 2f) - t / 2f); }
 
         static readonly System.Collections.Generic.Dictionary<string, Sprite> cache
             = new System.Collections.Generic.Dictionary<string, Sprite>();
 
-        static Sprite Make(string key, int w, int h,
+        internal static Sprite Make(string key, int w, int h,
                            System.Func<float, float, (byte, byte)> pixel,
                            Vector4 border)
         {
@@ -199,7 +199,7 @@ namespace LeastCount.View
 
         // ---- Assembly ----------------------------------------------
 
-        static Image Stretch(Image parent, string name, Sprite sprite,
+        internal static Image Stretch(Image parent, string name, Sprite sprite,
                              Color color, float inset)
         {
             var img = UI.MakeImage(name, parent.transform, Vector2.zero,

@@ -808,7 +808,7 @@ namespace LeastCount.View {
             }
             // Teaching: the tutorial gate may veto any of the buttons.
             if (Gate != null) {
-                if (!Gate(game.CanPass ? TutorialAct.Pass : TutorialAct.Draw, selected, DrawChoice.DrawPile)) drawBtn.Interactable = false;
+                if (!Gate(game.CanPass ? TutorialAct.Pass : TutorialAct.Discard, selected, DrawChoice.DrawPile)) drawBtn.Interactable = false;
                 if (!Gate(TutorialAct.Discard, selected, DrawChoice.DiscardPile)) takeBtn.Interactable = false;
                 if (!Gate(TutorialAct.Discard, selected, DrawChoice.None)) matchBtn.Interactable = false;
                 if (!Gate(TutorialAct.Joker, selected, DrawChoice.None)) jokerBtn.Interactable = false;

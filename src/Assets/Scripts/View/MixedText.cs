@@ -24,6 +24,7 @@ namespace LeastCount.View
         readonly List<GameObject> runs = new();
 
         RectTransform rt;
+        public RectTransform rectTransform => rt;
         float width;
         int size;
         Color color;

@@ -163,7 +163,7 @@ namespace LeastCount.View {
 
         // When a Drink is used: during a round, or at the show.
         static string DrinkKindLabel(DrinkDef d)
-            => d.Moment == DrinkMoment.SeeCards ? "Show Drink" : "Round Drink";
+            => d.Moment == DrinkMoment.Show ? "Show Drink" : "Round Drink";
 
         // The short button label for why a purchase can't be made, or null if there is none.
         static string ShortWhy(string why) => why switch {
@@ -360,7 +360,7 @@ namespace LeastCount.View {
                 bool retires = o.Kind == DeckChangeKind.Retire;
                 var showCard = retires || o.Kind == DeckChangeKind.WildJokers
                     ? Card.NaturalJokerWithId("house_" + index)
-                    : Card.WithId(o.Rank, o.Kind == DeckChangeKind.Paint ? o.Suit : Suit.Joker, "house_" + index);
+                    : Card.WithId(o.Rank, o.Kind == DeckChangeKind.Paint ? o.Suit : Suit.None, "house_" + index);
                 if (showCard.IsPlain)
                     showCard.BaseShift = game.LightenedValue(o.Rank) - Card.RankValue(o.Rank) - (o.Kind == DeckChangeKind.Lighten && !o.Bought ? 1 : 0);
                 Preview(wrap, showCard, o.Bought);

@@ -295,7 +295,7 @@ namespace LeastCount.View
             steps.Add(Watch("Their Turns.", () => YourTurn(1, 5)));
             steps.Add(Discard("Now both together: Damian threw a 5, and you hold 2. Match with both and your Hand " +
                 "drops by 2. Select both 5s and press <b>Match</b>.", "5c 5d", DrawChoice.None, "btn.match"));
-            steps.Add(Watch("Watch the table.", () => game.S.Phase != Phase.Play));
+            steps.Add(Watch("Watch the table.", () => game.S.Phase != Phase.Round));
 
             steps.Add(When(ResultNote("Cain called <b>Show</b> on 5, but Damian had 4. The caller needs the " +
                 "lowest total, alone: this was a wrong Show, so Cain takes his total + 25.", A(UiAnchors.ResultRow(3))), () => ResultsUp));
@@ -332,7 +332,7 @@ namespace LeastCount.View
             steps.Add(Click("Ready. Press <b>Next Round</b>.", "shop.next", Side.Above, () => DrinkPrompt.IsOpen));
             steps.Add(Click("Before the deal you may pour a Round Drink. Pour <b>Soda Water</b>: after the deal, " +
                 "everyone sets their highest Card aside for the Round.", UiAnchors.Pour("drink_soda"), Side.Below,
-                () => game.S.Phase == Phase.Play && game.S.Round == 2));
+                () => game.S.Phase == Phase.Round && game.S.Round == 2));
             steps.Add(When(Note("Soda Water at work: everyone set their highest Card aside. Your Q is Exiled " +
                 "until the Round Ends.", CardT(() => MyAside), Side.Above, CardT(() => MyAside), A("round.drink")),
                 () => YourTurn(2, 1)));
@@ -358,7 +358,7 @@ namespace LeastCount.View
             steps.Add(Discard("Discard the 3 and Draw.", "3c", DrawChoice.DrawPile, "btn.draw"));
             steps.Add(Watch("Their Turns.", () => YourTurn(2, 4)));
 
-            steps.Add(CallShow("Your total is 3. Call <b>Show</b>.", () => game.S.Phase != Phase.Play));
+            steps.Add(CallShow("Your total is 3. Call <b>Show</b>.", () => game.S.Phase != Phase.Round));
             steps.Add(When(ResultNote("Damian had 3 too. A tie counts against the caller: this was your wrong Show. " +
                 "You take your total + 25, plus the Ante, and Damian takes nothing. Call Show only when you're sure you're lowest.",
                 A(UiAnchors.ResultRow(0)), A(UiAnchors.ResultRow(4))), () => ResultsUp));
@@ -381,7 +381,7 @@ namespace LeastCount.View
                 "revealed. Buy <b>Jäger Bomb</b>: the highest total at the Show takes double.", UiAnchors.OfferBuy(0), Side.Above,
                 () => game.S.Drinks.Any(d => d.Id == "drink_jager")));
             steps.Add(Click("Press <b>Next Round</b>.", "shop.next", Side.Above,
-                () => game.S.Phase == Phase.Play && game.S.Round == 3));
+                () => game.S.Phase == Phase.Round && game.S.Round == 3));
 
             steps.Add(When(Note("There's the curse: your Dead Weight, worth 2.", CardT(() => DeadWeight), Side.Above,
                 CardT(() => DeadWeight), Target.Children("round.curses")), () => YourTurn(3, 1)));

@@ -143,7 +143,7 @@ namespace LeastCount.View
             Tooltip.Tick();
             tutorial?.Update();
             if (tutorial != null) tutorialOverlay.Tick(menus.AnyOpen);
-            if (RightClicked() && game != null && game.S.Phase == Phase.RoundInProgress
+            if (RightClicked() && game != null && game.S.Phase == Phase.Round
                 && game.Pending == null && !menus.AnyOpen && table.SelectedCards().Count > 0)
                 table.DeselectAll();
         }
@@ -356,7 +356,7 @@ namespace LeastCount.View
                 yield return new WaitForSeconds(GameSpeed.Time(0.6f));
             }
 
-            while (game.S.Phase == Phase.RoundInProgress && !game.ShowWaiting) {
+            while (game.S.Phase == Phase.Round && !game.ShowWaiting) {
                 table.SetActiveSeat(game.R.CurrentPlayerIndex);
 
                 if (game.IsPlayerTurn) {
@@ -364,7 +364,7 @@ namespace LeastCount.View
                     table.Sync(game);
                     hud.Refresh();
                     if (game.AwaitingBeat) yield return Beats();
-                    if (game.S.Phase != Phase.RoundInProgress || game.ShowWaiting) break;
+                    if (game.S.Phase != Phase.Round || game.ShowWaiting) break;
                     if (!game.IsPlayerTurn || game.TurnStartPending) {
                         yield return new WaitForSeconds(GameSpeed.Time(0.5f));
                         continue;
@@ -618,7 +618,7 @@ namespace LeastCount.View
                     ("Cancel", new Color(0.5f, 0.5f, 0.5f))},
                 i => { if (i == 0) ShopAction(() => game.BuyWare(tableIndex, wareIndex));
                        else if (i == 1) ChooseJokerToReplace(tableIndex, wareIndex); },
-                4, 230f, boxHeight: 198f, decorate: area => {
+                4, 230f, contentHeight: 198f, content: area => {
                     var card = CardView.Create(Card.ForJoker($"buy_{tableIndex}_{wareIndex}",
                         new Joker {InstanceId = "buy", Def = w.Joker, UsesLeft = w.Joker.Uses},
                         w.Joker.Value), this.table, area);
@@ -678,7 +678,7 @@ namespace LeastCount.View
                 return;
             }
 
-            if (game.S.Phase != Phase.RoundInProgress || game.ShowWaiting) {
+            if (game.S.Phase != Phase.Round || game.ShowWaiting) {
                 awaitingInput = false;
                 Run(RoundEnded());
                 return;
@@ -727,7 +727,7 @@ namespace LeastCount.View
                         "Your Hand", t.Cards, new PileSpec {Name = "Discard Pile", Capacity = 1, IsDiscard = true, UnderTop = game.R.TopDiscard},
                         null, (discard, _) => { game.ResolveTender(discard[0]); AfterPickerChoice(); }, "Discard",
                         c => c.Value / 4 > 0 ? $"−${c.Value / 4}" : "free",
-                        hint: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
+                        hintText: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
                     break;
 
                 case MimicChoice mi:
@@ -735,21 +735,21 @@ namespace LeastCount.View
                         "Your Hand", mi.Cards, new PileSpec {Name = "Change", Capacity = 1, IsDiscard = true, Plain = true, Tint = new Color(0.45f, 0.9f, 1f)},
                         new PileSpec {Name = "Into", Capacity = 1, Plain = true, Tint = Palette.Gold},
                         (change, into) => { game.ResolveMimic(change[0], into[0]); AfterPickerChoice(); }, "Mimic",
-                        hint: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
+                        hintText: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
                     break;
 
                 case WhittleChoice w:
                     picker.Open("Whittle", "Drag a Card in: it's worth 1 less this Round",
                         "Your Hand", w.Cards, new PileSpec {Name = "Whittle", Capacity = 1, IsDiscard = true, Plain = true, Tint = new Color(0.45f, 0.9f, 1f)}, null,
                         (pick, _) => { game.ResolveWhittle(pick[0]); AfterPickerChoice(); }, "Whittle",
-                        hint: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
+                        hintText: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
                     break;
 
                 case SwapChoice s:
                     picker.Open("Switcheroo", "Drag a Card in to trade it for a random Card from a random Enemy",
                         "Your Hand", s.Cards, new PileSpec {Name = "Trade Away", Capacity = 1, IsDiscard = true, Plain = true, Tint = Palette.Orange}, null,
                         (give, _) => { game.ResolveSwap(give[0]); AfterPickerChoice(); }, "Swap",
-                        hint: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
+                        hintText: "Drag Cards into the piles  ·  click a Card to send it to a pile or back");
                     break;
 
                 case PickChoice p when p.Options != null:
