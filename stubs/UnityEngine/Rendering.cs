@@ -98,10 +98,10 @@ namespace UnityEngine
             Create(texture, rect, pivot, pixelsPerUnit);
     }
 
-    /// <summary>No assets ship with the stand-in: Load gives null; built-in fonts exist.</summary>
+    /// <summary>The game's art is not in this repository: Load gives a blank placeholder of the type asked for, as do built-in resources.</summary>
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
+        public static T Load<T>(string path) where T : Object => GetBuiltinResource<T>(path);
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
             var o = (T)Activator.CreateInstance(typeof(T), true);
