@@ -18,6 +18,8 @@ namespace LeastCount.Tests
         public void ALoungeSaveContinuesAfterARestartAndNewRunDeletesIt()
         {
             Boot("-autoplay", "-seed", "3");
+            for (int i = 0; i < 480 && !File.Exists(SavePath); i++) Player.Wait(0.25f);
+            Assert.Equal("Results", ReadSave().phase);   // first written at the round's results
             for (int i = 0; i < 120 && (G.S.Phase != Phase.Round || G.S.Round < 2); i++) Player.Wait(1f);
             var saved = ReadSave();
             Assert.Equal("Shop", saved.phase);
