@@ -33,11 +33,9 @@ public sealed class Updater : MonoBehaviour
         if (GameInfo.Server == null) yield break;
         using var req = UnityWebRequest.Get(GameInfo.Server + "/api/update");
         yield return req.SendWebRequest();
-        if (req.result != UnityWebRequest.Result.Success || req.responseCode != 200) yield break;
-        Offer offer = null;
-        try { offer = JsonUtility.FromJson<Offer>(req.downloadHandler.text); }
-        catch (Exception ex) { Debug.LogWarning("[LeastCount] Bad update offer: " + ex.Message); }
-        if (offer == null || !Version.TryParse(offer.version, out var v) || v <= Version.Parse(GameInfo.Version)) yield break;
+        if (req.responseCode != 200) yield break;   // 204: no build on offer
+        var offer = JsonUtility.FromJson<Offer>(req.downloadHandler.text);
+        if (!Version.TryParse(offer.version, out var v) || v <= Version.Parse(GameInfo.Version)) yield break;
         LatestVersion = offer.version;
         url = offer.url;
         Set(State.Available);
