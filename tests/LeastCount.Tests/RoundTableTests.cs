@@ -11,10 +11,11 @@ namespace LeastCount.Tests
     /// <summary>A round at the table through the real buttons: the deal, your turn, the bots', the Show, the results and the run's end.</summary>
     public class RoundTableTests : Booted
     {
+        static int Number(Card c) => PlayerLoopHost.Elements().First(e => e.Object == Controller.Table.CardRect(c).gameObject).Number;
+
         static void ClickCard(Card c, string verb = "click")
         {
-            var view = Controller.Table.CardRect(c).gameObject;
-            Player.Run($"{verb} {PlayerLoopHost.Elements().First(e => e.Object == view).Number}");
+            Player.Run($"{verb} {Number(c)}");
             Player.Wait(0.3f);
         }
 
@@ -91,7 +92,7 @@ namespace LeastCount.Tests
             Press("Sort by Suit");
             Assert.Equal(TableView.SortKey.Suit, Controller.Table.SortBy);
             var first = Controller.Table.PlayerOrder[0];
-            Player.Run($"drag {PlayerLoopHost.Elements().First(e => e.Object == Controller.Table.CardRect(first).gameObject).Number} {PlayerLoopHost.Elements().First(e => e.Object == Controller.Table.CardRect(Controller.Table.PlayerOrder[6]).gameObject).Number}");
+            Player.Run($"drag {Number(first)} {Number(Controller.Table.PlayerOrder[6])}");
             Player.Wait(0.5f);
             Assert.Equal(TableView.SortMode.Manual, Controller.Table.Sort);
             Assert.NotEqual(first, Controller.Table.PlayerOrder[0]);
