@@ -130,7 +130,8 @@ namespace UnityPlayer
             var all = PlayerLoopHost.Elements();
             PlayerLoopHost.Element e = int.TryParse(what, out int n)
                 ? all.FirstOrDefault(x => x.Number == n)
-                : all.FirstOrDefault(x => x.Text == what) ?? all.FirstOrDefault(x => string.Equals(x.Text, what, StringComparison.OrdinalIgnoreCase));
+                : all.FirstOrDefault(x => x.Text == what && x.Kind != "text") ?? all.FirstOrDefault(x => x.Text == what)
+                  ?? all.FirstOrDefault(x => string.Equals(x.Text, what, StringComparison.OrdinalIgnoreCase));
             if (e == null) Console.WriteLine($"no element '{what}' on screen");
             return e;
         }
