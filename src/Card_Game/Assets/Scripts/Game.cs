@@ -105,7 +105,20 @@ namespace LeastCount.Core
                 {
                     var pick = Hand.Where(c => !c.Anchored).ToList();
                     ChooseCards("Loan Shark", "Discard 4 Cards", pick, Math.Min(4, pick.Count), true,
-                        chosen => { foreach (var c in chosen) EffectDiscard(c); }, "Discard", PickZoneKind.Discard, -1, null, true);
+                        chosen =>
+                        {
+                            foreach (var c in chosen) EffectDiscard(c);
+                            for (int i = 0; i < 2; i++)
+                            {
+                                var three = Card.FleetingCard(Rank.Three, (Suit)(int)Math.Floor(Rng.Next() * 4), $"fleet_{S.NextId++}");
+                                FleetingMadeThisRound++;
+                                three.Clinging = true;
+                                three.AddRider(RiderKind.MustCling, 1);
+                                Hand.Add(three); MarkExchangeable(three);
+                            }
+                            AddLog("  Loan Shark: 2 Fleeting, Clinging 3s join your Hand", true);
+                            CheckHandSize();
+                        }, "Discard", PickZoneKind.Discard, -1, null, true);
                     break;
                 }
                 case "sj_bone_picker":
@@ -351,7 +364,7 @@ namespace LeastCount.Core
                     int r = (int)top.Rank;
                     var pool = PlainCards.Where(c => !IsGateRank(c.Rank) && (int)c.Rank != r).ToList();
                     ChooseCards("Ringer", $"Drag a Card in: it becomes a {Card.RankLabel(top.Rank)} this Round", pool, 1, true,
-                        chosen => { foreach (var c in chosen) Disguise(c, r); }, "Disguise");
+                        chosen => { foreach (var c in chosen.Concat(Raised ? risen.Where(x => x.IsPlain && Hand.Contains(x)).Take(1) : new List<Card>())) Disguise(c, r); }, "Disguise");
                     break;
                 }
                 case "sj_chip_leader":
@@ -543,7 +556,7 @@ namespace LeastCount.Core
                 {
                     var pick = PlainCards.Where(c => EffectiveValue(c) <= 8).ToList();
                     ChooseCards("Lounge Singer", "Drag a Card worth 8 or less in: it gains Avalanche", pick, 1, false,
-                        chosen => { foreach (var c in chosen) c.Avalanche = true; }, "Sing");
+                        chosen => { foreach (var c in chosen) { c.Avalanche = true; Manifest(1, "Lounge Singer", x => (int)x.Rank == (int)EffectiveRank(c.Rank) + 1); } }, "Sing");
                     break;
                 }
                 case "sj_cilice":
@@ -577,14 +590,16 @@ namespace LeastCount.Core
                 }
                 case "sj_tabard":
                 {
-                    var nj = MiddleLacking(c => c.Avalanche);
-                    if (nj == null) break;
-                    GainAvalanche(nj, "Dinner Jacket");
+                    GainAvalanche(MiddleLacking(c => c.Avalanche), "Dinner Jacket");
                     var ranks = Enumerable.Range(1, 13).Where(r => (Rank)r != Rank.Ten && (Rank)r != Rank.J && (Rank)r != Rank.Q && (Rank)r != Rank.K).ToList();
-                    int start = Math.Max(0, ranks.IndexOf(Math.Min(13, (int)nj.Rank + 1)));
-                    if (!IsPlayerTurn) { Disguise(nj, ranks[start]); break; }
-                    AskOptions("Dinner Jacket", "Choose a Rank to Disguise a Card as", ranks.Select(r => Card.RankLabel((Rank)r)).ToList(),
-                        c => Disguise(nj, ranks[c]), joker, start);
+                    ChooseCards("Dinner Jacket", "Drag a Card in: it becomes Disguised", PlainCards.ToList(), 1, true, chosen =>
+                    {
+                        var nj = chosen[0];
+                        int start = Math.Max(0, ranks.IndexOf(Math.Min(13, (int)nj.Rank + 1)));
+                        if (!IsPlayerTurn) { Disguise(nj, ranks[start]); return; }
+                        AskOptions("Dinner Jacket", "Choose a Rank to Disguise a Card as", ranks.Select(r => Card.RankLabel((Rank)r)).ToList(),
+                            c => Disguise(nj, ranks[c]), joker, start);
+                    }, "Disguise");
                     break;
                 }
                 case "sj_chrism":

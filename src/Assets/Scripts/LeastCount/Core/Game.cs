@@ -254,12 +254,12 @@ namespace LeastCount.Core {
                         "Swallow");
                     break;
                 }
-                case JokerEffect.Loot: { // Mix and Mingle: Discard Cards, gain Money for each
+                case JokerEffect.Loot: { // Mix and Mingle: Discard Cards, then Draw as many
                     var cands = Hand.Where(c => IsDiscardable(c)).ToList();
                     int n = Math.Min(amt, cands.Count);
                     if (n == 0) { AddLog("  Mix and Mingle: nothing to Discard", important: false); break; }
                     Pick(joker, after, "Mix and Mingle", cands, "Discard Pile", n, PickZoneKind.Discard,
-                        (a, _) => { foreach (var c in a) EffectDiscard(c); EarnMoney(a.Count * amt); AddLog($"  Mix and Mingle: {a.Count * amt} Coin"); },
+                        (a, _) => { foreach (var c in a) EffectDiscard(c); for (int d = 0; d < amt; d++) DrawFor(You, "effect"); AddLog($"  Mix and Mingle: Drew {amt}"); },
                         "Discard");
                     break;
                 }
