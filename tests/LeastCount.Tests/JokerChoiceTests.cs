@@ -1,0 +1,212 @@
+using System.Collections.Generic;
+using System.Linq;
+using LeastCount.Core;
+using UnityEngine;
+using Xunit;
+using Player = UnityPlayer.Player;
+
+namespace LeastCount.Tests
+{
+    /// <summary>Use a Joker and answer its choice: each kind of choice through Game, then through the picker the view opens.</summary>
+    public class JokerChoiceTests : Booted
+    {
+        /// <summary>A round at your first Turn, with the Joker `id` awake in your Hand.</summary>
+        static (Game g, Card joker) WithJoker(string id, int seed = 3)
+        {
+            var (g, card) = Ready(id, seed);
+            Assert.True(g.UseJoker(card, DrawChoice.None));
+            Assert.NotNull(g.Pending);
+            return (g, card);
+        }
+
+        static (Game g, Card joker) Ready(string id, int seed = 3)
+        {
+            var g = Game.NewRun(seed);
+            g.StartRound();
+            for (int guard = 0; guard < 50 && !g.IsPlayerTurn; guard++) {
+                g.SplitBotReplaces = true;
+                if (g.BotStep()?.ReplacePending == true) g.FinishBotStep();
+            }
+            g.BeginPlayerTurn();
+            var def = Content.FindJoker(id);
+            var card = Card.ForJoker("test_" + id, new Joker { InstanceId = "test_" + id, Def = def, UsesLeft = def.Uses }, 0);
+            g.Hand.Add(card);
+            return (g, card);
+        }
+
+        static Card Highest(IEnumerable<Card> cards) => cards.OrderByDescending(c => c.Value).First();
+
+        [Fact]
+        public void SettleUpDiscardsTheChosenCardForAQuarterOfItsValue()
+        {
+            var (g, _) = WithJoker("sj_tender");
+            var t = Assert.IsType<TenderChoice>(g.Pending);
+            var card = Highest(t.Cards);
+            int money = g.S.Money;
+            Assert.True(g.ResolveTender(card));
+            Assert.Null(g.Pending);
+            Assert.Same(card, g.R.TopDiscard);
+            Assert.DoesNotContain(card, g.Hand);
+            Assert.Equal(money - card.Value / 4, g.S.Money);
+        }
+
+        [Fact]
+        public void ImpersonatorTurnsACardIntoTheRankOfAnother()
+        {
+            var (g, _) = WithJoker("sj_mimic");
+            var m = Assert.IsType<MimicChoice>(g.Pending);
+            Assert.False(g.ResolveMimic(m.Cards[0], m.Cards[0]));
+            var into = m.Cards.First(c => c.Rank != m.Cards[0].Rank);
+            Assert.True(g.ResolveMimic(m.Cards[0], into));
+            Assert.Equal(into.Rank, m.Cards[0].Rank);
+        }
+
+        [Fact]
+        public void WhittleTakesOneOffTheChosenCard()
+        {
+            var (g, _) = WithJoker("sj_whittle");
+            var w = Assert.IsType<WhittleChoice>(g.Pending);
+            var card = Highest(w.Cards);
+            int before = card.Value;
+            Assert.True(g.ResolveWhittle(card));
+            Assert.Equal(before - 1, card.Value);
+        }
+
+        [Fact]
+        public void SwitcherooTradesTheChosenCardWithAnEnemy()
+        {
+            var (g, _) = WithJoker("sj_swap");
+            var s = Assert.IsType<SwapChoice>(g.Pending);
+            var card = Highest(s.Cards);
+            int count = g.Hand.Count;
+            Assert.True(g.ResolveSwap(card));
+            Assert.DoesNotContain(card, g.Hand);
+            Assert.Contains(g.S.Players.Where(p => p.IsBot), p => p.Hand.Contains(card));
+            Assert.Equal(count, g.Hand.Count);
+        }
+
+        [Fact]
+        public void SidePotOffersUseOrRaise()
+        {
+            var (g, _) = WithJoker("sj_side_pot");
+            var p = Assert.IsType<PickChoice>(g.Pending);
+            Assert.Equal(new[] { "Use", "Raise 2" }, p.Options);
+            Assert.False(g.ResolvePick(new List<Card>(), new List<Card>()));
+            int money = g.S.Money;
+            Assert.True(g.ResolveOption(0));
+            Assert.Null(g.Pending);
+            Assert.Equal(money + 2, g.S.Money);
+        }
+
+        [Fact]
+        public void MixAndMingleDiscardsTwoChosenCardsThenDrawsTwo()
+        {
+            var (g, _) = WithJoker("sj_loot");
+            var p = Assert.IsType<PickChoice>(g.Pending);
+            var two = p.Cards.OrderByDescending(c => c.Value).Take(2).ToList();
+            int count = g.Hand.Count, money = g.S.Money;
+            Assert.False(g.ResolvePick(two.Take(1).ToList(), new List<Card>()));   // too few: refused, still open
+            Assert.Same(p, g.Pending);
+            Assert.True(g.ResolvePick(two, new List<Card>()));
+            Assert.All(two, c => Assert.Contains(c, g.R.DiscardPile));
+            Assert.Equal(count, g.Hand.Count);
+            Assert.Equal(money, g.S.Money);
+        }
+
+        [Fact]
+        public void LoanSharkDiscardsFourAndTwoFleetingClinging3sJoin()
+        {
+            var (g, _) = WithJoker("sj_blood_debt");
+            var p = Assert.IsType<PickChoice>(g.Pending);
+            var four = p.Cards.Take(4).ToList();
+            Assert.True(g.ResolvePick(four, new List<Card>()));
+            Assert.All(four, c => Assert.DoesNotContain(c, g.Hand));
+            var threes = g.Hand.Where(c => c.Fleeting && c.Rank == Rank.Three).ToList();
+            Assert.Equal(2, threes.Count);
+            Assert.All(threes, c => Assert.True(c.Clinging && c.RiderTotal(RiderKind.MustCling) > 0));
+        }
+
+        [Fact]
+        public void DinnerJacketDisguisesTheCardYouChooseAsTheRankYouChoose()
+        {
+            var (g, _) = WithJoker("sj_tabard");
+            var p = Assert.IsType<PickChoice>(g.Pending);
+            var card = p.Cards.First(c => c.Rank != Rank.Three);
+            Assert.True(g.ResolvePick(new List<Card> { card }, new List<Card>()));
+            var o = Assert.IsType<PickChoice>(g.Pending);
+            Assert.True(g.ResolveOption(o.Options.IndexOf("3")));
+            Assert.Equal(Rank.Three, card.Rank);
+        }
+
+        /// <summary>The Jokers that lift cards off a pile put every one of them somewhere.</summary>
+        [Theory]
+        [InlineData("sj_surveil")]
+        [InlineData("sj_brainstorm")]
+        [InlineData("sj_explore")]
+        public void PileJokersLoseNoCard(string id)
+        {
+            var (g, joker) = Ready(id);
+            int Count() => g.Hand.Count + g.R.DrawPile.Count + g.R.DiscardPile.Count;
+            int before = Count() - 1;
+            Assert.True(g.UseJoker(joker, DrawChoice.None));
+            new AutoPlayer(1).ResolvePending(g);
+            Assert.Null(g.Pending);
+            Assert.Equal(before, Count());
+        }
+
+        /// <summary>The keyword Jokers, All In and Coat Tails answered by the AutoPlayer as autoplay does.</summary>
+        [Theory]
+        [InlineData("sj_devour")]
+        [InlineData("sj_feral")]
+        [InlineData("sj_hedge")]
+        [InlineData("sj_all_in")]
+        [InlineData("sj_hermit_crab")]
+        public void TheAutoPlayerAnswersTheChoice(string id)
+        {
+            var (g, _) = WithJoker(id);
+            var ai = new AutoPlayer(1);
+            for (int i = 0; i < 20 && g.Pending != null; i++) ai.ResolvePending(g);
+            Assert.Null(g.Pending);
+            Assert.Contains(g.Log, l => l.Text.Contains("You used " + Content.FindJoker(id).Name));
+        }
+
+        [Fact]
+        public void SettleUpThroughThePicker()
+        {
+            Boot("-seed", "3", "-jokers", "sj_tender", "-server", "");
+            Player.Wait(8f);
+            Assert.True(G.IsPlayerTurn);
+            ClickCard(G.Hand.First(c => G.ExchangeableCards().Contains(c)));
+            Click("Exchange Gate Card");
+            var joker = G.Hand.First(c => c.IsSpecial);
+            ClickCard(G.Hand.Where(c => c.IsPlain).OrderByDescending(c => c.Value).First());
+            Click("Discard → Draw", 20f);
+            Assert.True(G.IsPlayerTurn);
+            ClickCard(joker);
+            Click("Use Joker", 2f);
+            Assert.True(Controller.Picker.IsOpen);
+            Assert.True(OnScreen("Settle Up"));
+            Controller.Picker.PeekForTest(true);     // Peek is held
+            Assert.True(OnScreen("Peeking"));
+            Controller.Picker.PeekForTest(false);
+            ClickConfirm();                         // nothing placed: refused, the choice stays open
+            Assert.True(Controller.Picker.IsOpen);
+            var card = G.Hand.Where(c => c.IsPlain).OrderByDescending(c => c.Value).First();
+            int money = G.S.Money;
+            ClickCard(card);
+            ClickConfirm();
+            Assert.False(Controller.Picker.IsOpen);
+            Assert.Same(card, G.R.TopDiscard);
+            Assert.Equal(money - card.Value / 4, G.S.Money);
+        }
+
+        static void ClickConfirm() => Click(PlayerLoopHost.Elements().Single(x => x.Name == "Button Confirm").Number.ToString(), 2f);
+
+        /// <summary>Clicks the last element showing `card` (the picker's copy when it is open).</summary>
+        static void ClickCard(Card card)
+        {
+            var e = PlayerLoopHost.Elements().Last(x => x.Object.GetComponent<LeastCount.View.CardView>()?.Card == card);
+            Click(e.Number.ToString());
+        }
+    }
+}
