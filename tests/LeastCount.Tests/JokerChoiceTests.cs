@@ -138,6 +138,17 @@ namespace LeastCount.Tests
             Assert.Equal(Rank.Three, card.Rank);
         }
 
+        [Fact]
+        public void CornerBoothRaisedGivesAvalancheToTheMiddleCardAndTheNextWorthMore()
+        {
+            var (g, _) = WithJoker("sj_base_camp");
+            Assert.True(g.ResolveOption(1));
+            var both = g.Hand.Where(c => c.Avalanche).OrderBy(c => c.Value).ToList();
+            Assert.Equal(2, both.Count);
+            Assert.True(both[1].Value > both[0].Value);
+            Assert.Contains(g.Hand, c => c.IsPlain && c.Value < both[0].Value);   // the lower one is the Middle Card, not your lowest
+        }
+
         /// <summary>The Jokers that lift cards off a pile put every one of them somewhere.</summary>
         [Theory]
         [InlineData("sj_surveil")]

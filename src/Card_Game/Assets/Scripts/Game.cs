@@ -423,7 +423,7 @@ namespace LeastCount.Core
                     if (Raised && mid != null)
                     {
                         int v = EffectiveValue(mid);
-                        var self = PlainCards.Where(c => c != mid && EffectiveValue(c) != v).OrderBy(EffectiveValue).ThenBy(TieRank).ThenBy(TieSuit).FirstOrDefault();
+                        var self = PlainCards.Where(c => c != mid && EffectiveValue(c) > v).OrderBy(EffectiveValue).ThenBy(TieRank).ThenBy(TieSuit).FirstOrDefault();
                         GainAvalanche(self, "Corner Booth");
                     }
                     break;
