@@ -93,7 +93,7 @@ namespace LeastCount.Core
         /// last round), stocked, plus the House offers.
         private ShopState GenerateShop()
         {
-            var shop = new ShopState { FreeReroll = S.Round <= 1 };
+            var shop = new ShopState { FreeReroll = S.Round <= 2 }; // the first Lounge comes after round 1
 
             foreach (var bot in S.Players.Where(p => p.IsBot))
                 shop.Tables.Add(new PatronTable
