@@ -36,6 +36,11 @@ namespace LeastCount.Tests
             Player.Wait(seconds);
         }
 
+        /// <summary>The first button whose label starts with `label`, and a press of it.</summary>
+        protected static PlayerLoopHost.Element Button(string label) =>
+            PlayerLoopHost.Elements().First(e => e.Kind == "button" && e.Text.StartsWith(label));
+        protected static void Press(string label, float seconds = 1f) => Click(Button(label).Number.ToString(), seconds);
+
         protected static GameController Controller => UnityEngine.Object.FindAnyObjectByType<GameController>();
         protected static Game G => Controller.CurrentGame;
     }

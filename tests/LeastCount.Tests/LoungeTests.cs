@@ -11,11 +11,6 @@ namespace LeastCount.Tests
     /// reorder, a Joker's Add / Replace, The Usual; then Next Round with a Round Drink.</summary>
     public class LoungeTests : Booted
     {
-        static PlayerLoopHost.Element Button(string label) =>
-            PlayerLoopHost.Elements().First(e => e.Kind == "button" && e.Text.StartsWith(label));
-
-        static void Press(string label, float seconds = 1f) => Click(Button(label).Number.ToString(), seconds);
-
         static int Number(string name, string text = null) =>
             PlayerLoopHost.Elements().Last(e => e.Name == name && (text == null || e.Text == text)).Number;
 

@@ -21,10 +21,6 @@ namespace LeastCount.Tests
 
         static bool Live(string label) => PlayerLoopHost.Elements().Any(e => e.Kind == "button" && e.Text == label);
 
-        /// <summary>Presses the button labelled `label` (a log line may carry the same word).</summary>
-        static void Press(string label, float seconds = 1f) =>
-            Click(PlayerLoopHost.Elements().First(e => e.Kind == "button" && e.Text.StartsWith(label)).Number.ToString(), seconds);
-
         static void UntilYourTurn()
         {
             for (int i = 0; i < 120 && !(G.IsPlayerTurn && !G.TurnStartPending && !G.AwaitingBeat && G.Pending == null) && G.S.Phase == Phase.Round && !G.ShowWaiting; i++)
