@@ -110,7 +110,7 @@ namespace LeastCount.Core
                             foreach (var c in chosen) EffectDiscard(c);
                             for (int i = 0; i < 2; i++)
                             {
-                                var three = Card.FleetingCard(Rank.Three, (Suit)(int)Math.Floor(Rng.Next() * 4), $"fleet_{S.NextId++}");
+                                var three = Card.FleetingCard(Rank.Three, Rng.Pick(AllSuits), $"fleet_{S.NextId++}");
                                 FleetingMadeThisRound++;
                                 three.Clinging = true;
                                 three.AddRider(RiderKind.MustCling, 1);
