@@ -64,11 +64,7 @@ public sealed class Updater : MonoBehaviour
         try
         {
             string dir = Path.Combine(Application.persistentDataPath, "Updates", LatestVersion);
-            Directory.CreateDirectory(dir);
-            string zip = dir + ".zip";
-            File.WriteAllBytes(zip, req.downloadHandler.data);
-            ZipFile.ExtractToDirectory(zip, dir, true);
-            File.Delete(zip);
+            using (var zip = new ZipArchive(new MemoryStream(req.downloadHandler.data))) zip.ExtractToDirectory(dir, true);
             Debug.Log("[LeastCount] Update " + LatestVersion + " unpacked into " + dir);
         }
         catch (Exception ex)
