@@ -1,4 +1,4 @@
-// Stand-in for the game's server (lounge.example), for local runs and tests: reports, telemetry, patch notes and updates, kept in a data folder.
+// Stand-in for the game's server (lounge.example), for local runs and tests: reports, telemetry, patch notes (DATA/patchnotes.txt) and updates, kept in a data folder.
 // Usage: dotnet run --project stubs/LoungeServer -- [--port 5180] [--data ./lounge-data]   (binds 127.0.0.1 only; --port 0 picks a free port)
 using System.IO.Compression;
 using System.Text;
@@ -80,9 +80,7 @@ app.MapPost("/api/telemetry", async (HttpContext ctx) =>
 app.MapGet("/patchnotes", () =>
 {
     string file = Path.Combine(data, "patchnotes.txt");
-    string text = File.Exists(file) ? File.ReadAllText(file)
-        : "Bizarre Lounge - patch notes\n\nThis is the local stand-in for lounge.example; put patchnotes.txt in its data folder to show real notes here.\n";
-    return Results.Text(text, "text/plain; charset=utf-8");
+    return File.Exists(file) ? Results.Text(File.ReadAllText(file), "text/plain; charset=utf-8") : Results.NotFound();
 });
 
 // The builds on offer: DATA/updates/LeastCount-<version>.zip, by System.Version.

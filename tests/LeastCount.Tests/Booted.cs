@@ -22,6 +22,7 @@ namespace LeastCount.Tests
             DataPath ??= Path.Combine(Path.GetTempPath(), "lc-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
             PlayerLoopHost.PersistentDataPath = DataPath;
+            if (!args.Contains("-server")) args = args.Concat(new[] { "-server", "" }).ToArray();   // never the default server
             Assert.Equal(1, Player.Boot(args));
             Player.Wait(2f);
         }

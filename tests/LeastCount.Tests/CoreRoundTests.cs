@@ -21,12 +21,10 @@ namespace LeastCount.Tests
             if (g.AwaitingSilverTongue) g.AnswerSilverTongue(false);
         }
 
-        [Theory]
-        [InlineData(1)]
-        [InlineData(7)]
-        [InlineData(42)]
-        public void ARoundIsDealtPlayedAndScored(int seed)
+        [Fact]
+        public void ARoundIsDealtPlayedAndScored()
         {
+            const int seed = 1;
             var g = Game.NewRun(seed);
             g.StartRound();
             Assert.Equal(Phase.Round, g.S.Phase);

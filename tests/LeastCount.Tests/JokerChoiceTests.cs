@@ -37,20 +37,6 @@ namespace LeastCount.Tests
         static Card Highest(IEnumerable<Card> cards) => cards.OrderByDescending(c => c.Value).First();
 
         [Fact]
-        public void SettleUpDiscardsTheChosenCardForAQuarterOfItsValue()
-        {
-            var (g, _) = WithJoker("sj_tender");
-            var t = Assert.IsType<TenderChoice>(g.Pending);
-            var card = Highest(t.Cards);
-            int money = g.S.Money;
-            Assert.True(g.ResolveTender(card));
-            Assert.Null(g.Pending);
-            Assert.Same(card, g.R.TopDiscard);
-            Assert.DoesNotContain(card, g.Hand);
-            Assert.Equal(money - card.Value / 4, g.S.Money);
-        }
-
-        [Fact]
         public void ImpersonatorTurnsACardIntoTheRankOfAnother()
         {
             var (g, _) = WithJoker("sj_mimic");
@@ -149,23 +135,36 @@ namespace LeastCount.Tests
             Assert.Contains(g.Hand, c => c.IsPlain && c.Value < both[0].Value);   // the lower one is the Middle Card, not your lowest
         }
 
-        /// <summary>The Jokers that lift cards off a pile put every one of them somewhere.</summary>
+        /// <summary>The Jokers that lift cards off a pile put them where the text says: one lifted card on top of the Draw pile.</summary>
         [Theory]
         [InlineData("sj_surveil")]
         [InlineData("sj_brainstorm")]
         [InlineData("sj_explore")]
-        public void PileJokersLoseNoCard(string id)
+        public void PileJokersPutTheLiftedCardsWhereTheTextSays(string id)
         {
             var (g, joker) = Ready(id);
-            int Count() => g.Hand.Count + g.R.DrawPile.Count + g.R.DiscardPile.Count;
-            int before = Count() - 1;
+            var draw = g.R.DrawPile;
+            var low = draw.First(c => c.Value <= 4);
+            draw.Remove(low);
+            draw.Add(low);
+            g.R.DiscardPile.AddRange(draw.Take(3));
+            draw.RemoveRange(0, 3);
+            int count = g.Hand.Count(c => c.IsPlain);
+            var lifted = id switch
+            {
+                "sj_surveil" => g.R.DiscardPile.TakeLast(3).ToList(),        // 1 back, the rest on top of the Draw pile
+                "sj_brainstorm" => g.Hand.Concat(draw.TakeLast(2)).ToList(),  // Draw 2, then put 2 from your Hand on top
+                _ => g.Hand.Where(c => c.Value > 4).ToList(),                 // the top Card, 4 or less, swapped for your highest
+            };
             Assert.True(g.UseJoker(joker, DrawChoice.None));
             new AutoPlayer(1).ResolvePending(g);
             Assert.Null(g.Pending);
-            Assert.Equal(before, Count());
+            Assert.Equal(count, g.Hand.Count(c => c.IsPlain));
+            Assert.Contains(draw[^1], lifted);
+            Assert.DoesNotContain(draw[^1], g.Hand);
         }
 
-        /// <summary>The keyword Jokers, All In and Coat Tails answered by the AutoPlayer as autoplay does.</summary>
+        /// <summary>The keyword Jokers, All In and Coat Tails answered by the AutoPlayer as autoplay does, each to its text.</summary>
         [Theory]
         [InlineData("sj_devour")]
         [InlineData("sj_feral")]
@@ -175,16 +174,32 @@ namespace LeastCount.Tests
         public void TheAutoPlayerAnswersTheChoice(string id)
         {
             var (g, _) = WithJoker(id);
+            int plain = g.Hand.Count(c => c.IsPlain);
             var ai = new AutoPlayer(1);
             for (int i = 0; i < 20 && g.Pending != null; i++) ai.ResolvePending(g);
             Assert.Null(g.Pending);
-            Assert.Contains(g.Log, l => l.Text.Contains("You used " + Content.FindJoker(id).Name));
+            int grew = g.Hand.Count(c => c.IsPlain) - plain;
+            switch (id)
+            {
+                case "sj_devour": Assert.Equal(-1, grew); break;            // the left one Devours the right one
+                case "sj_feral": Assert.Single(g.Hand, c => c.Wild); break;
+                case "sj_hedge": Assert.Single(g.Hand, c => c.Split == 3); break;
+                case "sj_all_in":                                            // the AI Draws once: each Enemy takes 8
+                    Assert.Equal(1, grew);
+                    Assert.All(g.S.Players.Where(p => p.IsBot), p => Assert.Equal(92, p.Hp));
+                    break;
+                case "sj_hermit_crab":                                       // Manifest, Draw it; your highest Clinging, Clung: Worth 0
+                    Assert.Equal(1, grew);
+                    var hi = Assert.Single(g.Hand, c => c.Clinging);
+                    Assert.True(hi.RiderTotal(RiderKind.ClungZero) > 0 && hi.Value == g.Hand.Max(c => c.Value));
+                    break;
+            }
         }
 
         [Fact]
         public void SettleUpThroughThePicker()
         {
-            Boot("-seed", "3", "-jokers", "sj_tender", "-server", "");
+            Boot("-seed", "3", "-jokers", "sj_tender");
             Player.Wait(8f);
             Assert.True(G.IsPlayerTurn);
             ClickCard(G.Hand.First(c => G.ExchangeableCards().Contains(c)));

@@ -24,7 +24,7 @@ namespace LeastCount.Tests
         /// <summary>Seed 1 with `flags`: your hand cut to its 3♥, a right Show, the results, then the Lounge.</summary>
         void ToLounge(params string[] flags)
         {
-            Boot(new[] { "-seed", "1", "-server", "" }.Concat(flags).ToArray());
+            Boot(new[] { "-seed", "1" }.Concat(flags).ToArray());
             for (int i = 0; i < 120 && !(G.IsPlayerTurn && !G.TurnStartPending && !G.AwaitingBeat && G.Pending == null); i++)
             {
                 if (Controller.DrinkPromptOpen) Press("No Thanks");

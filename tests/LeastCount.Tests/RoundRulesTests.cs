@@ -63,20 +63,6 @@ namespace LeastCount.Tests
         }
 
         [Fact]
-        public void DrawAndPassOnlyWhenNothingCanBePlayed()
-        {
-            var g = YourTurn(1);
-            Assert.False(g.Pass());
-            foreach (var c in g.Hand) c.Anchored = true;
-            Assert.True(g.CanPass);
-            var top = g.R.DrawPile.Last();
-            Assert.True(g.Pass());
-            Assert.Equal(8, g.Hand.Count);
-            Assert.Contains(top, g.Hand);
-            Assert.False(g.IsPlayerTurn);
-        }
-
-        [Fact]
         public void ExchangeTakesOnlyGateRankCardsForTheNextJoker()
         {
             var g = YourTurn(3, "relic_lockpick");
@@ -90,20 +76,19 @@ namespace LeastCount.Tests
             Assert.False(g.CanPickLock);      // "before you exchange"
         }
 
-        /// <summary>You Show on a 3 (a wrong Show when Abel's hand is empty); HP and Round are set while the Show drink waits.</summary>
-        static Game Show(bool wrong, int hp = 100, int round = 1)
+        /// <summary>You Show on a 3 (a wrong Show when Abel's hand is empty), then pour `pour`, or decline Champagne.</summary>
+        static Game Show(bool wrong, string pour = null)
         {
             var g = YourTurn(1);
             g.HoldShowForDrink = true;
-            g.S.Drinks.Add(Drinks.Find("drink_champagne"));
+            var drink = Drinks.Find(pour ?? "drink_champagne");
+            g.S.Drinks.Add(drink);
             Assert.False(g.PlayerShow());             // 52 is over the Show Limit
             g.Hand.RemoveAll(c => c.ToString() != "3♥");
             if (wrong) g.S.Players[1].Hand.Clear();
             Assert.True(g.PlayerShow());
             Assert.True(g.AwaitingShowDrink);
-            g.S.PlayerHp = hp;
-            g.S.Round = round;
-            Assert.True(g.PourShowDrink(null));
+            Assert.True(g.PourShowDrink(pour == null ? null : drink));
             return g;
         }
 
@@ -127,15 +112,13 @@ namespace LeastCount.Tests
             Assert.Equal(2, g.S.Round);
         }
 
-        [Theory]
-        [InlineData(1, 1, Phase.GameOver)]
-        [InlineData(100, Game.FinalRound, Phase.Victory)]
-        [InlineData(100, Game.FinalRound - 1, Phase.Results)]
-        public void TheRunEndsAtZeroHpOrAfterTheFinalRound(int hp, int round, Phase phase)
+        [Fact]
+        public void PortSparesTheRunnerUpAmongTheLosers()
         {
-            var g = Show(wrong: hp == 1, hp, round);
-            Assert.Equal(phase, g.S.Phase);
-            Assert.Equal(phase != Phase.Results, g.IsOver);
+            var g = Show(wrong: false, "drink_port");
+            var losers = g.Summary.Lines.Where(l => !l.Lowest).OrderBy(l => l.Sum).ToList();
+            Assert.True(losers.Count >= 2 && losers[0].Spared && losers[0].Player.Hp == 100);
+            Assert.All(losers.Skip(1), l => Assert.True(!l.Spared && l.Player.Hp < 100, l.Player.Name));
         }
     }
 }

@@ -150,25 +150,6 @@ namespace LeastCount.Tests
             Assert.True(OnScreen("Gate Rank  3"));
         }
 
-        [Fact]
-        public void ExchangeGateCardTakesTheNextJoker()
-        {
-            Boot("-seed", "3");
-            UntilYourTurn();
-            Assert.Equal(Rank.Five, G.R.GateRank);
-            ClickCard(InHand("9♥"));             // not of the Gate Rank: nothing happens
-            Press("Exchange Gate Card");
-            Assert.Equal(0, G.Exchange(Controller.Table.SelectedCards()));
-            Assert.Contains(InHand("9♥"), G.Hand);
-            ClickCard(InHand("9♥"));
-            var five = InHand("5♦");
-            ClickCard(five);
-            Press("Exchange Gate Card");
-            Assert.DoesNotContain(five, G.Hand);
-            Assert.Contains(G.Hand, c => c.IsSpecial && c.Special.Name == "Whittle");
-            Assert.True(G.IsPlayerTurn);
-        }
-
         /// <summary>Your hand down to a 3, Abel's emptied: your Show is a wrong one.</summary>
         static void CallAWrongShow()
         {

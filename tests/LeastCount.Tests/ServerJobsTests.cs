@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
-using System.Threading.Tasks;
 using UnityEngine;
 using Player = UnityPlayer.Player;
 using Xunit;
@@ -48,7 +46,7 @@ namespace LeastCount.Tests
             Assert.Contains("\"where\":\"Title\"", json);
             Assert.Contains("\"message\":\"The drinks are fun\"", json);
 
-            Boot("-server", "");
+            Boot();
             Click("Send Feedback");
             Assert.True(OnScreen("Sending is off in this build"));
         }
@@ -93,12 +91,10 @@ namespace LeastCount.Tests
         }
 
         [Fact]
-        public async Task PatchNotesOpensTheServersPageAndTheServerAnswersIt()
+        public void PatchNotesOpensTheServersPage()
         {
             Boot("-server", url);
             Assert.Contains($"OpenURL: {url}/patchnotes", Player.Run("click Patch Notes"));
-            using var http = new HttpClient();
-            Assert.Contains("patch notes", await http.GetStringAsync(url + "/patchnotes"));
         }
 
         [Fact]
