@@ -174,7 +174,7 @@ namespace LeastCount.Core
 
         private void DrawRelics(Card? c)
         {
-            CardsDrawnThisRound++;
+            var drawn = ++CardsDrawnThisRound;   // a deferred trigger reads this Draw's count, not the last one's
             if (c == null)
                 return;
 
@@ -182,7 +182,7 @@ namespace LeastCount.Core
             var pockets = RelicCount("relic_deep_pockets");
             Trigger(() =>
             {
-                if (pockets > 0 && CardsDrawnThisRound % 2 == 0)
+                if (pockets > 0 && drawn % 2 == 0)
                 {
                     EarnMoney(pockets);
                     Pulse("relic_deep_pockets");
@@ -205,7 +205,7 @@ namespace LeastCount.Core
             Trigger(() =>
             {
                 // The Gold Digger gilds the fifth Card drawn this Round.
-                if (CardsDrawnThisRound == 5 && c.IsPlain && RelicCount("relic_prospector") > 0)
+                if (drawn == 5 && c.IsPlain && RelicCount("relic_prospector") > 0)
                 {
                     c.Gilded = true;
                     AddLog($"Gold Digger: your 5th Draw, {c}, is Gilded", true);

@@ -446,7 +446,7 @@ namespace LeastCount.Core
                 case JokerEffect.Swap:
                     {
                         var mine = Movable(Hand);
-                        if (mine.Count > 0 && S.Players.Any(p => !p.IsBot))
+                        if (mine.Count > 0 && S.Players.Any(p => p.IsBot && p.Hand.Any(c => !c.IsCurse)))
                             Pending = new SwapChoice { Joker = joker, DrawFrom = after, Cards = mine };
                         else AddLog("  Switcheroo: nothing to trade");
                         break;

@@ -66,6 +66,7 @@ public sealed class Updater : MonoBehaviour
             string dir = Path.Combine(Application.persistentDataPath, "Updates", LatestVersion);
             using (var zip = new ZipArchive(new MemoryStream(req.downloadHandler.data))) zip.ExtractToDirectory(dir, true);
             Debug.Log("[LeastCount] Update " + LatestVersion + " unpacked into " + dir);
+            Set(State.None);   // installed: nothing more on offer
         }
         catch (Exception ex)
         {

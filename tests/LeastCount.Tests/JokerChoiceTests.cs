@@ -28,10 +28,15 @@ namespace LeastCount.Tests
                 if (g.BotStep()?.ReplacePending == true) g.FinishBotStep();
             }
             g.BeginPlayerTurn();
+            return (g, Add(g, id));
+        }
+
+        static Card Add(Game g, string id, int n = 0)
+        {
             var def = Content.FindJoker(id);
-            var card = Card.ForJoker("test_" + id, new Joker { InstanceId = "test_" + id, Def = def, UsesLeft = def.Uses }, 0);
+            var card = Card.ForJoker("test_" + id + n, new Joker { InstanceId = "test_" + id + n, Def = def, UsesLeft = def.Uses }, 0);
             g.Hand.Add(card);
-            return (g, card);
+            return card;
         }
 
         static Card Highest(IEnumerable<Card> cards) => cards.OrderByDescending(c => c.Value).First();
@@ -97,6 +102,34 @@ namespace LeastCount.Tests
             Assert.All(two, c => Assert.Contains(c, g.R.DiscardPile));
             Assert.Equal(count, g.Hand.Count);
             Assert.Equal(money, g.S.Money);
+
+            var one = g.Hand.First(g.IsDiscardable);         // one Card to Discard: Draws one
+            g.Hand.RemoveAll(c => g.IsDiscardable(c) && c != one);
+            count = g.Hand.Count;
+            Assert.True(g.UseJoker(Add(g, "sj_loot", 1), DrawChoice.None));
+            Assert.True(g.ResolvePick(new List<Card> { one }, new List<Card>()));
+            Assert.Equal(count, g.Hand.Count);
+        }
+
+        [Fact]
+        public void GoldDiggerGildsTheFifthCardDrawnAndDeepPocketsPaysForEachTwo()
+        {
+            var (g, joker) = Ready("sj_loot");
+            g.GrantRelic(Content.FindRelic("relic_prospector"));
+            g.GrantRelic(Content.FindRelic("relic_deep_pockets"));
+            int money = g.S.Money;
+            Card fifth = null;
+            for (int i = 0; i < 3; i++)            // each Mix and Mingle Draws 2 in one step
+            {
+                if (i > 0) joker = Add(g, "sj_loot", i);
+                if (i == 2) fifth = g.R.DrawPile[^1];
+                Assert.True(g.UseJoker(joker, DrawChoice.None));
+                var p = Assert.IsType<PickChoice>(g.Pending);
+                Assert.True(g.ResolvePick(p.Cards.OrderByDescending(c => c.Value).Take(2).ToList(), new List<Card>()));
+            }
+            Assert.Equal(6, g.CardsDrawnThisRound);
+            Assert.Same(fifth, Assert.Single(g.Hand, c => c.Gilded));
+            Assert.Equal(money + 3, g.S.Money);
         }
 
         [Fact]

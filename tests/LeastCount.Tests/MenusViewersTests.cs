@@ -90,7 +90,7 @@ namespace LeastCount.Tests
             Boot();
             Click("New Run", 3f);
             Click(AreaOf("DrawPile"), 0.5f);
-            Assert.True(OnScreen("Your Deck"));
+            Assert.True(OnScreen("Your Deck") && OnScreen($"{G.DeckList().Count} Cards in your deck."));
             Assert.Equal(G.DeckList().Count, PlayerLoopHost.Elements().Where(e => e.Name == "Count").Sum(e => int.Parse(e.Text.TrimStart('×'))));
             Click("Close", 0.5f);
             Assert.False(OnScreen("Your Deck"));

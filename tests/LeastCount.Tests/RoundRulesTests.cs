@@ -29,9 +29,10 @@ namespace LeastCount.Tests
         [InlineData("", DrawChoice.DrawPile)]          // nothing selected
         [InlineData("Q♠ 9♥", DrawChoice.DrawPile)]     // two Ranks
         [InlineData("Q♠", DrawChoice.None)]            // a single Card must draw or take
-        public void ADiscardTheRulesRefuseChangesNothing(string names, DrawChoice choice)
+        [InlineData("9♥ 5♦ 2♣", DrawChoice.DrawPile, "relic_straights")]   // three Suits in a row are no straight
+        public void ADiscardTheRulesRefuseChangesNothing(string names, DrawChoice choice, string relic = null)
         {
-            var g = YourTurn(3);
+            var g = YourTurn(3, relic);
             var before = g.Hand.ToList();
             Assert.False(g.PlayerDiscard(Cards(g, names), choice));
             Assert.Equal(before, g.Hand);

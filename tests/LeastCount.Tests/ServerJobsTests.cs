@@ -112,9 +112,10 @@ namespace LeastCount.Tests
 
             File.Move(zip + ".gone", zip);
             Click("Update Failed");
-            RealTimeUntil(() => OnScreen("Installing… (dimmed)"));
-            Assert.True(OnScreen("Installing… (dimmed)"));
-            Assert.True(File.Exists(Path.Combine(DataPath, "Updates", "0.0.5.0", "readme.txt")));
+            string unpacked = Path.Combine(DataPath, "Updates", "0.0.5.0", "readme.txt");
+            RealTimeUntil(() => File.Exists(unpacked));
+            Assert.True(File.Exists(unpacked));
+            Assert.DoesNotContain(PlayerLoopHost.Elements(), e => e.Text.StartsWith("Installing") || e.Text.StartsWith("Update"));   // installed: nothing more on offer
         }
 
         /// <summary>The download is polled frame by frame, so it needs real time to arrive.</summary>

@@ -433,6 +433,7 @@ namespace LeastCount.View
         // A temporary joker leaving the table once its round is done: it lifts and fades away.
         private System.Collections.IEnumerator FadeAway(CardView v)
         {
+            leaving.Add(v);
             v.Selected = false;
             v.Draggable = false;
             v.SetInteractive(false);
@@ -446,6 +447,7 @@ namespace LeastCount.View
                 group.alpha = start * (1f - t);
                 yield return null;
             }
+            leaving.Remove(v);
             if (v != null) Destroy(v.gameObject);
         }
 
@@ -588,11 +590,12 @@ namespace LeastCount.View
             if (from < 0 || game == null) return;
 
             int n = PlayerOrder.Count;
+            int laid = n + game.PhasedCards.Count + game.SetAsideOf(game.R.Players[0]).Count();   // the fan also holds phased and set-aside cards
             int target = from;
             float best = float.MaxValue;
             for (int i = 0; i < n; i++)
             {
-                SlotPose(Seats[0], i, n, out Vector2 pos, out _);
+                SlotPose(Seats[0], i, laid, out Vector2 pos, out _);
                 float d = Mathf.Abs(pos.x - v.DragPosition.x);
                 if (d < best) { best = d; target = i; }
             }

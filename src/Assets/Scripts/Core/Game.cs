@@ -99,7 +99,7 @@ namespace LeastCount.Core
             if (cards.Count < 3 || cards.Any(c => c.IsNaturalJoker || c.IsSpecial)) return false;
             var fixed_ = cards.Where(c => !c.Wild).ToList();
             if (fixed_.Count <= 1) return true;
-            if (Same(fixed_.Select(c => (int)c.Suit).ToList())
+            if (Same(fixed_.Select(c => c.BaseRank == Rank.A ? 14 : (int)c.BaseRank).ToList())   // Ace high
                 || Same(fixed_.Select(c => (int)c.BaseRank).ToList())) return true;
             return false;
             bool Same(List<int> vals)

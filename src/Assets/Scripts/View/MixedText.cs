@@ -33,9 +33,9 @@ namespace LeastCount.View
         static readonly TextGenerator gen = new();
 
         static readonly Dictionary<(bool, bool, int), float> spaceCache = new();
-        static readonly Dictionary<(bool, int), float> lineCache = new();
+        static readonly Dictionary<(bool, bool, int), float> lineCache = new();
 
-        static readonly Dictionary<(bool, int), float> ascentCache = new();
+        static readonly Dictionary<(bool, bool, int), float> ascentCache = new();
 
         public float Width
         {
@@ -278,7 +278,7 @@ namespace LeastCount.View
             {
                 var line = lines[l];
                 // Centred text, and a justified paragraph that fits on one line.
-                var spanWraps = align == Align.Center || (align == Align.Justify && l == 0 && !breaks[0]);
+                var spanWraps = align == Align.Center || (align == Align.Justify && (l == 0 || !breaks[l - 1]) && !breaks[l]);
                 float spanex = 0;
                 var flat = line.SelectMany(w => w.Pieces).ToList();
                 var lineAsc = flat.Count > 0 ? flat.Max(p => Ascent(p.Style)) : Ascent(new Style { Size = size });
@@ -391,7 +391,7 @@ namespace LeastCount.View
         // vertices of an 'x' and the glyph's own minY.
         static float Ascent(Style st)
         {
-            var k = (st.Display, st.Px);
+            var k = (st.Display, st.Italic, st.Px);
             if (ascentCache.TryGetValue(k, out var a)) return a;
             var set = Settings(st);
             set.pivot = new Vector2(0, 1);
@@ -408,7 +408,7 @@ namespace LeastCount.View
         // Preferred height of "Ag", with a little extra so descenders clear.
         static float LineHeight(Style st)
         {
-            var k = (st.Display, st.Px);
+            var k = (st.Display, st.Italic, st.Px);
             if (!lineCache.TryGetValue(k, out var h))
                 lineCache[k] = h = gen.GetPreferredHeight("Ag", Settings(st)) * 1.04f;
             return h;

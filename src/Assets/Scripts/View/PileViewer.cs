@@ -51,7 +51,7 @@ namespace LeastCount.View
         {
             ClearBody();
             title.text = titleText;
-            subtitle.text = "";
+            subtitle.text = sub;
             fx.Open();
             root.transform.SetAsLastSibling();
         }

@@ -50,7 +50,7 @@ namespace LeastCount.View
 		/// </summary>
 		public static void FromBlack(Action swap)
 		{
-			if (inst == null) { swap(); return; }
+			if (inst == null || inst.busy) { swap(); return; }
 			inst.StartCoroutine(inst.Play(swap, false));
 		}
 

@@ -201,10 +201,12 @@ namespace LeastCount.View
 
 		public static void Play(GameObject go)
 		{
-			var s = go.AddComponent<UiSlam>();
+			var s = go.GetComponent<UiSlam>();   // played again: the same slam starts over from its own scale
+			if (s == null) { s = go.AddComponent<UiSlam>(); s.baseScale = go.transform.localScale; }
+			s.t = 0f;
+			s.enabled = true;
 			s.group = go.GetComponent<CanvasGroup>();
 			if (s.group == null) s.group = go.AddComponent<CanvasGroup>();
-			s.baseScale = go.transform.localScale;
 			s.Apply();
 		}
 

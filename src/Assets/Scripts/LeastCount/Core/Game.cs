@@ -92,7 +92,7 @@ namespace LeastCount.Core {
                     var cards = Hand.Where(c => c.IsPlain && c.Value > 0).ToList();
                     if (cards.Count == 0) { AddLog("  Half Price: nothing to gild", important: false); break; }
                     Pick(joker, after, "Half Price", cards, "Worth Half", 1, PickZoneKind.Plain,
-                        (a, _) => { var c = a[0]; Shift(c, Card.DisplayValue(c.Value / 2) - c.Value); AddLog(c + " is now worth " + Card.DisplayValue(c.Value / 2)); },
+                        (a, _) => { var c = a[0]; Shift(c, Card.DisplayValue(c.Value / 2) - c.Value); AddLog(c + " is now worth " + Card.DisplayValue(c.Value)); },
                         "Gild");
                     break;
                 }
@@ -259,7 +259,7 @@ namespace LeastCount.Core {
                     int n = Math.Min(amt, cands.Count);
                     if (n == 0) { AddLog("  Mix and Mingle: nothing to Discard", important: false); break; }
                     Pick(joker, after, "Mix and Mingle", cands, "Discard Pile", n, PickZoneKind.Discard,
-                        (a, _) => { foreach (var c in a) EffectDiscard(c); for (int d = 0; d < amt; d++) DrawFor(You, "effect"); AddLog($"  Mix and Mingle: Drew {amt}"); },
+                        (a, _) => { foreach (var c in a) EffectDiscard(c); for (int d = 0; d < a.Count; d++) DrawFor(You, "effect"); AddLog($"  Mix and Mingle: Drew {a.Count}"); },
                         "Discard");
                     break;
                 }

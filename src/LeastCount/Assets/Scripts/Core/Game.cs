@@ -548,7 +548,7 @@ namespace LeastCount.Core
             // Overheal decays: max-health ÷ 12 (ceiling) per Round.
             if (S.Overheal > 0)
             {
-                int decay = (int)Math.Ceiling(S.PlayerMaxHp / 4 / 3.0);
+                int decay = (int)Math.Ceiling(S.PlayerMaxHp / 12.0);
                 S.Overheal = Math.Max(0, S.Overheal - decay);
             }
             Emit(new GameEvent { Type = EventType.RoundEnd, PlayerWon = playerWon });
