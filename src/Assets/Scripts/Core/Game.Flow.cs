@@ -61,7 +61,7 @@ namespace LeastCount.Core
         private int wellspringThisRound;
         private bool lampLit;
         public const int BaseRelicSlots = 5;
-        // Rarity odds in percent, [Common, Uncommon], the rest Rare: plain values, the first commit holds none.
+        // Rarity odds in percent, [Common, Uncommon], the rest Rare: plain values.
         private static readonly int[] UsualOdds = { 60, 30 };
         private static readonly int[] RarerOdds = { 30, 45 };
         private const double CainHealChance = 0.5;
@@ -105,7 +105,7 @@ namespace LeastCount.Core
         private int currentRaise;
         private static readonly int[] NoRanks;
         public const int LeechedShift = 5;
-        // Suit tie-break order: the Suit enum's own, as the first commit names none.
+        // Suit tie-break order: the Suit enum's own.
         private static readonly Suit[] EndSuitOrder = AllSuits;
         public bool AutoCling;
 
@@ -166,7 +166,7 @@ namespace LeastCount.Core
         private bool silverPay;
         private int marbleUses;
         private int kingsAtShow;
-        // What Copycat may copy: every shop relic but another Copycat, as the first commit lists none.
+        // What Copycat may copy: every shop relic but another Copycat.
         private static readonly HashSet<string> Copyable = new HashSet<string>(Content.ShopRelics.Select(r => r.Id).Where(id => id != "relic_copycat"));
         public Func<Game, bool>? AutoSilverTongue;
         private int telIndex;
