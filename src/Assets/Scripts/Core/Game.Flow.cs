@@ -656,7 +656,7 @@ namespace LeastCount.Core
 
         private bool Drinking(DrinkKind k) => RoundDrink != null && RoundDrink.Kind == k && S.Phase == Phase.Round;
 
-        private int BaseLimitNow => Drinking(DrinkKind.Absinthe) ? MinDeckRanks : 5;
+        private int BaseLimitNow => Drinking(DrinkKind.Absinthe) ? MinDeckRanks : BaseShowThreshold;
 
         public int ShowThreshold => Math.Max(1, BaseLimitNow
             + ActiveRelics.Sum(r => r.Mods.ShowThresholdBonus)
@@ -684,7 +684,7 @@ namespace LeastCount.Core
                 var total = 0;
                 foreach (var t in S.Relics.SelectMany(r => r.Triggers))
                 {
-                    if (t.Event == EventType.DamageTaken && t.Phase == default)
+                    if (t.Event == EventType.DamageTaken && t.Phase == TriggerPhase.Modify)
                         total += Math.Abs(t.Execute(new GameEvent { Type = EventType.DamageTaken }, this).ModifyDamage);
                 }
                 return total;

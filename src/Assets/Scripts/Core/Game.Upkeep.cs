@@ -106,7 +106,7 @@ namespace LeastCount.Core
                     Pulse("relic_cockaigne");
                 }
                 bool worse = RelicCount("relic_misers_scales") > 0;
-                Shift(l, worse ? -7 : -5);
+                Shift(l, worse ? -7 : -LeechedShift);
                 if (worse) Pulse("relic_misers_scales");
                 if (HasRelic("relic_dragons_gullet") && EffectiveValue(l) == 5 && IsDiscardable(l))
                 {

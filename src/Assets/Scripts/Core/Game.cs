@@ -557,7 +557,7 @@ namespace LeastCount.Core
                 Hand.Add(card);
                 bool awake = AlarmWakes(joker);
                 if (!awake)
-                    sleeping[card.Id] = playerTurnsThisRound + (joker.Def.Sleep ?? 1) + PressureSleep;
+                    sleeping[card.Id] = playerTurnsThisRound + (joker.Def.Sleep ?? AutoDrawSleep) + PressureSleep;
                 AddLog(string.Format("Drew {0} (worth {1:+0;-0;0}){2}", joker.Name, joker.Def.Value, awake ? "" : " [sleeping]"));
             }
             jokersUsedThisTurn = 0;

@@ -18,7 +18,7 @@ namespace LeastCount.Core
             {
                 switch (Kind)
                 {
-                    case default(RiderKind): return "At the End of your Turn, every Enemy takes " + Amount;
+                    case RiderKind.EndDamage: return "At the End of your Turn, every Enemy takes " + Amount;
                     case RiderKind.ClungMoney: return "Clung: Earn $" + Amount;
                     case RiderKind.ClungDiscardHighest: return "Clung: Then Discard your highest Card. This loses Clinging";
                     case RiderKind.ClungManifest: return "Clung: Manifest a Card first";
