@@ -99,10 +99,10 @@ namespace LeastCount.Core
             if (cards.Count < 3 || cards.Any(c => c.IsNaturalJoker || c.IsSpecial)) return false;
             var fixed_ = cards.Where(c => !c.Wild).ToList();
             if (fixed_.Count <= 1) return true;
-            if (Same(fixed_.Select(c => c.BaseRank == Rank.A ? 14 : (int)c.BaseRank).ToList())   // Ace high
-                || Same(fixed_.Select(c => (int)c.BaseRank).ToList())) return true;
+            if (FitsRun(fixed_.Select(c => c.BaseRank == Rank.A ? 14 : (int)c.BaseRank).ToList())   // Ace high
+                || FitsRun(fixed_.Select(c => (int)c.BaseRank).ToList())) return true;
             return false;
-            bool Same(List<int> vals)
+            bool FitsRun(List<int> vals)
             {
                 if (vals.Distinct().Count() != vals.Count) return false;
                 int lo = vals.Min();
@@ -414,29 +414,29 @@ namespace LeastCount.Core
         }
 
         /// <summary>Runs each active curse's Turn upkeep; true when the Turn is skipped.</summary>
-        bool TurnCurses(int k)
+        bool TurnCurses(int turn)
         {
             bool skipped = false;
             foreach (var kind in S.Debuffs.Select(d => d.Def.Kind).Distinct().ToList())
-                skipped |= CurseUpkeep(kind, k);
+                skipped |= CurseUpkeep(kind, turn);
             return skipped;
         }
 
-        bool CurseUpkeep(CurseKind kind, int k)
+        bool CurseUpkeep(CurseKind kind, int turn)
         {
-            if (kind == CurseKind.Burn && k % 3 == 0)
+            if (kind == CurseKind.Burn && turn % 3 == 0)
             {
                 for (int i = 0; i < 2 * CurseCount(CurseKind.Burn); i++) Hand.Add(CurseCardFor(CurseCard.Burn));
                 PulseCurse(CurseKind.Burn);
             }
             if (kind == CurseKind.Volatile) VolatileCurse();
-            if (kind == CurseKind.LoadedDeck && k % 3 == 0)
+            if (kind == CurseKind.LoadedDeck && turn % 3 == 0)
             {
                 foreach (var bot in S.Players.Where(p => p.IsBot)) bot.Hand.Add(CurseCardFor(CurseCard.MinusOne));
                 AddLog("Loaded Deck: every Enemy is dealt a −1", true);
                 PulseCurse(CurseKind.LoadedDeck);
             }
-            if (kind == CurseKind.HandMeDown && k % 2 == 0)
+            if (kind == CurseKind.HandMeDown && turn % 2 == 0)
             {
                 var givers = S.Players.Where(p => p.IsBot && p.Hand.Any(c => !c.IsCurse)).ToList();
                 if (givers.Count > 0)
@@ -450,13 +450,13 @@ namespace LeastCount.Core
                     PulseCurse(CurseKind.HandMeDown);
                 }
             }
-            if (kind == CurseKind.Enthralled && k % 3 == 0)
+            if (kind == CurseKind.Enthralled && turn % 3 == 0)
             {
                 Hand.Add(CurseCardFor(CurseCard.Enthralled));
                 AddLog("Siren Song: a Siren, Enthralled — Discard it next", true);
                 PulseCurse(CurseKind.Enthralled);
             }
-            if (kind == CurseKind.Snip && k % 3 == 0)
+            if (kind == CurseKind.Snip && turn % 3 == 0)
             {
                 AddLog("Snip: your Turn is skipped", true);
                 PulseCurse(CurseKind.Snip);
