@@ -119,9 +119,9 @@ namespace LeastCount.Core
         }
 
         /// <summary>Buffet's choice: the kept Card is Drawn, the other goes to the bottom of the Draw pile.</summary>
-        private sealed partial class ex
+        private sealed partial class BuffetDraw
         {
-            internal void bia(Card keep)
+            internal void Keep(Card keep)
             {
                 var game = resolution.game;
                 game.R.DrawPile.InsertRange(0, top.Where(c => c != keep));
@@ -132,7 +132,7 @@ namespace LeastCount.Core
                 if (resolution.lessThanPrinted > 0) game.Palimpsest(drawn, resolution.lessThanPrinted);
             }
 
-            internal void bib(List<Card> picked) => bia(picked != null && picked.Count > 0 ? picked[0] : top.OrderBy(x => x.Value).First());
+            internal void KeepPicked(List<Card> picked) => Keep(picked != null && picked.Count > 0 ? picked[0] : top.OrderBy(x => x.Value).First());
         }
         // Torn Receipt: the drawn Card is worth that much less.
         private void Palimpsest(Card drawn, int less)

@@ -112,16 +112,16 @@ namespace LeastCount.Core
                 }
                 else if (game.HasRelic("relic_buffet") && game.GlutCount >= 5 && game.R.DrawPile.Count >= 2)
                 {
-                    ex buffet = new ex();
+                    BuffetDraw buffet = new BuffetDraw();
                     buffet.resolution = this;
                     buffet.top = game.PopDraw(2);
                     if (!game.IsPlayerTurn)
                     {
-                        buffet.bia(buffet.top.OrderBy(x => x.Value).First());
+                        buffet.Keep(buffet.top.OrderBy(x => x.Value).First());
                     }
                     else
                     {
-                        PickChoice pick = game.RulePick("Buffet", "Keep 1; the other goes to the bottom of the Draw pile", buffet.top, "Keep", 1, PickZoneKind.Plain, buffet.bib, "Keep", null, -1);
+                        PickChoice pick = game.RulePick("Buffet", "Keep 1; the other goes to the bottom of the Draw pile", buffet.top, "Keep", 1, PickZoneKind.Plain, buffet.KeepPicked, "Keep", null, -1);
                         pick.SourceText = "Top Of The Draw Pile";
                         pick.AiPrefersHigh = false;
                     }
@@ -290,7 +290,7 @@ namespace LeastCount.Core
         /// <summary>
         /// The two cards Buffet lifts off the Draw pile, of which one is kept.
         /// </summary>
-        private sealed partial class ex
+        private sealed partial class BuffetDraw
         {
             public List<Card> top;
             public DiscardResolution resolution;
