@@ -13,7 +13,7 @@ namespace LeastCount.Core
         public static readonly JokerDef Bolster = new JokerDef { Id = "sj_bolster", Name = "Bolster", Description = "Your highest Card gains Shifted -2", Effect = JokerEffect.Bolster, Rarity = Rarity.Common, Amount = 2, Value = 0 };
         public static readonly JokerDef ScryShelved = new JokerDef { Id = "sj_scry", Name = "Scry", Description = "Look at the top 5 of the Draw pile and set the next Draw for you and each Enemy", Effect = JokerEffect.Scry, Rarity = Rarity.Uncommon, Amount = 5, Value = 0 };
 
-        public static readonly List<JokerDef> ShopJokers = WithPass12(new()
+        public static readonly List<JokerDef> ShopJokers = WithFlippedJokers(new()
         {
             J("sj_spite", "Cold Shoulder", "Each Enemy takes 3 damage", Rarity.Common, JokerEffect.DamageBots, 3, 0),
             J("sj_tempt", "Free Refill", "Lowest-sum player Draws 2", Rarity.Common, JokerEffect.LowestSumDraws, 2, 0),
@@ -64,10 +64,10 @@ namespace LeastCount.Core
             J("sj_lucky_six", "Lucky Six", "Roll a die: On a 6, gain $6 and Heal 6; otherwise gain $1", Rarity.Common, JokerEffect.LuckySix, 6, 0),
         });
 
-        static List<JokerDef> WithPass12(List<JokerDef> list)
+        static List<JokerDef> WithFlippedJokers(List<JokerDef> list)
         {
             list.RemoveAll(j => j.Id == "sj_bolster" || j.Id == "sj_scry");
-            list.AddRange(Pass12Content.Jokers());
+            list.AddRange(FlippedJokersAndRelics.Jokers());
             foreach (var j in list)
                 if (JokerPriceSteps.TryGetValue(j.Id, out var step)) j.PriceStep = step;
             return list;
@@ -221,7 +221,7 @@ namespace LeastCount.Core
             list.Add(new RelicDef { Id = "relic_lodestone", Name = "Paperweight", Description = "At the Start of each Round, a Fleeting, Negative copy of a random 4 from your deck joins your Hand. Whenever you Draw a Card, it gains Shifted -1", Rarity = Rarity.Rare });
             list.Add(new RelicDef { Id = "relic_vow_of_patience", Name = "Waiting Game", Description = "Whenever you Discard a single Card when you could have Multi-Discarded, each Enemy takes 7 damage", Rarity = Rarity.Uncommon });
             list.Add(new RelicDef { Id = "relic_shoot_the_moon", Name = "Shoot the Moon", Description = "Call Show at a Total of 0: Enemies take double Show damage", Rarity = Rarity.Uncommon });
-            list.AddRange(Pass12Content.Relics());
+            list.AddRange(FlippedJokersAndRelics.Relics());
             return list;
         }
 

@@ -5,7 +5,7 @@ namespace LeastCount.Core
 {
     // Joker raise ranges follow the app convention: Raise 2 -> "1-2" =
     // RaiseMin/RaiseMax; a single raise value fills both.
-    public static class Pass12Content
+    public static class FlippedJokersAndRelics
     {
         static JokerDef J(string id, string name, Rarity r, string desc,
                           int raiseMin = 0, int raiseMax = 0, bool required = false,
