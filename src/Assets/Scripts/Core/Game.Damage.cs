@@ -154,8 +154,8 @@ namespace LeastCount.Core
             }
             if (e.Type == EventType.Draw && e.Player != null)
             {
-                if (e.Player.IsBot) Pass12OnBotDraw(e.Player);
-                else Pass12OnDraw(e.Card);
+                if (e.Player.IsBot) AfterBotDraw(e.Player);
+                else AfterYourDraw(e.Card);
             }
         }
 

@@ -697,7 +697,7 @@ namespace LeastCount.Core
         {
             if (c == null)
                 return 0;
-            var value = Pass12Value(c, false);
+            var value = PerPaleGorgedValue(c, false);
             if (c.IsPlain)
                 value += PettinessPerCard;
             return value;
@@ -712,7 +712,7 @@ namespace LeastCount.Core
 
         private int Reduced(int total) => total - Math.Min(TotalReduction, Math.Max(0, total));
 
-        public int EffectiveLow(Card? c) => c != null ? Pass12Value(c, true) + (c.IsPlain ? PettinessPerCard : 0) : 0;
+        public int EffectiveLow(Card? c) => c != null ? PerPaleGorgedValue(c, true) + (c.IsPlain ? PettinessPerCard : 0) : 0;
 
         public int PlayerCallSum() => Math.Max(0, Reduced(Hand.Sum(c => EffectiveLow(c))));
     }

@@ -11,7 +11,7 @@ namespace LeastCount.Core
 
         private void Devour(Card eater, Card eaten) => DevourCard(eater, eaten, "Second Helping");
 
-        private void ResetPass12Round()
+        private void ResetFlippedRoundState()
         {
             ClearSteps();
             glutSeen = plainSeen = -1;
@@ -20,9 +20,9 @@ namespace LeastCount.Core
             wagerBank = 0; insured = false; oathThisRound = 0; cuppingHeal = 0;
             purses.Clear(); tapped.Clear(); clingChoice.Clear(); interdicted.Clear();
             limitUses.Clear(); confirmedThisRound.Clear(); Traps.Clear();
-            ResetPass12Turn();
+            ResetFlippedTurnState();
         }
-        private void ResetPass12Turn()
+        private void ResetFlippedTurnState()
         {
             clingsThisTurn = 0;
             ivyMaskTurn = goldVeinTurn = proxyTurn = matchedThisTurn = shaleTurn = indulgenceTurn = false;
@@ -98,7 +98,7 @@ namespace LeastCount.Core
         }
 
         // === a Card's low or high value with Per Pale (Clinging) and Gorged (Fed) applied ==========
-        private int Pass12Value(Card c, bool low)
+        private int PerPaleGorgedValue(Card c, bool low)
         {
             if (c == null) return 0;
             int baseV = low ? c.LowValue : c.Value;
@@ -111,7 +111,7 @@ namespace LeastCount.Core
             return (c.Negative || per > 0) ? shifted : Math.Max(0, shifted);
         }
         // A Card's middle value with Per Pale and Gorged applied, without its Split.
-        private int Pass12Mid(Card c)
+        private int PerPaleGorgedMid(Card c)
         {
             if (c == null || !c.IsPlain) return c?.MidValue ?? 0;
             int per = c.Clinging ? RelicCount("relic_per_pale") : 0;
@@ -122,7 +122,7 @@ namespace LeastCount.Core
         }
 
         // How far Per Pale and Gorged move the Hand's total, low (caller) or high.
-        private int Pass12ShowDelta(bool caller) => Hand.Sum(c => Pass12Value(c, caller) - (caller ? c.LowValue : c.Value));
+        private int PerPaleGorgedShowDelta(bool caller) => Hand.Sum(c => PerPaleGorgedValue(c, caller) - (caller ? c.LowValue : c.Value));
         public bool IsGilded(Card c) => c != null && c.Gilded;
 
         // === Keywords a plain Card in Hand borrows from Relics ======================================

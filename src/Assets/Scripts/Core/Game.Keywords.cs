@@ -383,7 +383,7 @@ namespace LeastCount.Core
                 return;
             Flash("Devour");
             PulseCard(eater);
-            int eatenValue = Pass12Mid(eaten);
+            int eatenValue = PerPaleGorgedMid(eaten);
             eater.ValueShift += eatenValue;
             eater.Split += eaten.Split;
             if (eaten.Negative || eatenValue < 0)
@@ -602,7 +602,7 @@ namespace LeastCount.Core
             };
         }
 
-        private void Pass12OnDraw(Card c)
+        private void AfterYourDraw(Card c)
         {
             int total = Hand.Where(x => !ReferenceEquals(x, c)).Sum(x => x.RiderTotal(RiderKind.DrawDamage));
             if (total > 0)
@@ -613,7 +613,7 @@ namespace LeastCount.Core
             CheckHandSize();
         }
 
-        private void Pass12OnBotDraw(Player bot)
+        private void AfterBotDraw(Player bot)
         {
             if (bot == null || !interdicted.TryGetValue(bot.Id, out int i) || i <= 0)
                 return;

@@ -173,7 +173,7 @@ namespace LeastCount.Core
 
         // ——— Mixed Grill combos: a single multi-Discard the Rules refuse ———
 
-        private bool Pass12DiscardAllowed(IReadOnlyList<Card> cards)
+        private bool JokerAllowsDiscard(IReadOnlyList<Card> cards)
         {
             if (cards.Any(c => c.IsSpecial || c.IsCurse)) return false;
             if (mixedGrill > 0 && cards.Count >= 2 && cards.Count <= mixedGrill) return true;

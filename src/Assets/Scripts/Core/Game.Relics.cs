@@ -471,7 +471,7 @@ namespace LeastCount.Core
                 int own = res.Scores.First(x => x.Item1 == 0).Item2;
                 ShowDelta(0, -Math.Min(TotalReduction, Math.Max(0, own)));
             }
-            int tripled = Pass12ShowDelta(R.ShowCaller == 0);
+            int tripled = PerPaleGorgedShowDelta(R.ShowCaller == 0);
             if (tripled != 0) ShowDelta(0, tripled);
             int petty = PettinessPerCard * Hand.Count(c => c.IsPlain);
             if (petty > 0) { ShowDelta(0, petty); PulseCurse(CurseKind.Pettiness); }

@@ -114,7 +114,7 @@ namespace LeastCount.Core
         {
             if (cards.Count == 0 || cards.Any(c => c.IsSpecial)) return false;
             if (IsFifteen(cards) || IsFlush(cards)) return true;
-            if (Pass12DiscardAllowed(cards)) return true;
+            if (JokerAllowsDiscard(cards)) return true;
             var fixedRanks = FixedRanks(cards).ToList();
             if (fixedRanks.Count == 0) return true; // only wild cards
             if (cards.Any(c => c.Wild) && fixedRanks.Any(r => IsGateRank(r))) return false;
@@ -308,7 +308,7 @@ namespace LeastCount.Core
             hazed.Clear();
             ResetRelicRoundState();
             bool hadConfirmed = confirmedThisRound.Count > 0;
-            ResetPass12Round();
+            ResetFlippedRoundState();
             if (hadConfirmed) RebuildPipeline();
             DealRoundCurses();
             RoundStartKeywords();
@@ -535,7 +535,7 @@ namespace LeastCount.Core
             PlayerDrawsThisTurn = 0;
             discardedThisTurn = 0;
             TurnActed = false;
-            ResetPass12Turn();
+            ResetFlippedTurnState();
             glutAtTurnStart = GlutCount;
             playerTurnsThisRound++;
             bool jokerDue = AdvanceJokerRing(playerTurnsThisRound == 1, pileIndex < roundPile.Count);
