@@ -6,7 +6,7 @@ namespace LeastCount.Core
 {
     public sealed partial class Game
     {
-        // === Pass 12: per-Round and per-Turn state ==================================================
+        // === per-Round and per-Turn state ==================================================
         public int ReplacedThisRound { get; private set; }
 
         private void Devour(Card eater, Card eaten) => DevourCard(eater, eaten, "Second Helping");
