@@ -488,14 +488,14 @@ namespace LeastCount.Core
         {
             Act("Switcheroo: " + CardList(card));
             if (!(Pending is SwapChoice sw) || !sw.Cards.Contains(card) || !Hand.Contains(card)) return false;
-            var lows = S.Players.Where(p => p.IsBot && p.Hand.Any(c => !c.IsCurse)).ToList();   // Curses are untradeable
+            var enemies = S.Players.Where(p => p.IsBot && p.Hand.Any(c => !c.IsCurse)).ToList();   // Curses are untradeable
             Pending = null;
-            if (lows.Count > 0)
+            if (enemies.Count > 0)
             {
-                var low = Rng.Pick(lows);
-                var take = Rng.Pick(low.Hand.Where(c => !c.IsCurse).ToList());
-                GiveCard(card, Hand, low); GiveCard(take, low.Hand, You);
-                AddLog($"Switcheroo: your {card} for {low.Name}'s {take}", true);
+                var enemy = Rng.Pick(enemies);
+                var take = Rng.Pick(enemy.Hand.Where(c => !c.IsCurse).ToList());
+                GiveCard(card, Hand, enemy); GiveCard(take, enemy.Hand, You);
+                AddLog($"Switcheroo: your {card} for {enemy.Name}'s {take}", true);
             }
             Entry(() => FinishJoker(sw.DrawFrom));
             return true;

@@ -280,7 +280,7 @@ namespace LeastCount.Core
             wanted = from + 1;
             int want = HasRelic("relic_loose_rock") ? 2 : 1;
             bool sweep = HasRelic("relic_glacier");
-            int eight = 0;
+            int ranksTaken = 0;
             foreach (int r in sameSuit ? Enumerable.Range(1, 13).Reverse() : Enumerable.Range(from + 1, Math.Max(0, 13 - from)))
             {
                 int rank = r;
@@ -289,7 +289,7 @@ namespace LeastCount.Core
                 if (sweep) // Glacier: every match on each rank reached
                 {
                     taken.AddRange(cur);
-                    if (++eight >= want) break;
+                    if (++ranksTaken >= want) break;
                     continue;
                 }
                 int more = want - taken.Count;

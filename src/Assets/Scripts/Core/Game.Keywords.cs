@@ -438,10 +438,10 @@ namespace LeastCount.Core
             int[] targets = { myV + 1, myV }; // your value plus one, then your exact value
             for (int i = 0; i < targets.Length; i++)
             {
-                int vv = targets[i];
-                if (vv < 0 || vv > 13)
+                int target = targets[i];
+                if (target < 0 || target > 13)
                     continue; // can't go past 13.
-                eaten = others.Where(c => vv == 0 ? c.Rank == Rank.Zero : CountsAs(c, (Rank)vv))
+                eaten = others.Where(c => target == 0 ? c.Rank == Rank.Zero : CountsAs(c, (Rank)target))
                     .OrderByDescending(EffectiveValue).ThenByDescending(TieRank).ThenBy(TieSuit).FirstOrDefault();
                 if (eaten != null)
                     break;
@@ -629,10 +629,10 @@ namespace LeastCount.Core
             c.Clung++;
             clingsThisRound++;
             clingsThisTurn++;
-            int hum = RelicCount("relic_per_pale");
-            if (hum > 0)
+            int perPale = RelicCount("relic_per_pale");
+            if (perPale > 0)
             {
-                c.Split += 3 * hum;
+                c.Split += 3 * perPale;
                 Pulse("relic_per_pale");
             }
             Card leeched = null;
