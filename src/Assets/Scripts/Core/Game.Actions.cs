@@ -119,9 +119,9 @@ namespace LeastCount.Core
         }
 
         /// <summary>Buffet's choice: the kept Card is Drawn, the other goes to the bottom of the Draw pile.</summary>
-        private sealed partial class ex
+        private sealed partial class BuffetDraw
         {
-            internal void bia(Card keep)
+            internal void Keep(Card keep)
             {
                 var game = resolution.game;
                 game.R.DrawPile.InsertRange(0, top.Where(c => c != keep));
@@ -132,7 +132,7 @@ namespace LeastCount.Core
                 if (resolution.lessThanPrinted > 0) game.Palimpsest(drawn, resolution.lessThanPrinted);
             }
 
-            internal void bib(List<Card> picked) => bia(picked != null && picked.Count > 0 ? picked[0] : top.OrderBy(x => x.Value).First());
+            internal void KeepPicked(List<Card> picked) => Keep(picked != null && picked.Count > 0 ? picked[0] : top.OrderBy(x => x.Value).First());
         }
         // Torn Receipt: the drawn Card is worth that much less.
         private void Palimpsest(Card drawn, int less)
@@ -488,14 +488,14 @@ namespace LeastCount.Core
         {
             Act("Switcheroo: " + CardList(card));
             if (!(Pending is SwapChoice sw) || !sw.Cards.Contains(card) || !Hand.Contains(card)) return false;
-            var lows = S.Players.Where(p => p.IsBot && p.Hand.Any(c => !c.IsCurse)).ToList();   // Curses are untradeable
+            var enemies = S.Players.Where(p => p.IsBot && p.Hand.Any(c => !c.IsCurse)).ToList();   // Curses are untradeable
             Pending = null;
-            if (lows.Count > 0)
+            if (enemies.Count > 0)
             {
-                var low = Rng.Pick(lows);
-                var take = Rng.Pick(low.Hand.Where(c => !c.IsCurse).ToList());
-                GiveCard(card, Hand, low); GiveCard(take, low.Hand, You);
-                AddLog($"Switcheroo: your {card} for {low.Name}'s {take}", true);
+                var enemy = Rng.Pick(enemies);
+                var take = Rng.Pick(enemy.Hand.Where(c => !c.IsCurse).ToList());
+                GiveCard(card, Hand, enemy); GiveCard(take, enemy.Hand, You);
+                AddLog($"Switcheroo: your {card} for {enemy.Name}'s {take}", true);
             }
             Entry(() => FinishJoker(sw.DrawFrom));
             return true;
