@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace LeastCount.Core
 {
-    #region Core.Game.Shop
     public sealed partial class Game
     {
         /// <summary>
@@ -152,9 +151,7 @@ namespace LeastCount.Core
                     yield return new Trigger { Id = $"{t.Id}#copy{i}", Phase = t.Phase, Event = t.Event, Condition = t.Condition, Execute = t.Execute, OncePer = t.OncePer };
             }
         }
-        #endregion
 
-        #region Game.Core.Relics
         /// <summary>
         /// Whether the Relics may be reordered: in the Shop, or on the player's turn with nothing pending.
         /// </summary>
@@ -204,9 +201,7 @@ namespace LeastCount.Core
         }
 
         public int DrinkCapacity => 3 + (HasRelic("relic_hip_flask") ? 1 : 0);
-        #endregion
 
-        #region Game.Core.Relics
         private static bool IsRed(Suit s) => s == Suit.Hearts || s == Suit.Diamonds;
 
         /// <returns>
@@ -220,17 +215,12 @@ namespace LeastCount.Core
         /// Flush: at least three plain Cards, all counting as the first Card's Suit.
         /// </summary>
         private bool IsFlush(IReadOnlyList<Card> cards) => HasRelic("relic_flush") && cards.Count >= 3 && cards.All(c => c.IsPlain) && cards.All(c => SuitCounts(c.Suit, cards[0].Suit));
-        #endregion
 
-        #region Game.Core.Relics
         /// <summary>
         /// Fifteen-Two: at least two plain Cards or natural Jokers whose values add up to 15.
         /// </summary>
         private bool IsFifteen(IReadOnlyList<Card> cards) => HasRelic("relic_fifteen_two") && cards.Count >= 2 && cards.All(c => c.IsPlain || c.IsNaturalJoker) && cards.Sum(c => c.Value) == 15;
 
-        #endregion
-
-        #region Game.Core.Relics
         private bool AdvanceJokerRing(bool firstTurn, bool canDraw)
         {
             if (!firstTurn) jokerRing = Math.Min(JokerInterval, jokerRing + 1);
@@ -350,9 +340,7 @@ namespace LeastCount.Core
             };
             return true;
         }
-        #endregion
 
-        #region Game.Core.Rules
         // ------------------------------------------------------------------
         // Vulture (relic_vulture): the Bot with the least HP is dealt an
         // extra Card per copy.
@@ -425,9 +413,7 @@ namespace LeastCount.Core
             ResolveRound();
             return true;
         }
-        #endregion
 
-        #region Game.Core.Rules
         /// <summary>
         /// Scores the Show, then asks Silver Tongue (if held) before the Round is resolved.
         /// </summary>
@@ -523,9 +509,7 @@ namespace LeastCount.Core
             int runnerUp = losers.Min(x => x.Item2);
             return losers.Any(x => x.Item1 == id && x.Item2 == runnerUp);
         }
-        #endregion
 
-        #region Game.Core
         // ------------------------------------------------------------------
         // Confessional + Shakedown (rule): the show resolution.
         // ------------------------------------------------------------------
@@ -556,9 +540,7 @@ namespace LeastCount.Core
             // Shakedown: one Ante per copy.
             return (recoverable, RelicCount("relic_shakedown") * Ante * double_);
         }
-        #endregion
 
-        #region Game.Core.Relics
         // ------------------------------------------------------------------
         // Nest Egg (rule): three won Shows, then it hatches into a random
         // Rare Relic not already held, in its own slot.
@@ -595,10 +577,7 @@ namespace LeastCount.Core
             AddLog("The Usual: " + Card.RankLabel(r) + "s", important: true);
             return true;
         }
-        #endregion
 
-        #region Game.Core.Session
         public bool CanSave => !IsTutorial && (S.Phase == Phase.Results || S.Phase == Phase.Shop);
-        #endregion
     }
 }
