@@ -39,11 +39,11 @@ namespace LeastCount.Core
 
         public int ExchangesThisRound { get; private set; }
 
-        public int ExchangesLeft => !PressureOn("pressure_gate_cap") ? int.MaxValue : Math.Max(0, 5 - ExchangesThisRound);
+        public int ExchangesLeft => !PressureOn("pressure_gate_cap") ? int.MaxValue : Math.Max(0, GateCapPerRound - ExchangesThisRound);
 
         private int PressureSleep => PressureOn("pressure_heavy_eyes") ? 1 : 0;
 
-        private bool TooEarlyToShow => PressureOn("pressure_late_show") && R != null && R.TurnNumber < 4;
+        private bool TooEarlyToShow => PressureOn("pressure_late_show") && R != null && R.TurnNumber < LateShowTurn;
 
         private void BloodTax(int count)
         {
@@ -200,7 +200,7 @@ namespace LeastCount.Core
             }
         }
 
-        public int DrinkCapacity => 3 + (HasRelic("relic_hip_flask") ? 1 : 0);
+        public int DrinkCapacity => Drinks.Capacity + (HasRelic("relic_hip_flask") ? 1 : 0);
 
         private static bool IsRed(Suit s) => s == Suit.Hearts || s == Suit.Diamonds;
 
@@ -520,7 +520,7 @@ namespace LeastCount.Core
             bool winner = res.Winners.Contains(id), spared = Spared(id);
             if (winner || spared) return (0, 0);
             int double_ = ShowDrink?.Kind == DrinkKind.Whiskey ? 2 : 1;
-            int caller = ShowDrink?.Kind == DrinkKind.HolyWater ? 50 : 25;
+            int caller = ShowDrink?.Kind == DrinkKind.HolyWater ? 50 : Rules.WrongShowPenalty;
             int worst = res.Scores.Min(x => x.Item2);
             int best = res.Scores.Max(x => x.Item2);
             // Close Call: within 7 of the lowest count costs no HP.

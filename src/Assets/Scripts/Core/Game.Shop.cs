@@ -17,7 +17,7 @@ namespace LeastCount.Core
         } + d.PriceStep;
 
         /// Relic slots: 5, +1 once four Patrons have been toppled.
-        public int RelicSlots => 5 + (S.ToppledEver.Count >= 4 ? 1 : 0);
+        public int RelicSlots => BaseRelicSlots + (S.ToppledEver.Count >= 4 ? 1 : 0);
         public bool DrinkHolderFull => S.Drinks.Count >= DrinkCapacity;
 
         // -- The Patrons' tables --------------------------------------------
@@ -219,7 +219,7 @@ namespace LeastCount.Core
             if (why != null) return why;
             if (w.Kind != WareKind.Joker) return "Not a Joker";
             if (S.JokerPile.Count == 0) return "No Jokers in your pile";
-            if (S.Money < PriceOf(t, w).Money + 2) return "Not enough money"; // the chip fee
+            if (S.Money < PriceOf(t, w).Money + JokerReplaceFee) return "Not enough money"; // the chip fee
             return null;
         }
 
@@ -236,7 +236,7 @@ namespace LeastCount.Core
             if (replace != null && (WhyNotReplace(table, w) != null || !S.JokerPile.Contains(replace))) return false;
             var price = PriceOf(table, w);
             var seller = BotAt(table);
-            int fee = replace != null ? 2 : 0;
+            int fee = replace != null ? JokerReplaceFee : 0;
             SpendInLounge(price.Money + fee);
             S.PlayerHp -= price.Hp;
             if (price.Free) table.Loot = false; // the looted table's one freebie, spent
@@ -300,7 +300,7 @@ namespace LeastCount.Core
             if (S.JokerPile.Count > 0) pool.Add(DeckChangeKind.Retire);
             var drinks = Drinks.All.ToList();
             var offers = new List<HouseOffer>();
-            for (int i = 0; i < 3 && (pool.Count > 0 || drinks.Count > 0); i++)
+            for (int i = 0; i < HouseOfferCount && (pool.Count > 0 || drinks.Count > 0); i++)
             {
                 if (drinks.Count > 0 && (pool.Count == 0 || Rng.Next() < 0.5))
                 {
@@ -512,7 +512,7 @@ namespace LeastCount.Core
             if (quietHour > 0) return int.MinValue;
             if (Drinking(DrinkKind.BlackCoffee) && R.TurnNumber < 8) return int.MinValue;
             if (Drinking(DrinkKind.Absinthe)) return 10;
-            return 5;
+            return BotShowThreshold;
         }
 
         /// HOOK: adjusts the damage a Bot takes.
