@@ -422,8 +422,8 @@ namespace LeastCount.Core
             PrepareShow();
             if (HasRelic("relic_silver_tongue") && !HpLocked && S.Money > 0)
             {
-                int na = R.Result.Scores.FindIndex(x => x.Item1 == 0);
-                var loss = ShowLoss(0, R.Result.Scores[na].Item2);
+                int own = R.Result.Scores.FindIndex(x => x.Item1 == 0);
+                var loss = ShowLoss(0, R.Result.Scores[own].Item2);
                 if (loss.hp + loss.money > 0)
                 {
                     SilverTongueLoss = loss.hp + loss.money;
@@ -521,14 +521,14 @@ namespace LeastCount.Core
             if (winner || spared) return (0, 0);
             int double_ = ShowDrink?.Kind == DrinkKind.Whiskey ? 2 : 1;
             int caller = ShowDrink?.Kind == DrinkKind.HolyWater ? 50 : Rules.WrongShowPenalty;
-            int worst = res.Scores.Min(x => x.Item2);
-            int best = res.Scores.Max(x => x.Item2);
+            int lowest = res.Scores.Min(x => x.Item2);
+            int highest = res.Scores.Max(x => x.Item2);
             // Close Call: within 7 of the lowest count costs no HP.
             int recoverable = sum;
-            if (id == 0 && HasRelic("relic_close_call") && sum - worst <= 7) recoverable = 0;
+            if (id == 0 && HasRelic("relic_close_call") && sum - lowest <= 7) recoverable = 0;
             if (R.ShowCaller == id && res.CallerPenalty) recoverable += caller;
             recoverable *= double_;
-            if (ShowDrink?.Kind == DrinkKind.JagerBomb && sum == best) recoverable *= 2;
+            if (ShowDrink?.Kind == DrinkKind.JagerBomb && sum == highest) recoverable *= 2;
             if (id == 0)
             {
                 if (recoverable > 0) recoverable = Math.Max(1, recoverable - DamageReduction);
