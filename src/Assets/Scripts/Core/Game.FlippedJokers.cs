@@ -66,7 +66,7 @@ namespace LeastCount.Core
                 }
                 case "sj_trade_up":
                 {
-                    var gain = PlainCards.Where(VaultParScore).ToList();
+                    var gain = PlainCards.Where(IsTradeUpCard).ToList();
                     foreach (var c in gain) c.Replace = true;
                     AddLog(gain.Count > 0 ? $"  Trade-Up: {string.Join(", ", gain)} gain Replace" : "  Trade-Up: nothing worth 10", true);
                     break;
@@ -215,9 +215,9 @@ namespace LeastCount.Core
                 }
                 case "sj_tasting_spoon":
                 {
-                    bool okSling = Glut(7);
+                    bool manifestToo = Glut(7);
                     Scry(3, "Tasting Spoon");
-                    if (okSling) Later(() => Manifest(1, "Tasting Spoon"));
+                    if (manifestToo) Later(() => Manifest(1, "Tasting Spoon"));
                     break;
                 }
                 case "sj_suet_ball":
@@ -252,9 +252,9 @@ namespace LeastCount.Core
                 }
                 case "sj_vomitorium":
                 {
-                    bool two = Glut(8);   // Overapprovisioned: 3 Cards, not 1
+                    bool threeCards = Glut(8);   // Overapprovisioned: 3 Cards, not 1
                     DamagePlayer(Math.Min(4, Math.Max(0, S.PlayerHp - 1)));
-                    var gone = Highest(two ? 3 : 1, IsDiscardable);
+                    var gone = Highest(threeCards ? 3 : 1, IsDiscardable);
                     foreach (var c in gone) EffectDiscard(c);
                     AddLog($"  Rough Night: −4 HP, Discarded {(gone.Count == 0 ? "nothing" : string.Join(", ", gone))}", true);
                     break;
@@ -269,7 +269,7 @@ namespace LeastCount.Core
                 }
                 case "sj_tiered_cake":
                 {
-                    var cakes = PlainCards.Where(VaultTenScore).ToList();
+                    var cakes = PlainCards.Where(IsTieredCakeCard).ToList();
                     foreach (var c in cakes) c.Avalanche = true;
                     AddLog(cakes.Count > 0 ? $"  Tiered Cake: {string.Join(", ", cakes)} gain Avalanche" : "  Tiered Cake: no 10s", true);
                     break;
@@ -423,8 +423,8 @@ namespace LeastCount.Core
                     if (Raised && mid != null)
                     {
                         int v = EffectiveValue(mid);
-                        var self = PlainCards.Where(c => c != mid && EffectiveValue(c) > v).OrderBy(EffectiveValue).ThenBy(TieRank).ThenBy(TieSuit).FirstOrDefault();
-                        GainAvalanche(self, "Corner Booth");
+                        var next = PlainCards.Where(c => c != mid && EffectiveValue(c) > v).OrderBy(EffectiveValue).ThenBy(TieRank).ThenBy(TieSuit).FirstOrDefault();
+                        GainAvalanche(next, "Corner Booth");
                     }
                     break;
                 }
@@ -594,11 +594,11 @@ namespace LeastCount.Core
                     var ranks = Enumerable.Range(1, 13).Where(r => (Rank)r != Rank.Ten && (Rank)r != Rank.J && (Rank)r != Rank.Q && (Rank)r != Rank.K).ToList();
                     ChooseCards("Dinner Jacket", "Drag a Card in: it becomes Disguised", PlainCards.ToList(), 1, true, chosen =>
                     {
-                        var nj = chosen[0];
-                        int start = Math.Max(0, ranks.IndexOf(Math.Min(13, (int)nj.Rank + 1)));
-                        if (!IsPlayerTurn) { Disguise(nj, ranks[start]); return; }
+                        var card = chosen[0];
+                        int start = Math.Max(0, ranks.IndexOf(Math.Min(13, (int)card.Rank + 1)));
+                        if (!IsPlayerTurn) { Disguise(card, ranks[start]); return; }
                         AskOptions("Dinner Jacket", "Choose a Rank to Disguise a Card as", ranks.Select(r => Card.RankLabel((Rank)r)).ToList(),
-                            c => Disguise(nj, ranks[c]), joker, start);
+                            c => Disguise(card, ranks[c]), joker, start);
                     }, "Disguise");
                     break;
                 }
@@ -718,9 +718,9 @@ namespace LeastCount.Core
         }
 
         // Trade-Up: a Card worth 10
-        private bool VaultParScore(Card c) => EffectiveValue(c) == 10;
+        private bool IsTradeUpCard(Card c) => EffectiveValue(c) == 10;
 
         // Tiered Cake: a 10, or at Glut 7 a 9 or a 10
-        private bool VaultTenScore(Card c) => EffectiveRank(c.Rank) == Rank.Ten || (Glut(7) && EffectiveRank(c.Rank) == Rank.Nine);
+        private bool IsTieredCakeCard(Card c) => EffectiveRank(c.Rank) == Rank.Ten || (Glut(7) && EffectiveRank(c.Rank) == Rank.Nine);
     }
 }
