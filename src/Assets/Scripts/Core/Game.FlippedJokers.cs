@@ -8,10 +8,9 @@ namespace LeastCount.Core
     {
         private void ApplyFlippedJoker(Joker joker)
         {
-            string id = joker.Def.Id;
             int lv = currentRaise;
             var risen = currentRisen;
-            switch (id)
+            switch (joker.Def.Id)
             {
                 case "sj_side_pot":
                 {
