@@ -166,10 +166,10 @@ namespace LeastCount.Core {
                     break;
                 }
                 case JokerEffect.Seek: { // Sommelier: swap your highest Card for a Card from the Draw pile
-                    var higher = R.DrawPile.Where(c => c.Value <= amt).ToList();
+                    var lowCards = R.DrawPile.Where(c => c.Value <= amt).ToList();
                     var high = HighestMovable;
-                    if (higher.Count == 0 || high == null) { AddLog("  Sommelier: nothing found", important: false); break; }
-                    var pick = Rng.Pick(higher);
+                    if (lowCards.Count == 0 || high == null) { AddLog("  Sommelier: nothing found", important: false); break; }
+                    var pick = Rng.Pick(lowCards);
                     R.DrawPile.Remove(pick);
                     Hand.Remove(high);
                     high.Haunted = false;
@@ -218,8 +218,8 @@ namespace LeastCount.Core {
                     rampageUses[def.Id] = prev + 1;
                     DealDamageToBots(dmg);
                     var copy = new Joker { InstanceId = $"rampage{S.NextId++}", Def = def, RoundOnly = true };
-                    int low = pileIndex + (int)Math.Floor(Rng.Next() * (roundPile.Count - pileIndex + 1));
-                    roundPile.Insert(Math.Min(low, roundPile.Count), copy);
+                    int slot = pileIndex + (int)Math.Floor(Rng.Next() * (roundPile.Count - pileIndex + 1));
+                    roundPile.Insert(Math.Min(slot, roundPile.Count), copy);
                     AddLog($"  Bar Brawl: {dmg} damage to Enemies, a Fleeting copy joins the Joker pile");
                     break;
                 }
