@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace LeastCount.Core
 {
-    #region Core.Game.Shop
     public sealed partial class Game
     {
         /// <summary>
@@ -40,11 +39,11 @@ namespace LeastCount.Core
 
         public int ExchangesThisRound { get; private set; }
 
-        public int ExchangesLeft => !PressureOn("pressure_gate_cap") ? int.MaxValue : Math.Max(0, 5 - ExchangesThisRound);
+        public int ExchangesLeft => !PressureOn("pressure_gate_cap") ? int.MaxValue : Math.Max(0, GateCapPerRound - ExchangesThisRound);
 
         private int PressureSleep => PressureOn("pressure_heavy_eyes") ? 1 : 0;
 
-        private bool TooEarlyToShow => PressureOn("pressure_late_show") && R != null && R.TurnNumber < 4;
+        private bool TooEarlyToShow => PressureOn("pressure_late_show") && R != null && R.TurnNumber < LateShowTurn;
 
         private void BloodTax(int count)
         {
@@ -152,9 +151,7 @@ namespace LeastCount.Core
                     yield return new Trigger { Id = $"{t.Id}#copy{i}", Phase = t.Phase, Event = t.Event, Condition = t.Condition, Execute = t.Execute, OncePer = t.OncePer };
             }
         }
-        #endregion
 
-        #region Game.Core.Relics
         /// <summary>
         /// Whether the Relics may be reordered: in the Shop, or on the player's turn with nothing pending.
         /// </summary>
@@ -203,10 +200,8 @@ namespace LeastCount.Core
             }
         }
 
-        public int DrinkCapacity => 3 + (HasRelic("relic_hip_flask") ? 1 : 0);
-        #endregion
+        public int DrinkCapacity => Drinks.Capacity + (HasRelic("relic_hip_flask") ? 1 : 0);
 
-        #region Game.Core.Relics
         private static bool IsRed(Suit s) => s == Suit.Hearts || s == Suit.Diamonds;
 
         /// <returns>
@@ -220,17 +215,12 @@ namespace LeastCount.Core
         /// Flush: at least three plain Cards, all counting as the first Card's Suit.
         /// </summary>
         private bool IsFlush(IReadOnlyList<Card> cards) => HasRelic("relic_flush") && cards.Count >= 3 && cards.All(c => c.IsPlain) && cards.All(c => SuitCounts(c.Suit, cards[0].Suit));
-        #endregion
 
-        #region Game.Core.Relics
         /// <summary>
         /// Fifteen-Two: at least two plain Cards or natural Jokers whose values add up to 15.
         /// </summary>
         private bool IsFifteen(IReadOnlyList<Card> cards) => HasRelic("relic_fifteen_two") && cards.Count >= 2 && cards.All(c => c.IsPlain || c.IsNaturalJoker) && cards.Sum(c => c.Value) == 15;
 
-        #endregion
-
-        #region Game.Core.Relics
         private bool AdvanceJokerRing(bool firstTurn, bool canDraw)
         {
             if (!firstTurn) jokerRing = Math.Min(JokerInterval, jokerRing + 1);
@@ -350,9 +340,7 @@ namespace LeastCount.Core
             };
             return true;
         }
-        #endregion
 
-        #region Game.Core.Rules
         // ------------------------------------------------------------------
         // Vulture (relic_vulture): the Bot with the least HP is dealt an
         // extra Card per copy.
@@ -425,9 +413,7 @@ namespace LeastCount.Core
             ResolveRound();
             return true;
         }
-        #endregion
 
-        #region Game.Core.Rules
         /// <summary>
         /// Scores the Show, then asks Silver Tongue (if held) before the Round is resolved.
         /// </summary>
@@ -436,8 +422,8 @@ namespace LeastCount.Core
             PrepareShow();
             if (HasRelic("relic_silver_tongue") && !HpLocked && S.Money > 0)
             {
-                int na = R.Result.Scores.FindIndex(x => x.Item1 == 0);
-                var loss = ShowLoss(0, R.Result.Scores[na].Item2);
+                int own = R.Result.Scores.FindIndex(x => x.Item1 == 0);
+                var loss = ShowLoss(0, R.Result.Scores[own].Item2);
                 if (loss.hp + loss.money > 0)
                 {
                     SilverTongueLoss = loss.hp + loss.money;
@@ -523,9 +509,7 @@ namespace LeastCount.Core
             int runnerUp = losers.Min(x => x.Item2);
             return losers.Any(x => x.Item1 == id && x.Item2 == runnerUp);
         }
-        #endregion
 
-        #region Game.Core
         // ------------------------------------------------------------------
         // Confessional + Shakedown (rule): the show resolution.
         // ------------------------------------------------------------------
@@ -536,15 +520,15 @@ namespace LeastCount.Core
             bool winner = res.Winners.Contains(id), spared = Spared(id);
             if (winner || spared) return (0, 0);
             int double_ = ShowDrink?.Kind == DrinkKind.Whiskey ? 2 : 1;
-            int caller = ShowDrink?.Kind == DrinkKind.HolyWater ? 50 : 25;
-            int worst = res.Scores.Min(x => x.Item2);
-            int best = res.Scores.Max(x => x.Item2);
+            int caller = ShowDrink?.Kind == DrinkKind.HolyWater ? 50 : Rules.WrongShowPenalty;
+            int lowest = res.Scores.Min(x => x.Item2);
+            int highest = res.Scores.Max(x => x.Item2);
             // Close Call: within 7 of the lowest count costs no HP.
             int recoverable = sum;
-            if (id == 0 && HasRelic("relic_close_call") && sum - worst <= 7) recoverable = 0;
+            if (id == 0 && HasRelic("relic_close_call") && sum - lowest <= 7) recoverable = 0;
             if (R.ShowCaller == id && res.CallerPenalty) recoverable += caller;
             recoverable *= double_;
-            if (ShowDrink?.Kind == DrinkKind.JagerBomb && sum == best) recoverable *= 2;
+            if (ShowDrink?.Kind == DrinkKind.JagerBomb && sum == highest) recoverable *= 2;
             if (id == 0)
             {
                 if (recoverable > 0) recoverable = Math.Max(1, recoverable - DamageReduction);
@@ -556,9 +540,7 @@ namespace LeastCount.Core
             // Shakedown: one Ante per copy.
             return (recoverable, RelicCount("relic_shakedown") * Ante * double_);
         }
-        #endregion
 
-        #region Game.Core.Relics
         // ------------------------------------------------------------------
         // Nest Egg (rule): three won Shows, then it hatches into a random
         // Rare Relic not already held, in its own slot.
@@ -595,10 +577,7 @@ namespace LeastCount.Core
             AddLog("The Usual: " + Card.RankLabel(r) + "s", important: true);
             return true;
         }
-        #endregion
 
-        #region Game.Core.Session
         public bool CanSave => !IsTutorial && (S.Phase == Phase.Results || S.Phase == Phase.Shop);
-        #endregion
     }
 }
