@@ -72,10 +72,10 @@ namespace LeastCount.Core
                     string n = t.Term;
                     // Names the status bar writes at play time: lazy, so Keywords stays low in
                     // the dependency order instead of reaching up into State and Game.
-                    if (n == "Middle Card" && MiddleNow != null && MiddleNow() is string m1)
-                    { yield return (n, t.Def + ". " + m1); continue; }
-                    if (n == "Glut" && GlutNow != null && GlutNow() is string g1)
-                    { yield return (n, t.Def + ". " + g1); continue; }
+                    if (n == "Middle Card" && MiddleNow != null && MiddleNow() is string middle)
+                    { yield return (n, t.Def + ". " + middle); continue; }
+                    if (n == "Glut" && GlutNow != null && GlutNow() is string glut)
+                    { yield return (n, t.Def + ". " + glut); continue; }
                     yield return t;
                 }
             }
