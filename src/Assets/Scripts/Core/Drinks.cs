@@ -39,7 +39,7 @@ namespace LeastCount.Core
             D("drink_bourbon",     "Bourbon",     DrinkMoment.Show, DrinkKind.Bourbon,      4, "Aces count 11 at this Show, for everyone"),
             D("drink_moonshine",   "Moonshine",   DrinkMoment.Show, DrinkKind.Moonshine,    5, "The caller's Total counts double"),
             D("drink_bloody_mary", "Bloody Mary", DrinkMoment.Show, DrinkKind.BloodyMary,   5, "Heal half the damage the biggest loser takes at this Show"),
-            // Port's price is not in the code: the plainest, its neighbours' $4.
+            // Port's price: the plainest, its neighbours' $4.
             D("drink_port",        "Port",        DrinkMoment.Show, DrinkKind.Port,         4, "Spares the runner-up: the lowest Total among the losers, when at least two lose"),
         };
 
