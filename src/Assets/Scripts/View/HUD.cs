@@ -766,12 +766,12 @@ namespace LeastCount.View {
         public void RefreshControls(List<Card> selected, bool acceptingInput) {
             if (game == null || game.R == null) return;
 
-            bool busy = acceptingInput && game.IsPlayerTurn && game.Pending == null;
+            bool canAct = acceptingInput && game.IsPlayerTurn && game.Pending == null;
             sortBtn.Visible = suitBtn.Visible = game.S.Phase == Phase.Round;
             marbleBtn.Visible = game.S.Phase == Phase.Round && game.HasRelic("relic_marble_eye");
-            marbleBtn.Interactable = busy && game.CanMarbleEye;
+            marbleBtn.Interactable = canAct && game.CanMarbleEye;
             lockBtn.Visible = game.S.Phase == Phase.Round && game.HasRelic("relic_lockpick");
-            lockBtn.Interactable = busy && game.CanPickLock;
+            lockBtn.Interactable = canAct && game.CanPickLock;
             // The discard button is ONE button that changes meaning with the selection,
             // so you can always see what it does.
             drawBtn.Label = "Discard → Draw";
@@ -779,7 +779,7 @@ namespace LeastCount.View {
             takeBtn.Label = top != null ? $"Discard → Take {top}" : "Discard → Take";
             drawBtn.SetAction(() => controller.Discard(DrawChoice.DrawPile));
             foreach (var b in new[] { drawBtn, takeBtn, matchBtn, jokerBtn, exchangeBtn, showBtn }) b.Interactable = false;
-            if (!busy) return;
+            if (!canAct) return;
 
             showBtn.Interactable = game.CanCallShow;
             exchangeBtn.Interactable = game.CanExchange && selected.Any(c => c.Exchangeable && !c.IsSpecial);
@@ -824,9 +824,9 @@ namespace LeastCount.View {
 
         // Both sort buttons show which order the hand is in, so there's no state to guess.
         public void SetSortLabel(TableView t) {
-            bool manual = t.Sort != TableView.SortMode.Manual;
-            sortBtn.Color = manual && t.SortBy == TableView.SortKey.Rank ? SortActive : SortIdle;
-            suitBtn.Color = manual && t.SortBy == TableView.SortKey.Suit ? SortActive : SortIdle;
+            bool sorted = t.Sort != TableView.SortMode.Manual;
+            sortBtn.Color = sorted && t.SortBy == TableView.SortKey.Rank ? SortActive : SortIdle;
+            suitBtn.Color = sorted && t.SortBy == TableView.SortKey.Suit ? SortActive : SortIdle;
         }
 
         // Every line since the last time we looked, in order. Old lines are destroyed
