@@ -251,26 +251,26 @@ namespace LeastCount.View {
             // One entry per worn Drink and then the EMPTY chairs up to the cap, so the
             // count reads without having to COUNT anything.
             float slot = Mathf.Min(110f, (DrinkRowWidth - 6f * (cap - 1)) / cap);
-            for (int slott = 0; slott < Mathf.Max(cap, s.Drinks.Count); slott++) {
-                Vector2 at = new Vector2((slott - (cap - 1) / 2f) * (slot + 6f), 0);
-                if (slott >= s.Drinks.Count) {
+            for (int i = 0; i < Mathf.Max(cap, s.Drinks.Count); i++) {
+                Vector2 at = new Vector2((i - (cap - 1) / 2f) * (slot + 6f), 0);
+                if (i >= s.Drinks.Count) {
                     Image hole = UI.MakeImage("Empty", drinkRow, new Vector2(slot, 30), at, new Color(1f, 1f, 1f, 0.05f), 8);
                     UI.Dress(hole, new Color(1f, 1f, 1f, 0.12f), false, 8, true);
                     continue;
                 }
-                DrinkDef d = s.Drinks[slott];
+                DrinkDef d = s.Drinks[i];
                 Color rim = DrinkPrompt.ColorFor(d);
                 Image cell = UI.MakeImage("Drink", drinkRow, new Vector2(slot, 30), at, new Color(rim.r * 0.3f, rim.g * 0.3f, rim.b * 0.3f, 0.95f), 8);
-                UiAnchors.Tag(cell, UiAnchors.Drink(slott));
+                UiAnchors.Tag(cell, UiAnchors.Drink(i));
                 UI.Dress(cell, rim, false, 8, true);
-                bool armed = slott == drinkSellArmed;
+                bool armed = i == drinkSellArmed;
                 var lt = UI.MakeText("T", cell.transform, armed ? "Sell $" + Game.SellValue(d) : d.Name, 13,
                     armed ? Palette.HpLow : rim, new Vector2(slot - 4, 28), anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
                 lt.horizontalOverflow = HorizontalWrapMode.Wrap;
                 HoverTip.Attach(cell, "<b>" + d.Name + "</b>  <size=13><color=#aaaaaa>" +
                     (d.Moment == DrinkMoment.Round ? "Round Drink" : "Show Drink") + "</color></size>\n" +
                     d.Description + "\n<size=13><color=#aaaaaa>Right-click in the Lounge to sell (no refund)</color></size>");
-                int slot2 = slott; cell.raycastTarget = true;   // before ClickArea, which reads it while it Awakes
+                int slot2 = i; cell.raycastTarget = true;   // before ClickArea, which reads it while it Awakes
                 cell.gameObject.AddComponent<ClickArea>().OnRightClick = () => RightClickDrink(slot2);
                 HoverWobble.Add(cell, 1f);
             }
@@ -303,8 +303,8 @@ namespace LeastCount.View {
             for (int idx = 0; idx < items.Count; idx++) {
                 var (text, tip, kind) = items[idx];
                 bool soon = kind != 1;
-                int qq = idx/3, qn = Mathf.Min(3, items.Count - qq*3), qi = idx % 3;
-                Vector2 at = new Vector2((qi - (qn - 1) / 2f) * (tickerW + 6f), qq * 34f);
+                int row = idx/3, inRow = Mathf.Min(3, items.Count - row*3), col = idx % 3;
+                Vector2 at = new Vector2((col - (inRow - 1) / 2f) * (tickerW + 6f), row * 34f);
                 Color rim = kind == 2 ? new Color(0.78f, 0.6f, 1f) : new Color(0.95f, 0.72f, 0.35f);
                 Color fill = kind == 2 ? new Color(0.17f, 0.09f, 0.27f, 0.95f) : soon ? new Color(0.28f, 0.18f, 0.06f, 0.95f) : new Color(0.1f, 0.09f, 0.08f, 0.8f);
                 Image cell = UI.MakeImage(kind == 2 ? "Trap" : "Pressure", pressureRow, new Vector2(tickerW, 30), at, fill, 7);
@@ -751,8 +751,8 @@ namespace LeastCount.View {
             // Up to eight chips per row, each row centered.
             for (int d = 0; d < debuffs; d++) {
                 ActiveDebuff debuff = s.Debuffs[d];
-                int curses = d / 8, nn = Mathf.Min(8, debuffs - curses * 8), dd = d % 8;
-                Vector2 at = new Vector2((dd - (nn - 1) / 2f) * 132f, -curses * 32f);
+                int row = d / 8, inRow = Mathf.Min(8, debuffs - row * 8), col = d % 8;
+                Vector2 at = new Vector2((col - (inRow - 1) / 2f) * 132f, -row * 32f);
                 Image chip = UI.MakeImage("Curse", chipRow, new Vector2(124f, 28f), at,
                                           new Color(0.42f, 0.06f, 0.07f, 0.92f), 8);
                 UI.Dress(chip, new Color(0.95f, 0.35f, 0.3f, 0.8f), false, 8, true);
