@@ -336,7 +336,7 @@ namespace LeastCount.View {
             // A LOCKED slot, drawn, whenever there's room: the player has to be able to
             // see the sixth one EXISTS and what unlocks it.
             bool locked = maxSlots < 6;
-            int cells = Mathf.Max(6, s.Relics.Count), n = cells;
+            int n = Mathf.Max(6, s.Relics.Count);
             float size = Mathf.Min(86f, 430f / n);
             Vector2 tile = new Vector2(size - 6f, 66f);
             for (int i = 0; i < n; i++) {
