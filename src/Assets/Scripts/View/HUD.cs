@@ -125,7 +125,7 @@ namespace LeastCount.View {
                 new Color(0.07f, 0.07f, 0.08f, 0.85f), 12);
             UI.Dress(playerPanel, new Color(1f, 1f, 1f, 0.25f), false, 12, true);
             UI.MakeText("Name", playerPanel.transform, "You", 24, Palette.Gold, new Vector2(360, 28), new Vector2(0, 25), anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
-            hpFill = UI.MakeBar("Hp", playerPanel.transform, new Vector2(360, 22), new Vector2(0, -2), Palette.HpGood);
+            hpFill = UI.MakeBar("Hp", playerPanel.transform, new Vector2(HpBarWidth, 22), new Vector2(0, -2), Palette.HpGood);
             hpText = UI.MakeText("HpText", playerPanel.transform, "", 17, Color.white, new Vector2(360, 22), new Vector2(0, -2), anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
             cardsText = UI.MakeText("Cards", playerPanel.transform, "", 16, new Color(1f, 1f, 1f, 0.8f), new Vector2(360, 20), new Vector2(0, -27), anchor: TextAnchor.MiddleCenter);
             UI.AddOutline(hpText, new Color(0f, 0, 0, 0.85f), 1.5f);
@@ -209,8 +209,8 @@ namespace LeastCount.View {
 
             // ---- the blare -----------------------------------------------------
             // The shot across the table, above the play field and above the toast.
-            blare = UI.MakeRect("Blare", layer, new Vector2(1400, 240), new Vector2(0, 30));
-            blareText = UI.MakeText("Text", blare, "", 150, new Color(1f, 0.8f, 0.3f),
+            blare = UI.MakeRect("Blare", layer, new Vector2(1400, 240), BlarePos);
+            blareText = UI.MakeText("Text", blare, "", 150, BlareGold,
                 new Vector2(1400, 240), Vector2.zero, anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
             UI.AddOutline(blareText, new Color(0.3f, 0.02f, 0.02f, 0.95f), 5f);
             UI.AddShadow(blareText, new Color(0, 0, 0, 0.6f), new Vector2(0, -9));
@@ -915,7 +915,7 @@ namespace LeastCount.View {
 
         void BuildJokerPile(Transform layer) {
             Vector2 p = TableView.JokerPilePos;
-            Vector2 stackSize = new Vector2(120, 168);
+            Vector2 stackSize = new Vector2(CardView.Width, CardView.Height);
             jokerStack = UI.MakeRect("JokerPile", layer, stackSize, p);
             UiAnchors.Tag(jokerStack, "jokerpile");
             for (int i = 0; i < 4; i++) {
