@@ -614,7 +614,7 @@ namespace LeastCount.View
             ChoicePrompt.Show(promptLayer, w.Name, "",
                 new List<(string, Color)> {
                     ("Add  " + sum(0), Palette.Gold),
-                    ("Replace  " + sum(2), Palette.Gold),
+                    ("Replace  " + sum(Game.JokerReplaceFee), Palette.Gold),
                     ("Cancel", new Color(0.5f, 0.5f, 0.5f))},
                 i => { if (i == 0) ShopAction(() => game.BuyWare(tableIndex, wareIndex));
                        else if (i == 1) ChooseJokerToReplace(tableIndex, wareIndex); },
@@ -643,7 +643,7 @@ namespace LeastCount.View
             foreach (var j in game.S.JokerPile.OrderBy(j => j.Name))
                 byCard[Card.ForJoker($"replace_{j.InstanceId}_{n++}", j, j.Def.Value)] = j;
             var price = game.PriceOf(table, w);
-            string cost = price.Hp > 0 ? $"${price.Money + 2} + {price.Hp} HP" : $"${price.Money + 2}";
+            string cost = price.Hp > 0 ? $"${price.Money + Game.JokerReplaceFee} + {price.Hp} HP" : $"${price.Money + Game.JokerReplaceFee}";
             picker.Movable = null;
             picker.PlaceAll = false;
             var incoming = Card.ForJoker($"incoming_{tableIndex}_{wareIndex}",
