@@ -650,7 +650,7 @@ namespace LeastCount.View
         internal static int KindGroup(Card c) => c.IsSpecial ? 0 : (c.IsNaturalJoker ? 1 : (c.IsCurse ? 3 : 2));
 
         // Suit tie-break for the rank sort: spades, diamonds, clubs, hearts, then anything else.
-        internal static int PlayedSetSuitGroup(Suit s) => s switch
+        internal static int RankSortSuitGroup(Suit s) => s switch
         {
             Suit.Spades => 0,
             Suit.Clubs => 2,
@@ -684,7 +684,7 @@ namespace LeastCount.View
                 .OrderBy(c => v(KindGroup(c)))
                 .ThenBy(c => c.IsPlain ? v(game.EffectiveValue(c)) : 0)
                 .ThenBy(c => c.IsPlain ? v((int)game.EffectiveRank(c.Rank)) : 0)
-                .ThenBy(c => c.IsPlain ? PlayedSetSuitGroup(c.Suit) : 0)
+                .ThenBy(c => c.IsPlain ? RankSortSuitGroup(c.Suit) : 0)
                 .ThenBy(c => c.Id)
                 .ToList();
             PlayerOrder.Clear();
