@@ -121,7 +121,7 @@ namespace LeastCount.View
         {
             UI.MakeImage("Mat", pileLayer, new Vector2(640, 250), new Vector2(15, 15), new Color(0, 0, 0, 0.18f), 28);
 
-            Vector2 small = new Vector2(120, 168);
+            Vector2 small = new Vector2(CardView.Width, CardView.Height);
 
             // The deck out, face down: overlapping backs, with a slight stepped offset.
             var drawParent = UI.MakeRect("DrawPile", pileLayer, small, DrawPos);
@@ -251,7 +251,7 @@ namespace LeastCount.View
             if (marble != null && !deal)
             {
                 CardView v = GetOrCreate(marble, DrawPos, false);
-                Place(v, DrawPos + new Vector2(4f, 6f) * PileScale, 0, 0.85f, 0.2f);
+                Place(v, DrawPos + new Vector2(4f, 6f) * PileScale, 0, PileScale, 0.2f);
                 v.SetFaceUp(true);
                 v.Selected = false;
                 v.Clicked = null;
