@@ -69,7 +69,7 @@ namespace LeastCount.View
         float seed;
         Vector2 tiltNow;
         Vector2 dragPos, grabOffset;
-        bool exOn, hauntOn, sleepOn, boundOn;
+        bool exchangeableOn, hauntOn, sleepOn, boundOn;
         int shownHigh, shownLow;
         Rank? shownRank;
 
@@ -281,7 +281,7 @@ namespace LeastCount.View
         void Overlays()
         {
             if (ring == null || sleepGo == null || boundGo == null) return; // arriving overlay events while still building
-            ring.enabled = exOn && !Selected && showingFace;
+            ring.enabled = exchangeableOn && !Selected && showingFace;
             hauntRing.enabled = hauntOn && showingFace;
             if (sleepGo.activeSelf != (sleepOn && showingFace)) sleepGo.SetActive(sleepOn && showingFace);
             if (boundGo.activeSelf != (boundOn && showingFace)) boundGo.SetActive(boundOn && showingFace);
@@ -303,7 +303,7 @@ namespace LeastCount.View
             if (on && turns != shownSleep) sleepTurns.Set(turns == 1 ? "1 Turn" : $"{turns} Turns");
             shownSleep = on ? turns : 0;
         }
-        public void SetExchangeable(bool on) { exOn = on; Overlays(); }
+        public void SetExchangeable(bool on) { exchangeableOn = on; Overlays(); }
         public void SetBound(bool on) { boundOn = on; Overlays(); }
         public void SetHaunted(bool on) { hauntOn = on; Overlays(); }
 
@@ -615,7 +615,7 @@ namespace LeastCount.View
             shadow.anchoredPosition = Vector2.Lerp(shadow.anchoredPosition, wantShadow, 1f - Mathf.Exp(-14f * dt));
 
             glow.enabled = Selected;
-            ring.enabled = exOn && !Selected && showingFace;
+            ring.enabled = exchangeableOn && !Selected && showingFace;
         }
     }
 }
