@@ -579,7 +579,7 @@ namespace LeastCount.View
             root.anchoredPosition = next;
 
             // Lean into the travel: the sway eases back once movement stops.
-            float wantSway = Mathf.Clamp(-vel.x * SwayAmount, -28, 28);
+            float wantSway = Mathf.Clamp(-vel.x * SwayAmount, -MaxSway, MaxSway);
             sway = Mathf.Lerp(sway, wantSway, 1f - Mathf.Exp(-10f * dt));
             rot = Mathf.LerpAngle(rot, Dragging ? 0f : TargetRot, 1f - Mathf.Exp(-11f * GameSpeed.Value * dt));
             root.localEulerAngles = new Vector3(0, 0, rot + sway);
@@ -588,7 +588,7 @@ namespace LeastCount.View
 
             // Idle life: a slow circular lean that quiets while hovered.
             float t = Time.time * 1.3f + seed;
-            float lean = 7f * IdleAmount * (Hovering ? 0.25f : 1f);
+            float lean = IdleTilt * IdleAmount * (Hovering ? 0.25f : 1f);
             var idle = new Vector2(Mathf.Sin(t), Mathf.Cos(t * 0.9f)) * lean;
             // 3D tilt toward the pointer while hovering.
             if (Hovering && !Dragging && table != null && table.ScreenToLocal(root, PointerInput.Position, out var lp))
