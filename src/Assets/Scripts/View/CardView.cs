@@ -161,8 +161,7 @@ namespace LeastCount.View
             if (card.IsSpecial) { BuildSpecialFace(card, face, img); return img; }
             if (card.IsNaturalJoker) { BuildNaturalFace(face); return img; }
 
-            var red = card.IsRed;
-            var color = red ? Palette.CardRed : Palette.CardBlack;
+            var color = card.IsRed ? Palette.CardRed : Palette.CardBlack;
             var rank = Card.RankLabel(card.Rank);
             var suit = Card.SuitSymbol(card.Suit);
 
@@ -186,8 +185,7 @@ namespace LeastCount.View
         static void BuildSpecialFace(Card card, Transform face, Image img)
         {
             var j = card.Special.Def;
-            var natural = j.IsNatural;
-            img.color = natural ? new Color(0.93f, 0.9f, 0.97f) : new Color(0.95f, 0.91f, 1f);
+            img.color = j.IsNatural ? new Color(0.93f, 0.9f, 0.97f) : new Color(0.95f, 0.91f, 1f);
             UI.MakeImage("Band", face, new Vector2(104, 66), Vector2.zero, Palette.Joker, 10);
 
             var name = UI.MakeText("Name", face, j.Name, j.Name.Length > 9 ? 19 : 23, Color.white, new Vector2(98, 62), Vector2.zero, TextAnchor.MiddleCenter, FontStyle.Bold);
