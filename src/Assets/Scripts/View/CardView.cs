@@ -69,7 +69,7 @@ namespace LeastCount.View
         float seed;
         Vector2 tiltNow;
         Vector2 dragPos, grabOffset;
-        bool exOn, hauntOn, sleepOn, boundOn;
+        bool exchangeableOn, hauntOn, sleepOn, boundOn;
         int shownHigh, shownLow;
         Rank? shownRank;
 
@@ -161,8 +161,7 @@ namespace LeastCount.View
             if (card.IsSpecial) { BuildSpecialFace(card, face, img); return img; }
             if (card.IsNaturalJoker) { BuildNaturalFace(face); return img; }
 
-            var red = card.IsRed;
-            var color = red ? Palette.CardRed : Palette.CardBlack;
+            var color = card.IsRed ? Palette.CardRed : Palette.CardBlack;
             var rank = Card.RankLabel(card.Rank);
             var suit = Card.SuitSymbol(card.Suit);
 
@@ -186,8 +185,7 @@ namespace LeastCount.View
         static void BuildSpecialFace(Card card, Transform face, Image img)
         {
             var j = card.Special.Def;
-            var natural = j.IsNatural;
-            img.color = natural ? new Color(0.93f, 0.9f, 0.97f) : new Color(0.95f, 0.91f, 1f);
+            img.color = j.IsNatural ? new Color(0.93f, 0.9f, 0.97f) : new Color(0.95f, 0.91f, 1f);
             UI.MakeImage("Band", face, new Vector2(104, 66), Vector2.zero, Palette.Joker, 10);
 
             var name = UI.MakeText("Name", face, j.Name, j.Name.Length > 9 ? 19 : 23, Color.white, new Vector2(98, 62), Vector2.zero, TextAnchor.MiddleCenter, FontStyle.Bold);
@@ -281,7 +279,7 @@ namespace LeastCount.View
         void Overlays()
         {
             if (ring == null || sleepGo == null || boundGo == null) return; // arriving overlay events while still building
-            ring.enabled = exOn && !Selected && showingFace;
+            ring.enabled = exchangeableOn && !Selected && showingFace;
             hauntRing.enabled = hauntOn && showingFace;
             if (sleepGo.activeSelf != (sleepOn && showingFace)) sleepGo.SetActive(sleepOn && showingFace);
             if (boundGo.activeSelf != (boundOn && showingFace)) boundGo.SetActive(boundOn && showingFace);
@@ -303,7 +301,7 @@ namespace LeastCount.View
             if (on && turns != shownSleep) sleepTurns.Set(turns == 1 ? "1 Turn" : $"{turns} Turns");
             shownSleep = on ? turns : 0;
         }
-        public void SetExchangeable(bool on) { exOn = on; Overlays(); }
+        public void SetExchangeable(bool on) { exchangeableOn = on; Overlays(); }
         public void SetBound(bool on) { boundOn = on; Overlays(); }
         public void SetHaunted(bool on) { hauntOn = on; Overlays(); }
 
@@ -579,7 +577,7 @@ namespace LeastCount.View
             root.anchoredPosition = next;
 
             // Lean into the travel: the sway eases back once movement stops.
-            float wantSway = Mathf.Clamp(-vel.x * SwayAmount, -28, 28);
+            float wantSway = Mathf.Clamp(-vel.x * SwayAmount, -MaxSway, MaxSway);
             sway = Mathf.Lerp(sway, wantSway, 1f - Mathf.Exp(-10f * dt));
             rot = Mathf.LerpAngle(rot, Dragging ? 0f : TargetRot, 1f - Mathf.Exp(-11f * GameSpeed.Value * dt));
             root.localEulerAngles = new Vector3(0, 0, rot + sway);
@@ -588,7 +586,7 @@ namespace LeastCount.View
 
             // Idle life: a slow circular lean that quiets while hovered.
             float t = Time.time * 1.3f + seed;
-            float lean = 7f * IdleAmount * (Hovering ? 0.25f : 1f);
+            float lean = IdleTilt * IdleAmount * (Hovering ? 0.25f : 1f);
             var idle = new Vector2(Mathf.Sin(t), Mathf.Cos(t * 0.9f)) * lean;
             // 3D tilt toward the pointer while hovering.
             if (Hovering && !Dragging && table != null && table.ScreenToLocal(root, PointerInput.Position, out var lp))
@@ -615,7 +613,7 @@ namespace LeastCount.View
             shadow.anchoredPosition = Vector2.Lerp(shadow.anchoredPosition, wantShadow, 1f - Mathf.Exp(-14f * dt));
 
             glow.enabled = Selected;
-            ring.enabled = exOn && !Selected && showingFace;
+            ring.enabled = exchangeableOn && !Selected && showingFace;
         }
     }
 }

@@ -125,7 +125,7 @@ namespace LeastCount.View {
                 new Color(0.07f, 0.07f, 0.08f, 0.85f), 12);
             UI.Dress(playerPanel, new Color(1f, 1f, 1f, 0.25f), false, 12, true);
             UI.MakeText("Name", playerPanel.transform, "You", 24, Palette.Gold, new Vector2(360, 28), new Vector2(0, 25), anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
-            hpFill = UI.MakeBar("Hp", playerPanel.transform, new Vector2(360, 22), new Vector2(0, -2), Palette.HpGood);
+            hpFill = UI.MakeBar("Hp", playerPanel.transform, new Vector2(HpBarWidth, 22), new Vector2(0, -2), Palette.HpGood);
             hpText = UI.MakeText("HpText", playerPanel.transform, "", 17, Color.white, new Vector2(360, 22), new Vector2(0, -2), anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
             cardsText = UI.MakeText("Cards", playerPanel.transform, "", 16, new Color(1f, 1f, 1f, 0.8f), new Vector2(360, 20), new Vector2(0, -27), anchor: TextAnchor.MiddleCenter);
             UI.AddOutline(hpText, new Color(0f, 0, 0, 0.85f), 1.5f);
@@ -209,8 +209,8 @@ namespace LeastCount.View {
 
             // ---- the blare -----------------------------------------------------
             // The shot across the table, above the play field and above the toast.
-            blare = UI.MakeRect("Blare", layer, new Vector2(1400, 240), new Vector2(0, 30));
-            blareText = UI.MakeText("Text", blare, "", 150, new Color(1f, 0.8f, 0.3f),
+            blare = UI.MakeRect("Blare", layer, new Vector2(1400, 240), BlarePos);
+            blareText = UI.MakeText("Text", blare, "", 150, BlareGold,
                 new Vector2(1400, 240), Vector2.zero, anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
             UI.AddOutline(blareText, new Color(0.3f, 0.02f, 0.02f, 0.95f), 5f);
             UI.AddShadow(blareText, new Color(0, 0, 0, 0.6f), new Vector2(0, -9));
@@ -251,26 +251,26 @@ namespace LeastCount.View {
             // One entry per worn Drink and then the EMPTY chairs up to the cap, so the
             // count reads without having to COUNT anything.
             float slot = Mathf.Min(110f, (DrinkRowWidth - 6f * (cap - 1)) / cap);
-            for (int slott = 0; slott < Mathf.Max(cap, s.Drinks.Count); slott++) {
-                Vector2 at = new Vector2((slott - (cap - 1) / 2f) * (slot + 6f), 0);
-                if (slott >= s.Drinks.Count) {
+            for (int i = 0; i < Mathf.Max(cap, s.Drinks.Count); i++) {
+                Vector2 at = new Vector2((i - (cap - 1) / 2f) * (slot + 6f), 0);
+                if (i >= s.Drinks.Count) {
                     Image hole = UI.MakeImage("Empty", drinkRow, new Vector2(slot, 30), at, new Color(1f, 1f, 1f, 0.05f), 8);
                     UI.Dress(hole, new Color(1f, 1f, 1f, 0.12f), false, 8, true);
                     continue;
                 }
-                DrinkDef d = s.Drinks[slott];
+                DrinkDef d = s.Drinks[i];
                 Color rim = DrinkPrompt.ColorFor(d);
                 Image cell = UI.MakeImage("Drink", drinkRow, new Vector2(slot, 30), at, new Color(rim.r * 0.3f, rim.g * 0.3f, rim.b * 0.3f, 0.95f), 8);
-                UiAnchors.Tag(cell, UiAnchors.Drink(slott));
+                UiAnchors.Tag(cell, UiAnchors.Drink(i));
                 UI.Dress(cell, rim, false, 8, true);
-                bool armed = slott == drinkSellArmed;
+                bool armed = i == drinkSellArmed;
                 var lt = UI.MakeText("T", cell.transform, armed ? "Sell $" + Game.SellValue(d) : d.Name, 13,
                     armed ? Palette.HpLow : rim, new Vector2(slot - 4, 28), anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold);
                 lt.horizontalOverflow = HorizontalWrapMode.Wrap;
                 HoverTip.Attach(cell, "<b>" + d.Name + "</b>  <size=13><color=#aaaaaa>" +
                     (d.Moment == DrinkMoment.Round ? "Round Drink" : "Show Drink") + "</color></size>\n" +
                     d.Description + "\n<size=13><color=#aaaaaa>Right-click in the Lounge to sell (no refund)</color></size>");
-                int slot2 = slott; cell.raycastTarget = true;   // before ClickArea, which reads it while it Awakes
+                int slot2 = i; cell.raycastTarget = true;   // before ClickArea, which reads it while it Awakes
                 cell.gameObject.AddComponent<ClickArea>().OnRightClick = () => RightClickDrink(slot2);
                 HoverWobble.Add(cell, 1f);
             }
@@ -303,8 +303,8 @@ namespace LeastCount.View {
             for (int idx = 0; idx < items.Count; idx++) {
                 var (text, tip, kind) = items[idx];
                 bool soon = kind != 1;
-                int qq = idx/3, qn = Mathf.Min(3, items.Count - qq*3), qi = idx % 3;
-                Vector2 at = new Vector2((qi - (qn - 1) / 2f) * (tickerW + 6f), qq * 34f);
+                int row = idx/3, inRow = Mathf.Min(3, items.Count - row*3), col = idx % 3;
+                Vector2 at = new Vector2((col - (inRow - 1) / 2f) * (tickerW + 6f), row * 34f);
                 Color rim = kind == 2 ? new Color(0.78f, 0.6f, 1f) : new Color(0.95f, 0.72f, 0.35f);
                 Color fill = kind == 2 ? new Color(0.17f, 0.09f, 0.27f, 0.95f) : soon ? new Color(0.28f, 0.18f, 0.06f, 0.95f) : new Color(0.1f, 0.09f, 0.08f, 0.8f);
                 Image cell = UI.MakeImage(kind == 2 ? "Trap" : "Pressure", pressureRow, new Vector2(tickerW, 30), at, fill, 7);
@@ -336,7 +336,7 @@ namespace LeastCount.View {
             // A LOCKED slot, drawn, whenever there's room: the player has to be able to
             // see the sixth one EXISTS and what unlocks it.
             bool locked = maxSlots < 6;
-            int cells = Mathf.Max(6, s.Relics.Count), n = cells;
+            int n = Mathf.Max(6, s.Relics.Count);
             float size = Mathf.Min(86f, 430f / n);
             Vector2 tile = new Vector2(size - 6f, 66f);
             for (int i = 0; i < n; i++) {
@@ -751,8 +751,8 @@ namespace LeastCount.View {
             // Up to eight chips per row, each row centered.
             for (int d = 0; d < debuffs; d++) {
                 ActiveDebuff debuff = s.Debuffs[d];
-                int curses = d / 8, nn = Mathf.Min(8, debuffs - curses * 8), dd = d % 8;
-                Vector2 at = new Vector2((dd - (nn - 1) / 2f) * 132f, -curses * 32f);
+                int row = d / 8, inRow = Mathf.Min(8, debuffs - row * 8), col = d % 8;
+                Vector2 at = new Vector2((col - (inRow - 1) / 2f) * 132f, -row * 32f);
                 Image chip = UI.MakeImage("Curse", chipRow, new Vector2(124f, 28f), at,
                                           new Color(0.42f, 0.06f, 0.07f, 0.92f), 8);
                 UI.Dress(chip, new Color(0.95f, 0.35f, 0.3f, 0.8f), false, 8, true);
@@ -766,12 +766,12 @@ namespace LeastCount.View {
         public void RefreshControls(List<Card> selected, bool acceptingInput) {
             if (game == null || game.R == null) return;
 
-            bool busy = acceptingInput && game.IsPlayerTurn && game.Pending == null;
+            bool canAct = acceptingInput && game.IsPlayerTurn && game.Pending == null;
             sortBtn.Visible = suitBtn.Visible = game.S.Phase == Phase.Round;
             marbleBtn.Visible = game.S.Phase == Phase.Round && game.HasRelic("relic_marble_eye");
-            marbleBtn.Interactable = busy && game.CanMarbleEye;
+            marbleBtn.Interactable = canAct && game.CanMarbleEye;
             lockBtn.Visible = game.S.Phase == Phase.Round && game.HasRelic("relic_lockpick");
-            lockBtn.Interactable = busy && game.CanPickLock;
+            lockBtn.Interactable = canAct && game.CanPickLock;
             // The discard button is ONE button that changes meaning with the selection,
             // so you can always see what it does.
             drawBtn.Label = "Discard → Draw";
@@ -779,7 +779,7 @@ namespace LeastCount.View {
             takeBtn.Label = top != null ? $"Discard → Take {top}" : "Discard → Take";
             drawBtn.SetAction(() => controller.Discard(DrawChoice.DrawPile));
             foreach (var b in new[] { drawBtn, takeBtn, matchBtn, jokerBtn, exchangeBtn, showBtn }) b.Interactable = false;
-            if (!busy) return;
+            if (!canAct) return;
 
             showBtn.Interactable = game.CanCallShow;
             exchangeBtn.Interactable = game.CanExchange && selected.Any(c => c.Exchangeable && !c.IsSpecial);
@@ -824,9 +824,9 @@ namespace LeastCount.View {
 
         // Both sort buttons show which order the hand is in, so there's no state to guess.
         public void SetSortLabel(TableView t) {
-            bool manual = t.Sort != TableView.SortMode.Manual;
-            sortBtn.Color = manual && t.SortBy == TableView.SortKey.Rank ? SortActive : SortIdle;
-            suitBtn.Color = manual && t.SortBy == TableView.SortKey.Suit ? SortActive : SortIdle;
+            bool sorted = t.Sort != TableView.SortMode.Manual;
+            sortBtn.Color = sorted && t.SortBy == TableView.SortKey.Rank ? SortActive : SortIdle;
+            suitBtn.Color = sorted && t.SortBy == TableView.SortKey.Suit ? SortActive : SortIdle;
         }
 
         // Every line since the last time we looked, in order. Old lines are destroyed
@@ -915,7 +915,7 @@ namespace LeastCount.View {
 
         void BuildJokerPile(Transform layer) {
             Vector2 p = TableView.JokerPilePos;
-            Vector2 stackSize = new Vector2(120, 168);
+            Vector2 stackSize = new Vector2(CardView.Width, CardView.Height);
             jokerStack = UI.MakeRect("JokerPile", layer, stackSize, p);
             UiAnchors.Tag(jokerStack, "jokerpile");
             for (int i = 0; i < 4; i++) {

@@ -121,7 +121,7 @@ namespace LeastCount.View
         {
             UI.MakeImage("Mat", pileLayer, new Vector2(640, 250), new Vector2(15, 15), new Color(0, 0, 0, 0.18f), 28);
 
-            Vector2 small = new Vector2(120, 168);
+            Vector2 small = new Vector2(CardView.Width, CardView.Height);
 
             // The deck out, face down: overlapping backs, with a slight stepped offset.
             var drawParent = UI.MakeRect("DrawPile", pileLayer, small, DrawPos);
@@ -251,7 +251,7 @@ namespace LeastCount.View
             if (marble != null && !deal)
             {
                 CardView v = GetOrCreate(marble, DrawPos, false);
-                Place(v, DrawPos + new Vector2(4f, 6f) * PileScale, 0, 0.85f, 0.2f);
+                Place(v, DrawPos + new Vector2(4f, 6f) * PileScale, 0, PileScale, 0.2f);
                 v.SetFaceUp(true);
                 v.Selected = false;
                 v.Clicked = null;
@@ -650,7 +650,7 @@ namespace LeastCount.View
         internal static int KindGroup(Card c) => c.IsSpecial ? 0 : (c.IsNaturalJoker ? 1 : (c.IsCurse ? 3 : 2));
 
         // Suit tie-break for the rank sort: spades, diamonds, clubs, hearts, then anything else.
-        internal static int PlayedSetSuitGroup(Suit s) => s switch
+        internal static int RankSortSuitGroup(Suit s) => s switch
         {
             Suit.Spades => 0,
             Suit.Clubs => 2,
@@ -684,7 +684,7 @@ namespace LeastCount.View
                 .OrderBy(c => v(KindGroup(c)))
                 .ThenBy(c => c.IsPlain ? v(game.EffectiveValue(c)) : 0)
                 .ThenBy(c => c.IsPlain ? v((int)game.EffectiveRank(c.Rank)) : 0)
-                .ThenBy(c => c.IsPlain ? PlayedSetSuitGroup(c.Suit) : 0)
+                .ThenBy(c => c.IsPlain ? RankSortSuitGroup(c.Suit) : 0)
                 .ThenBy(c => c.Id)
                 .ToList();
             PlayerOrder.Clear();
