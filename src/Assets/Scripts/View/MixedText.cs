@@ -278,16 +278,16 @@ namespace LeastCount.View
             {
                 var line = lines[l];
                 // Centred text, and a justified paragraph that fits on one line.
-                var spanWraps = align == Align.Center || (align == Align.Justify && (l == 0 || !breaks[l - 1]) && !breaks[l]);
-                float spanex = 0;
+                var centred = align == Align.Center || (align == Align.Justify && (l == 0 || !breaks[l - 1]) && !breaks[l]);
+                float justifyGap = 0;
                 var flat = line.SelectMany(w => w.Pieces).ToList();
                 var lineAsc = flat.Count > 0 ? flat.Max(p => Ascent(p.Style)) : Ascent(new Style { Size = size });
                 var maxDesc = flat.Count > 0 ? flat.Max(p => LineHeight(p.Style) - Ascent(p.Style)) : 0;
                 var lineH = flat.Count > 0 ? lineAsc + maxDesc : LineHeight(new Style { Size = size }) * 0.6f;
                 float used = 0;
                 for (int i = 0; i < line.Count; i++) used += line[i].W + (i < line.Count - 1 ? line[i].SpaceAfter : 0);
-                if (align == Align.Justify && breaks[l] && line.Count > 1) spanex = (width - used) / (line.Count - 1);
-                var centerX = spanWraps ? (width - used) / 2 : 0;
+                if (align == Align.Justify && breaks[l] && line.Count > 1) justifyGap = (width - used) / (line.Count - 1);
+                var centerX = centred ? (width - used) / 2 : 0;
 
                 float x = centerX;
                 var baseline = y + lineAsc;
@@ -321,12 +321,12 @@ namespace LeastCount.View
                         // A space between two words of the same style stays in the
                         // run unless the line is justified.
                         var nextPiece = line[w + 1].Pieces[0];
-                        if (open != null && open.Style.Same(nextPiece.Style) && spanex <= 0) sb.Append(' ');
-                        else { x = flush() + line[w].SpaceAfter + spanex; }
+                        if (open != null && open.Style.Same(nextPiece.Style) && justifyGap <= 0) sb.Append(' ');
+                        else { x = flush() + line[w].SpaceAfter + justifyGap; }
                     }
                 }
                 var e = flush();
-                var rowW = e - centerX - spanex * Mathf.Max(0, line.Count - 1);
+                var rowW = e - centerX - justifyGap * Mathf.Max(0, line.Count - 1);
                 widest = Mathf.Max(widest, rowW);
                 y += lineH;
             }
