@@ -70,7 +70,7 @@ namespace LeastCount.View
             if (trim != null) { var c = border ?? DefaultTrim; trim.color = new Color(c.r, c.g, c.b, 0.85f); }
 
             // A panel that is already open is not faded in again.
-            bool grow = panel.gameObject.activeSelf;
+            bool wasOpen = panel.gameObject.activeSelf;
             panel.gameObject.SetActive(true);
             // Markup sizes are scaled to the font of the panel being shown.
             string shown = Regex.Replace(content, @"<size=(\d+)>",
@@ -94,7 +94,7 @@ namespace LeastCount.View
             panel.anchoredPosition = pos;
             panel.SetAsLastSibling();
             ShowTerms(content, pos, w, h);
-            if (!grow) UiFade.Play(panel.gameObject, 0.12f);
+            if (!wasOpen) UiFade.Play(panel.gameObject, 0.12f);
         }
 
         // Lays the text out at the widest allowed width, then shrinks the panel to the
@@ -204,10 +204,10 @@ namespace LeastCount.View
             var picked = new List<(string, string)>();
             foreach (var t in Named(plain, terms))
             {
-                string sub = Source.GetValueOrDefault(t.Item1, t.Item1);
-                if (!seen.Add(sub)) continue;
-                picked.Add(sub == t.Item1 ? t
-                    : terms.First(x => x.Item1 == sub));
+                string source = Source.GetValueOrDefault(t.Item1, t.Item1);
+                if (!seen.Add(source)) continue;
+                picked.Add(source == t.Item1 ? t
+                    : terms.First(x => x.Item1 == source));
             }
 
             // Each term lists its sub-terms: the terms that come from it and the terms its
@@ -262,11 +262,11 @@ namespace LeastCount.View
             foreach (var (t, gi) in picked.Select((d, k) => (d, k)))
             {
                 int n = i++;
-                float on = SideHeight(n, t, SideFont, !open && sublists[gi].Count > 0);
+                float termH = SideHeight(n, t, SideFont, !open && sublists[gi].Count > 0);
                 var subs = new List<(int, float)>();
                 foreach (var s in shownSubs[gi]) { int m = i++; subs.Add((m, SideHeight(m, s, SubFont, false))); }
-                float own = subs.Sum(x => x.Item2) + SideGap * Mathf.Max(0, subs.Count - 1);
-                cols.Add((n, Mathf.Max(on, own), on, subs));
+                float subsH = subs.Sum(x => x.Item2) + SideGap * Mathf.Max(0, subs.Count - 1);
+                cols.Add((n, Mathf.Max(termH, subsH), termH, subs));
             }
 
             bool stacked = cols.Any(c => c.Item4.Count > 0);
@@ -279,17 +279,17 @@ namespace LeastCount.View
             float x2 = x1 + sign * (SideWidth + SideGap);
             float totalH = cols.Sum(c => c.Item2) + SideGap * Mathf.Max(0, cols.Count - 1);
             float pos = Mathf.Max(mainPos.y + mainH, -530f + totalH);
-            void Put(int j, float x, float top, float on, float own)
+            void Put(int j, float x, float top, float height, float ownH)
             {
                 var p = sides[j];
-                p.Panel.sizeDelta = new Vector2(SideWidth, on);
-                ((RectTransform)p.Text.transform).anchoredPosition = new Vector2(0, on / 2f - 11f - (on - own) / 2f);
+                p.Panel.sizeDelta = new Vector2(SideWidth, height);
+                ((RectTransform)p.Text.transform).anchoredPosition = new Vector2(0, height / 2f - 11f - (height - ownH) / 2f);
                 p.Panel.anchoredPosition = new Vector2(x, top);
                 p.Panel.SetAsLastSibling();
             }
-            foreach (var (n, h, on, subs) in cols)
+            foreach (var (n, h, termH, subs) in cols)
             {
-                Put(n, x1, pos, h, on);
+                Put(n, x1, pos, h, termH);
                 // Sub-terms stack beside their term, from its top down.
                 float y = pos;
                 foreach (var (m, sh) in subs) { Put(m, x2, y, sh, sh); y -= sh + SideGap; }
