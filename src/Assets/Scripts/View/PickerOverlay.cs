@@ -143,8 +143,8 @@ namespace LeastCount.View
             var widths = specs.Select(s => s.Plain
                 ? Mathf.Max(340f, 172f + (s.Capacity - 1) * HandStep)
                 : Mathf.Max(ZoneWidth, 332f + (s.Capacity - 1) * HandStep)).ToList();
-            bool art2 = art != null && specs.Count == 2;
-            float gap = art2 ? 420f : ZoneGap; // the art fills the gap between two zones
+            bool artBetween = art != null && specs.Count == 2;
+            float gap = artBetween ? 420f : ZoneGap; // the art fills the gap between two zones
             float avail = PanelSize.x - 60f - gap * (specs.Count - 1);
             float natural = widths.Sum();
             if (natural > avail) for (int k = 0; k < widths.Count; k++)
@@ -155,7 +155,7 @@ namespace LeastCount.View
                 zones.Add(BuildZone(specs[i], new Vector2(zx + widths[i] / 2f, cy), widths[i]));
                 zx += widths[i] + gap;
             }
-            if (art2 && art == "jaws") Jaws.Build(dynamic, new Vector2((zones[0].Center.x + zones[1].Center.x) / 2f, cy));
+            if (artBetween && art == "jaws") Jaws.Build(dynamic, new Vector2((zones[0].Center.x + zones[1].Center.x) / 2f, cy));
 
             if (showcase != null)
             {
