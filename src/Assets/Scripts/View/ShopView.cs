@@ -402,9 +402,8 @@ namespace LeastCount.View {
             var heading = UI.MakeText("Title", panel.transform, "Curses", 20, new Color(1f, 0.55f, 0.5f), new Vector2(width - 20, 30),
                 new Vector2(0, top - 17 - 2), TextAnchor.MiddleCenter, FontStyle.Bold);
             // The heading's tooltip shows how many knockouts are banked.
-            int kos = game.S.KnockoutBank;
             HoverTip.Attach(heading,
-                $"Knockouts banked: {kos}");
+                $"Knockouts banked: {game.S.KnockoutBank}");
             for (int i = 0; i < n; i++) {
                 var d = s.Debuffs[i];
                 float x = left + (i / 5) * (colW + 12);
