@@ -433,7 +433,7 @@ namespace LeastCount.View
             public Target Focus;      // spotlight
             public Target[] Rings = new Target[0];
             public float Dim = 0.5f;
-            public float Width = 640f;
+            public float Width = TutorialOverlay.DefaultWidth;
             public bool Pointer = true;   // false: the remark has no control to walk to
             public bool Next;         // true: a 'Next' button ends it
             public Func<bool> When;
