@@ -219,7 +219,7 @@ namespace LeastCount.View
             var anchor = z.Stub - center;
             // The current top (discard) or the count of what is left (draw) sits where the next Card arrives,
             // so the pile reads as one object from one side to the other.
-            var under = UI.MakeRect("Under", zr, new Vector2(120f, 168f), anchor);
+            var under = UI.MakeRect("Under", zr, new Vector2(CardView.Width, CardView.Height), anchor);
             under.gameObject.AddComponent<CanvasGroup>().alpha = 0.45f;
             string underLabel;
             if (spec.IsDiscard && spec.UnderTop != null)
@@ -237,7 +237,7 @@ namespace LeastCount.View
                 underLabel = "Rest Of Pile";
             }
             else underLabel = "empty";
-            if (underLabel == "empty") UI.MakeImage("Empty", under, new Vector2(120f, 168f), Vector2.zero,
+            if (underLabel == "empty") UI.MakeImage("Empty", under, new Vector2(CardView.Width, CardView.Height), Vector2.zero,
                 new Color(1f, 1f, 1f, 0.05f), 12, false);
 
             float y = -104f;

@@ -192,8 +192,8 @@ namespace LeastCount.View {
                     UI.Dress(gem, rarityColor, false, (int)(s * 0.4f), true);
                 }
             } else if (w.Kind == WareKind.Joker) {
-                var wrap = UI.MakeRect("Card", body, new Vector2(120, 168), iconY);
-                wrap.localScale = Vector3.one * (iconH / 168);
+                var wrap = UI.MakeRect("Card", body, new Vector2(CardView.Width, CardView.Height), iconY);
+                wrap.localScale = Vector3.one * (iconH / CardView.Height);
                 var preview = Card.ForJoker("ware_" + tableIndex + "_" + wareIndex, new Joker { InstanceId = "preview", Def = w.Joker, UsesLeft = w.Joker.Uses }, w.Joker.Value);
                 Preview(wrap, preview, w.Bought);
             } else {
@@ -278,7 +278,7 @@ namespace LeastCount.View {
 
         // A red no-sign over the preview of the Joker a Retire offer removes.
         static void NoSign(RectTransform holder) {
-            UI.MakeImage("Grey", holder, new Vector2(120, 168), Vector2.zero, new Color(0.12f, 0.12f, 0.14f, 0.6f), 12)
+            UI.MakeImage("Grey", holder, new Vector2(CardView.Width, CardView.Height), Vector2.zero, new Color(0.12f, 0.12f, 0.14f, 0.6f), 12)
                 .raycastTarget = false; // nothing on the preview steals the tile's hover
             float r = 114;
             var ring = UI.MakeImage("NoRing", holder, new Vector2(r, r), Vector2.zero, new Color(0.9f, 0.18f, 0.16f, 0.95f), 0);
@@ -352,8 +352,8 @@ namespace LeastCount.View {
             if (isDrink) {
                 Bottle(body, iconY, iconH, frame);
             } else {
-                var wrap = UI.MakeRect("Card", body, new Vector2(120, 168), iconY);
-                wrap.localScale = Vector3.one * Mathf.Min(1.4f, iconH / 168);
+                var wrap = UI.MakeRect("Card", body, new Vector2(CardView.Width, CardView.Height), iconY);
+                wrap.localScale = Vector3.one * Mathf.Min(1.4f, iconH / CardView.Height);
                 // A Retire offer shows what you'd be rid of: a Natural Joker, marked NO. Other
                 // offers show the card as it would sit in your deck, with the value shift a
                 // Lighten offer would give it.
@@ -427,7 +427,7 @@ namespace LeastCount.View {
         // clicking it shows the deck.
         void DeckPile() {
             var center = TableView.JokerPilePos + new Vector2(-170, 0);
-            var size = new Vector2(120, 168);
+            var size = new Vector2(CardView.Width, CardView.Height);
             var deck = UI.MakeRect("DeckPile", content, size, center);
             UiAnchors.Tag(deck, "shop.deck");
             for (int i = 0; i < 4; i++) {
