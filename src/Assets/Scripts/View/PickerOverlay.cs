@@ -143,8 +143,8 @@ namespace LeastCount.View
             var widths = specs.Select(s => s.Plain
                 ? Mathf.Max(340f, 172f + (s.Capacity - 1) * HandStep)
                 : Mathf.Max(ZoneWidth, 332f + (s.Capacity - 1) * HandStep)).ToList();
-            bool art2 = art != null && specs.Count == 2;
-            float gap = art2 ? 420f : ZoneGap; // the art fills the gap between two zones
+            bool artBetween = art != null && specs.Count == 2;
+            float gap = artBetween ? 420f : ZoneGap; // the art fills the gap between two zones
             float avail = PanelSize.x - 60f - gap * (specs.Count - 1);
             float natural = widths.Sum();
             if (natural > avail) for (int k = 0; k < widths.Count; k++)
@@ -155,7 +155,7 @@ namespace LeastCount.View
                 zones.Add(BuildZone(specs[i], new Vector2(zx + widths[i] / 2f, cy), widths[i]));
                 zx += widths[i] + gap;
             }
-            if (art2 && art == "jaws") Jaws.Build(dynamic, new Vector2((zones[0].Center.x + zones[1].Center.x) / 2f, cy));
+            if (artBetween && art == "jaws") Jaws.Build(dynamic, new Vector2((zones[0].Center.x + zones[1].Center.x) / 2f, cy));
 
             if (showcase != null)
             {
@@ -219,7 +219,7 @@ namespace LeastCount.View
             var anchor = z.Stub - center;
             // The current top (discard) or the count of what is left (draw) sits where the next Card arrives,
             // so the pile reads as one object from one side to the other.
-            var under = UI.MakeRect("Under", zr, new Vector2(120f, 168f), anchor);
+            var under = UI.MakeRect("Under", zr, new Vector2(CardView.Width, CardView.Height), anchor);
             under.gameObject.AddComponent<CanvasGroup>().alpha = 0.45f;
             string underLabel;
             if (spec.IsDiscard && spec.UnderTop != null)
@@ -237,7 +237,7 @@ namespace LeastCount.View
                 underLabel = "Rest Of Pile";
             }
             else underLabel = "empty";
-            if (underLabel == "empty") UI.MakeImage("Empty", under, new Vector2(120f, 168f), Vector2.zero,
+            if (underLabel == "empty") UI.MakeImage("Empty", under, new Vector2(CardView.Width, CardView.Height), Vector2.zero,
                 new Color(1f, 1f, 1f, 0.05f), 12, false);
 
             float y = -104f;
