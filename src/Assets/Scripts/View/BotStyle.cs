@@ -5,7 +5,7 @@ namespace LeastCount.View;
 /// <summary>Each bot's colour and epithet, by name.</summary>
 public static class BotStyle
 {
-    // Colours and epithets: plain values fitting each bot's table deal; the first commit holds none.
+    // Colours and epithets: plain values fitting each bot's table deal.
     public static Color Color(string botName) => botName switch
     {
         "Abel" => new Color(0.5f, 0.72f, 1f),

@@ -6,7 +6,7 @@ namespace LeastCount.View;
 /// <summary>The game's named colours: the felt, the cards, HP, the buttons and rarity tints.</summary>
 public static class Palette
 {
-    // Colours: plain values; the first commit names them but holds none (Gold is the #ffd27f of the markup).
+    // Colours: plain values (Gold is the #ffd27f of the markup).
     public static readonly Color Gold = new(1f, 0.824f, 0.498f);
     public static readonly Color Red = new(0.8f, 0.25f, 0.22f);
     public static readonly Color Green = new(0.3f, 0.68f, 0.36f);
