@@ -58,7 +58,7 @@ namespace LeastCount.View
         {
             foreach (var c in Row)
             {
-                if (c == (RelicDrag)this) continue;
+                if (c == this) continue;
                 int i = c.Index;
                 if (Index < to && i > Index && i <= to) i--;
                 else if (to < Index && i >= to && i < Index) i++;

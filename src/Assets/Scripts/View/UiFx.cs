@@ -149,8 +149,7 @@ namespace LeastCount.View
 
 		private void Apply()
 		{
-			float e = delay > 0f ? 0f : Ease.OutCubic(t);
-			group.alpha = e;
+			group.alpha = delay > 0f ? 0f : Ease.OutCubic(t);
 			rt.anchoredPosition = basePos + offset * (1f - Ease.OutBack(delay > 0f ? 0f : t));
 		}
 
