@@ -151,7 +151,7 @@ namespace LeastCount.View
                 Directory.CreateDirectory(Folder);
                 StringBuilder sb = new StringBuilder();
                 sb.Append(new Game.Json().Str("type", "batch").Str("install", InstallId).Str("run", g.RunId)
-                    .Str("version", "0.0.4.1").Num("seed", g.Rng.Seed)
+                    .Str("version", GameInfo.Version).Num("seed", g.Rng.Seed)
                     .Bool("tutorial", g.IsTutorial).Str("os", SystemInfo.operatingSystem)
                     .Str("screen", $"{Screen.width}x{Screen.height}")
                     .Num("sent", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()).Close()).Append('\n');
@@ -232,7 +232,7 @@ namespace LeastCount.View
                 req.SetRequestHeader("X-Install", InstallId);
                 req.SetRequestHeader("X-Run", cut > 0 ? seq[..cut] : seq);
                 req.SetRequestHeader("X-Seq", cut > 0 ? seq[(cut + 1)..] : "0");
-                req.SetRequestHeader("X-Version", "0.0.4.1");
+                req.SetRequestHeader("X-Version", GameInfo.Version);
                 req.timeout = 60;
                 yield return req.SendWebRequest();
                 bool ok = req.result == UnityWebRequest.Result.Success;
