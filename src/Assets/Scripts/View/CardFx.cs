@@ -9,7 +9,7 @@ namespace LeastCount.View;
 /// rebuilding. The sizes match a face card, 120x168.</summary>
 public static class CardFx
 {
-    private const float W = 120, H = 168;
+    private const float W = CardView.Width, H = CardView.Height;
 
     /// <summary>A card's FX state packed into bits, so a card rebuilds its FX children
     /// exactly when this changes.</summary>

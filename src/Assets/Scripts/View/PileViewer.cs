@@ -123,7 +123,7 @@ namespace LeastCount.View
             {
                 card.gameObject.AddComponent<CanvasGroup>().alpha = 0.25f;
             }
-            UI.MakeText("Count", body, have == 0 ? "none" : "×" + have, 17, have == 0 ? new Color(1f, 1f, 1f, 0.3f) : Color.white, new Vector2(90f, 22f), pos + new Vector2(0f, -168f * scale / 2f - 13f), TextAnchor.MiddleCenter, FontStyle.Bold);
+            UI.MakeText("Count", body, have == 0 ? "none" : "×" + have, 17, have == 0 ? new Color(1f, 1f, 1f, 0.3f) : Color.white, new Vector2(90f, 22f), pos + new Vector2(0f, -CardView.Height * scale / 2f - 13f), TextAnchor.MiddleCenter, FontStyle.Bold);
             return card;
         }
 
@@ -148,7 +148,7 @@ namespace LeastCount.View
                 MiniCard(tail[i], at, 0.55f);
                 if (i == tail.Count - 1)
                 {
-                    UI.MakeText("Top", body, "Top", 17, Palette.Gold, new Vector2(80f, 20f), at + new Vector2(0f, -168f * 0.55f / 2f - 12f), TextAnchor.MiddleCenter, FontStyle.Bold);
+                    UI.MakeText("Top", body, "Top", 17, Palette.Gold, new Vector2(80f, 20f), at + new Vector2(0f, -CardView.Height * 0.55f / 2f - 12f), TextAnchor.MiddleCenter, FontStyle.Bold);
                 }
             }
         }
