@@ -60,7 +60,7 @@ namespace LeastCount.View
 				: string.Format("{0} Card{1}", cards, cards == 1 ? "" : "s");
 			boss.text = "";
 			ring.color = new Color(1f, 0.8f, 0.3f, active ? 0.9f : 0f);
-			bg.color = new Color(0.07f, 0.07f, 0.08f, 0.82f);
+			bg.color = Palette.Panel;
 		}
 	}
 }
