@@ -11,7 +11,7 @@ namespace LeastCount.Core
 
         private void Devour(Card eater, Card eaten) => DevourCard(eater, eaten, "Second Helping");
 
-        private void ResetFlippedRoundState()
+        private void ResetRoundState()
         {
             ClearSteps();
             glutSeen = plainSeen = -1;
@@ -20,9 +20,9 @@ namespace LeastCount.Core
             wagerBank = 0; insured = false; oathThisRound = 0; cuppingHeal = 0;
             purses.Clear(); tapped.Clear(); clingChoice.Clear(); interdicted.Clear();
             limitUses.Clear(); confirmedThisRound.Clear(); Traps.Clear();
-            ResetFlippedTurnState();
+            ResetTurnState();
         }
-        private void ResetFlippedTurnState()
+        private void ResetTurnState()
         {
             clingsThisTurn = 0;
             ivyMaskTurn = goldVeinTurn = proxyTurn = matchedThisTurn = shaleTurn = indulgenceTurn = false;

@@ -308,7 +308,7 @@ namespace LeastCount.Core
             hazed.Clear();
             ResetRelicRoundState();
             bool hadConfirmed = confirmedThisRound.Count > 0;
-            ResetFlippedRoundState();
+            ResetRoundState();
             if (hadConfirmed) RebuildPipeline();
             DealRoundCurses();
             RoundStartKeywords();
@@ -535,7 +535,7 @@ namespace LeastCount.Core
             PlayerDrawsThisTurn = 0;
             discardedThisTurn = 0;
             TurnActed = false;
-            ResetFlippedTurnState();
+            ResetTurnState();
             glutAtTurnStart = GlutCount;
             playerTurnsThisRound++;
             bool jokerDue = AdvanceJokerRing(playerTurnsThisRound == 1, pileIndex < roundPile.Count);
