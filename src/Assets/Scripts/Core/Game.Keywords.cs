@@ -349,7 +349,7 @@ namespace LeastCount.Core
             var card = MakeJokerCard(j);
             Hand.Add(card);
             if (!awake)
-                sleeping[card.Id] = playerTurnsThisRound + (j.Def.Sleep ?? 1) + PressureSleep;
+                sleeping[card.Id] = playerTurnsThisRound + (j.Def.Sleep ?? ExchangeSleep) + PressureSleep;
             AddLog($"{why}: {c} exchanged for {(j.Temporary ? "a temporary Joker" : j.Name)}{(awake ? ", awake" : "")}", true);
             Emit(new GameEvent { Type = EventType.Exchange, Player = You, Card = c });
             OnExchanged(card, glutBefore, c);
