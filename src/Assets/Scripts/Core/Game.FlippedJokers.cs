@@ -171,7 +171,7 @@ namespace LeastCount.Core
                 case "sj_counting_house":
                 {
                     int cl = clingsThisRound;
-                    int each = Glut(8) ? 5 : 3;   // Overapprovisioned: $5 per Cling
+                    int each = Glut(8) ? 5 : 3;   // Glut 8: $5 per Cling
                     EarnMoney(cl * each);
                     AddLog($"  Back Office: {cl} {(cl == 1 ? "Cling" : "Clings")} this Round — +${cl * each}", true);
                     break;
@@ -193,7 +193,7 @@ namespace LeastCount.Core
                 }
                 case "sj_dragons_clutch":
                 {
-                    int per = Glut(7) ? 4 : 3;   // Overapprovisioned: 4 each
+                    int per = Glut(7) ? 4 : 3;   // Glut 7: 4 each
                     ChooseCards("Usual Crowd", $"Up to {per} Cards: worth 0 this Round, and Clinging", PlainCards.ToList(), per, true,
                         chosen => { foreach (var c in chosen) { MakeZero(c); c.Clinging = true; } }, "Clutch", PickZoneKind.Plain, 1);
                     break;
@@ -234,14 +234,14 @@ namespace LeastCount.Core
                 {
                     var top = MostHpBot;
                     DealDamageToBot(top, 6, false, false);
-                    bool all = Glut(7);   // Overapprovisioned: the others take 5
+                    bool all = Glut(7);   // Glut 7: the others take 5
                     if (all) foreach (var o in Bots.Where(b => b != top).ToList()) DealDamageToBot(o, 5, false, false);
                     AddLog(all ? $"  Carving Knife: {top.Name} takes 6, the others 5" : $"  Carving Knife: {top.Name} takes 6", true);
                     break;
                 }
                 case "sj_loving_cup":
                 {
-                    var c = Glut(7)   // Overapprovisioned: your highest Card that isn't already
+                    var c = Glut(7)   // Glut 7: your highest Card that isn't already
                         ? Highest(1, x => !x.Contagious).FirstOrDefault()
                         : MiddleLacking(x => x.Contagious);
                     if (c == null) break;
@@ -251,7 +251,7 @@ namespace LeastCount.Core
                 }
                 case "sj_vomitorium":
                 {
-                    bool threeCards = Glut(8);   // Overapprovisioned: 3 Cards, not 1
+                    bool threeCards = Glut(8);   // Glut 8: 3 Cards, not 1
                     DamagePlayer(Math.Min(4, Math.Max(0, S.PlayerHp - 1)));
                     var gone = Highest(threeCards ? 3 : 1, IsDiscardable);
                     foreach (var c in gone) EffectDiscard(c);
@@ -260,7 +260,7 @@ namespace LeastCount.Core
                 }
                 case "sj_mixed_grill":
                 {
-                    mixedGrill = mixedGrill > 0              // Overapprovisioned: of 3, not 2 —
+                    mixedGrill = mixedGrill > 0              // Glut 7: of 3, not 2 —
                         ? mixedGrill + 1                     // or +1 more, on top of any this Turn
                         : (Glut(7) ? 3 : 2);                 // already has
                     AddLog($"  Mixed Grill: this Turn you may Discard any {mixedGrill} Cards together", true);
@@ -275,13 +275,13 @@ namespace LeastCount.Core
                 }
                 case "sj_sacred_vessels":
                 {
-                    BeginSacred(Glut(8) ? 2 : 1);   // Overapprovisioned: 2 Cards a time
+                    BeginSacred(Glut(8) ? 2 : 1);   // Glut 8: 2 Cards a time
                     AddLog("  Crystal Decanters: Cards worth 10 can be exchanged this Turn", true);
                     break;
                 }
                 case "sj_wafer_thin_mint":
                 {
-                    if (Raised && Glut(9))   // Overapprovisioned: up to 3 Cards
+                    if (Raised && Glut(9))   // Glut 9: up to 3 Cards
                     {
                         var gone = Highest(3, IsDiscardable);
                         foreach (var c in gone) EffectDiscard(c);
@@ -317,7 +317,7 @@ namespace LeastCount.Core
                 }
                 case "sj_salve":
                 {
-                    int amt = Glut(7) ? 8 : 4;   // Overapprovisioned: 8
+                    int amt = Glut(7) ? 8 : 4;   // Glut 7: 8
                     HealPlayer(amt);
                     AddLog($"  Cold Compress: Heal {amt}", true);
                     break;
@@ -368,7 +368,7 @@ namespace LeastCount.Core
                 }
                 case "sj_chip_leader":
                 {
-                    if (Glut(8))   // Overapprovisioned: 4
+                    if (Glut(8))   // Glut 8: 4
                     {
                         foreach (var b in Bots.ToList())
                             for (int i = 0; i < 4; i++) DrawFor(b, "effect");
@@ -482,7 +482,7 @@ namespace LeastCount.Core
                     AddLog($"  Matchmaker: {string.Join(", ", risen)} are Risen", true);
                     break;
                 case "sj_succession":
-                    foreach (var taker in Highest(Glut(8) ? 2 : 1, c => !c.Replace))   // Overapprovisioned: 2
+                    foreach (var taker in Highest(Glut(8) ? 2 : 1, c => !c.Replace))   // Glut 8: 2
                         GainReplace(taker, "Relief Bartender");
                     break;
                 case "sj_exchange_of_rings":
@@ -501,7 +501,7 @@ namespace LeastCount.Core
                 {
                     var run = LongestRun();
                     var ranks = run.Select(c => c.Rank).ToList();
-                    var pick = Glut(11) ? PlainCards.ToList() : run;   // Overapprovisioned: every Card
+                    var pick = Glut(11) ? PlainCards.ToList() : run;   // Glut 11: every Card
                     foreach (var c in pick) c.Avalanche = true;
                     AddLog(pick.Count > 0 ? $"  Magnum: {string.Join(", ", pick)} gain Avalanche" : "  Magnum: no straight", true);
                     break;
@@ -522,7 +522,7 @@ namespace LeastCount.Core
                 {
                     var pick = PlainCards.Where(c => c.Clinging).ToList();
                     if (pick.Count == 0) { AddLog("  Cancelled Tab: no Clinging Card", false); break; }
-                    if (Glut(7))   // Overapprovisioned: every Clinging Card
+                    if (Glut(7))   // Glut 7: every Clinging Card
                     {
                         foreach (var c in pick) MakeZero(c);
                         AddLog($"  Cancelled Tab: {string.Join(", ", pick)} are worth 0", true);
@@ -534,7 +534,7 @@ namespace LeastCount.Core
                 }
                 case "sj_ashen_thumb":
                 {
-                    foreach (var c in Lowest(Glut(7) ? 2 : 1))   // Overapprovisioned: 2
+                    foreach (var c in Lowest(Glut(7) ? 2 : 1))   // Glut 7: 2
                     {
                         c.Negative = true;
                         Shift(c, -3);
@@ -628,7 +628,7 @@ namespace LeastCount.Core
                     break;
                 case "sj_pardoner":
                 {
-                    int few = Glut(8) ? 2 : 1;   // Overapprovisioned: 2 Cards
+                    int few = Glut(8) ? 2 : 1;   // Glut 8: 2 Cards
                     var pick = Hand.Where(c => c.IsPlain && !c.Anchored).ToList();
                     if (ExchangesLeft <= 0 || pick.Count == 0) { AddLog("  Back Door: nothing to exchange", false); break; }
                     ChooseCards("Back Door", few == 1 ? "Drag a Card in: it's exchanged for your next Joker" : "Drag 2 Cards in: they're exchanged for your next Jokers",
