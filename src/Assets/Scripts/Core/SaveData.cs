@@ -112,7 +112,7 @@ namespace LeastCount.Core
     [Serializable]
     public sealed class SavedHouseOffer
     {
-        public int kind;   // 0 = drink, 1 = joker
+        public int kind;   // a DeckChangeKind
         public int rank;
         public int suit;
         public bool bought;
