@@ -449,30 +449,30 @@ namespace LeastCount.Core
             }
             showHits.Clear();
 
-            // Counter Punch: deck-size damage to every opponent when you win.
+            // Counter Punch: 10 damage to every opponent when you win.
             bool won = r.Winners.Contains(0);
             int counter = RelicCount("relic_counter_punch");
             if (counter > 0 && won && R.ShowCaller != 0)
             {
-                AddLog($"Counter Punch: {MinDeckRanks * counter} damage to every Enemy", true);
+                AddLog($"Counter Punch: {10 * counter} damage to every Enemy", true);
                 Pulse("relic_counter_punch");
                 foreach (var line in summary.Lines.Where(l => l.Player.IsBot))
                 {
                     int before = S.BotKills;
-                    line.Hits.Add(("Counter Punch", DealDamageToBot(line.Player, MinDeckRanks * counter, true, false)));
+                    line.Hits.Add(("Counter Punch", DealDamageToBot(line.Player, 10 * counter, true, false)));
                     if (S.BotKills > before) { line.Killed = true; line.NewMaxHp = line.Player.MaxHp; }
                 }
             }
 
-            // First Aid Kit: heal deck-size when you win.
+            // First Aid Kit: Heal 10 when you win.
             int firstAid = RelicCount("relic_heal_win");
             if (firstAid > 0 && won)
             {
                 int before = S.PlayerHp;
-                HealPlayer(MinDeckRanks * firstAid);
+                HealPlayer(10 * firstAid);
                 var pl = summary.Lines.FirstOrDefault(l => !l.Player.IsBot);
                 if (pl != null && S.PlayerHp > before) pl.Healed += S.PlayerHp - before;
-                AddLog($"First Aid Kit: +{MinDeckRanks * firstAid} HP", true);
+                AddLog($"First Aid Kit: +{10 * firstAid} HP", true);
                 Pulse("relic_heal_win");
             }
 
@@ -495,9 +495,9 @@ namespace LeastCount.Core
             int heckler = RelicCount("relic_heckler");
             if (heckler > 0 && R.ShowCaller.HasValue && R.ShowCaller != 0 && r.CallerPenalty)
             {
-                AddLog($"Heckler: {S.Players[R.ShowCaller.Value].Name}'s Show went wrong — +${MinDeckRanks * heckler}", true);
+                AddLog($"Heckler: {S.Players[R.ShowCaller.Value].Name}'s Show went wrong — +${10 * heckler}", true);
                 Pulse("relic_heckler");
-                EarnMoney(MinDeckRanks * heckler);
+                EarnMoney(10 * heckler);
             }
 
             if (shownRoundDrink == DrinkKind.BloodyMary)
@@ -562,9 +562,9 @@ namespace LeastCount.Core
             if (bonus > 0) Line(playerWon ? "Won the Round"
                 : $"Placed {Ordinal(place)}", bonus);
             if (R.ShowCaller == 0 && playerWon) Line("Called Show and won", 4);
-            int lowHp = Math.Max(0, MinDeckRanks - (int)Math.Floor(
+            int lowHp = Math.Max(0, 10 - (int)Math.Floor(
                 10.0 * S.PlayerHp / Math.Max(1, S.PlayerMaxHp)));
-            if (lowHp > 0 && S.PlayerHp < S.PlayerMaxHp) Line("Low HP", Math.Min(MinDeckRanks, lowHp));
+            if (lowHp > 0 && S.PlayerHp < S.PlayerMaxHp) Line("Low HP", Math.Min(10, lowHp));
             if (HasRelic("relic_interest"))
             {
                 var interest = Math.Min(5 * RelicCount("relic_interest"), S.Money / 5);

@@ -14,7 +14,7 @@ namespace LeastCount.Core
             {
                 case "sj_side_pot":
                 {
-                    int gain = Raised ? MinDeckRanks : 2;
+                    int gain = Raised ? 10 : 2;
                     EarnMoney(gain);
                     AddLog($"  Side Pot: +${gain}", true);
                     break;
@@ -455,7 +455,7 @@ namespace LeastCount.Core
                 }
                 case "sj_solve_et_coagula":
                 {
-                    int take = Glut(MinDeckRanks) ? 2 : 1;
+                    int take = Glut(10) ? 2 : 1;
                     var ranks = PlainCards.Where(IsDiscardable)
                         .GroupBy(c => c.Rank).Select(g => g.First()).ToList()
                         .OrderByDescending(EffectiveValue).ToList();

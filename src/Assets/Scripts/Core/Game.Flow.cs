@@ -240,7 +240,7 @@ namespace LeastCount.Core
         private void BattleScars(int lost)
         {
             var n = RelicCount("relic_battle_scars");
-            if (n == 0 || lost < MinDeckRanks)
+            if (n == 0 || lost < 10)
                 return;
             S.PlayerMaxHp += 2 * n;
             AddLog($"Battle Scars: Max HP +{2 * n}", true);
@@ -656,7 +656,7 @@ namespace LeastCount.Core
 
         private bool Drinking(DrinkKind k) => RoundDrink != null && RoundDrink.Kind == k && S.Phase == Phase.Round;
 
-        private int BaseLimitNow => Drinking(DrinkKind.Absinthe) ? MinDeckRanks : BaseShowThreshold;
+        private int BaseLimitNow => Drinking(DrinkKind.Absinthe) ? 10 : BaseShowThreshold;
 
         public int ShowThreshold => Math.Max(1, BaseLimitNow
             + ActiveRelics.Sum(r => r.Mods.ShowThresholdBonus)

@@ -94,7 +94,7 @@ namespace LeastCount.Core
         {
             sacredLeft += n;
             foreach (var c in PlainCards.Where(c =>
-                         EffectiveValue(c) == MinDeckRanks && !c.Exchangeable && !c.Anchored))
+                         EffectiveValue(c) == 10 && !c.Exchangeable && !c.Anchored))
             {
                 c.Exchangeable = true;
                 sacred.Add(c);
