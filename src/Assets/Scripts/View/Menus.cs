@@ -137,7 +137,7 @@ namespace LeastCount.View
                 new Vector2(226, 48), Vector2.zero, TextAnchor.MiddleLeft, FontStyle.Italic);
             search.textComponent = query;
             search.placeholder = placeholder;
-            search.characterLimit = PerPage;
+            search.characterLimit = 30;
             search.onValueChanged.AddListener(_ => { page = 0; RefreshCompendium(); });
 
             // Fixed 30 cards per page, ten across and three rows down, so nothing scrolls.
