@@ -479,7 +479,7 @@ namespace LeastCount.Core
             return true;
         }
 
-        // -- Extra-joker (JokerMod) state & plumbing ---------------------
+        // -- Extra-joker state & plumbing ---------------------
 
         /// The Joker the copier currently becomes.
         public JokerDef KickerBecomes => lastJokerDef;
