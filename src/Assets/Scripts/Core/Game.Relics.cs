@@ -524,21 +524,21 @@ namespace LeastCount.Core
             int lowest = res.Scores.Min(x => x.Item2);
             int highest = res.Scores.Max(x => x.Item2);
             // Close Call: within 7 of the lowest count costs no HP.
-            int recoverable = sum;
-            if (id == 0 && HasRelic("relic_close_call") && sum - lowest <= 7) recoverable = 0;
-            if (R.ShowCaller == id && res.CallerPenalty) recoverable += caller;
-            recoverable *= double_;
-            if (ShowDrink?.Kind == DrinkKind.JagerBomb && sum == highest) recoverable *= 2;
+            int hpLoss = sum;
+            if (id == 0 && HasRelic("relic_close_call") && sum - lowest <= 7) hpLoss = 0;
+            if (R.ShowCaller == id && res.CallerPenalty) hpLoss += caller;
+            hpLoss *= double_;
+            if (ShowDrink?.Kind == DrinkKind.JagerBomb && sum == highest) hpLoss *= 2;
             if (id == 0)
             {
-                if (recoverable > 0) recoverable = Math.Max(1, recoverable - DamageReduction);
-                return (recoverable, insured ? 0 : Ante * double_);
+                if (hpLoss > 0) hpLoss = Math.Max(1, hpLoss - DamageReduction);
+                return (hpLoss, insured ? 0 : Ante * double_);
             }
             if (HasCurse(CurseKind.Brotherhood) && R.ShowCaller != null && R.ShowCaller != 0 && R.ShowCaller != id)
-                recoverable = (int)Math.Ceiling(recoverable * 0.25);
-            if (moonShot) recoverable *= 2;
+                hpLoss = (int)Math.Ceiling(hpLoss * 0.25);
+            if (moonShot) hpLoss *= 2;
             // Shakedown: one Ante per copy.
-            return (recoverable, RelicCount("relic_shakedown") * Ante * double_);
+            return (hpLoss, RelicCount("relic_shakedown") * Ante * double_);
         }
 
         // ------------------------------------------------------------------
