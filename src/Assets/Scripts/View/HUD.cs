@@ -890,7 +890,7 @@ namespace LeastCount.View {
                 RefreshPlayerRing();
                 RefreshJokerPile();
                 RebuildRelics();
-                if (drinkSellArmed >= 0) RebuildDrinks();   // a sell armed three seconds ago reads as disarmed again
+                if (drinkSellArmed >= 0 && UnityEngine.Time.time > drinkSellUntil) RebuildDrinks();   // a sell armed three seconds ago reads as disarmed again
             }
             float dt = Time.deltaTime;
             if (dt > 0 && blare.gameObject.activeSelf) {
